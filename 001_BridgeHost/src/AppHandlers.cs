@@ -189,7 +189,7 @@ internal sealed partial class App
             else CoverageChanged();
             return Task.FromResult<object>(null);
         });
-        _rpc.On("backup.export", (_, _) => Task.Run<object>(() => Backup.Export(interactive: true)));
+        _rpc.On("backup.export", (_, _) => Task.Run<object>(() => Backup.Export(withWallpapers: true)));
         _rpc.On<FilePath>("backup.preview", (p, _) => Task.Run<object>(() => Backup.Preview(p.Path)));
         _rpc.On<BackupImport>("backup.import", async (p, _) =>
         {

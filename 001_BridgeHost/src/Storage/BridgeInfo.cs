@@ -15,7 +15,7 @@ internal static class BridgeInfo
     private static DateTime _at;
 
     /// <summary>webView2: the UI's version, from the page itself — it knows which runtime it's running on.</summary>
-    public static BridgeInfoView Get(string? webView2)
+    public static InfoView Get(string? webView2)
     {
         var groups = Processes();
         var memory = groups.Sum(p =>
@@ -36,7 +36,7 @@ internal static class BridgeInfo
         // Every Process in the list is disposed here, including the current process.
         foreach (var p in groups)
             p.Dispose();
-        return new BridgeInfoView
+        return new InfoView
         {
             Bridge = AppInfo.Version,
             WebView2 = webView2 ?? "",

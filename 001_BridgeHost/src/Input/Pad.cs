@@ -1,0 +1,45 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Diagnostics;
+using Microsoft.Web.WebView2.Core;
+using Windows.UI.Composition;
+using System.Numerics;
+using System.Collections.Concurrent;
+using System.Reflection;
+using Windows.System;
+using Bridge.Kit;
+using Bridge.Kit.Ipc;
+using Bridge.Kit.Packages;
+using Bridge.Kit.Storage;
+using Bridge.Kit.Theming;
+using Bridge.Kit.Web;
+using Bridge.Kit.Wallpaper;
+using Bridge.Kit.Glass;
+using Bridge.Kit.Composition;
+using Bridge.Kit.Input;
+using Bridge.Kit.Services;
+using Bridge.Host;
+using Bridge.Host.Contracts;
+using Bridge.Host.Storage;
+using Bridge.Host.Web;
+using Bridge.Host.Desktop;
+using Bridge.Mode;
+using Bridge.Host.Web.Shields;
+using Bridge.Host.SystemInfo;
+using Bridge.Host.Packages;
+
+namespace Bridge.Host.Input;
+
+internal class Pad
+{
+    public Pad(Action<string, bool> button, Action dock, Action search) { throw new NotImplementedException(); }
+    public Action? ThemeReset { get; set; }
+    public Action? StickMoved { get; set; }
+    public Func<Settings>? Settings { get; set; }
+    public Func<object?, bool>? IsGame { get; set; }
+    public Func<bool>? AddOn { get; set; }
+    public bool Cursor { get; set; }
+    public static void PointAt(nint hwnd, double x, double y) => throw new NotImplementedException();
+    public static void Click(bool right) => throw new NotImplementedException();
+    public static void Type(string? text, string? key) => throw new NotImplementedException();
+}

@@ -1,0 +1,11 @@
+namespace Bridge.Kit.Packages;
+
+/// <summary>One installed add-on: its id, folder, version, manifest file and manifest, and why it can't be used, if it can't.</summary>
+public sealed record InstalledPackage(string Id, string Folder, string Version, string ManifestPath, PackageManifest? Manifest, string? Problem)
+{
+    /// <summary>Usable when its manifest was read and nothing stands in the way.</summary>
+    public bool Usable => Manifest != null && Problem == null;
+
+    /// <summary>The manifest's name, else the id.</summary>
+    public string Name => string.IsNullOrWhiteSpace(Manifest?.Name) ? Id : Manifest.Name;
+}

@@ -1,0 +1,29 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Diagnostics;
+using Microsoft.Web.WebView2.Core;
+using Windows.UI.Composition;
+using System.Numerics;
+using System.Collections.Concurrent;
+using System.Reflection;
+using Windows.System;
+using Bridge.Kit;
+using Bridge.Kit.Ipc;
+using Bridge.Kit.Storage;
+using Bridge.Kit.Theming;
+using Bridge.Kit.Web;
+using Bridge.Kit.Wallpaper;
+using Bridge.Kit.Glass;
+using Bridge.Kit.Composition;
+using Bridge.Kit.Input;
+using Bridge.Kit.Services;
+
+namespace Bridge.Kit.Packages;
+
+public static class PackageList
+{
+    public static string Root { get; set; }
+    public static IReadOnlyList<InstalledPackage> All() => throw new NotImplementedException();
+    public static InstalledPackage? Find(string id) => throw new NotImplementedException();
+    public static IDisposable Watch(Action changed) => throw new NotImplementedException();
+}

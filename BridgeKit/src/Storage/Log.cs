@@ -1,0 +1,32 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Diagnostics;
+using Microsoft.Web.WebView2.Core;
+using Windows.UI.Composition;
+using System.Numerics;
+using System.Collections.Concurrent;
+using System.Reflection;
+using Windows.System;
+using Bridge.Kit;
+using Bridge.Kit.Ipc;
+using Bridge.Kit.Packages;
+using Bridge.Kit.Theming;
+using Bridge.Kit.Web;
+using Bridge.Kit.Wallpaper;
+using Bridge.Kit.Glass;
+using Bridge.Kit.Composition;
+using Bridge.Kit.Input;
+using Bridge.Kit.Services;
+
+namespace Bridge.Kit.Storage;
+
+public static class Log
+{
+    public static void Start() => throw new NotImplementedException();
+    public static void Info(string message) => throw new NotImplementedException();
+    public static void Warn(string message) => throw new NotImplementedException();
+    public static void Error(string message) => throw new NotImplementedException();
+    public static void Error(string message, Exception? exception) => throw new NotImplementedException();
+    public static void Flush() => throw new NotImplementedException();
+    public static IEnumerable<string> RecentLines() => throw new NotImplementedException();
+}

@@ -1,0 +1,27 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Diagnostics;
+using Microsoft.Web.WebView2.Core;
+using Windows.UI.Composition;
+using System.Numerics;
+using System.Collections.Concurrent;
+using System.Reflection;
+using Windows.System;
+using Bridge.Kit;
+using Bridge.Kit.Ipc;
+using Bridge.Kit.Packages;
+using Bridge.Kit.Storage;
+using Bridge.Kit.Web;
+using Bridge.Kit.Wallpaper;
+using Bridge.Kit.Glass;
+using Bridge.Kit.Composition;
+using Bridge.Kit.Input;
+using Bridge.Kit.Services;
+
+namespace Bridge.Kit.Theming;
+
+public static class Theme
+{
+    public static (string, string) Colours(IWallpaperSettings settings, string? source) => throw new NotImplementedException();
+    public static void Learn(string? path, Action learned) => throw new NotImplementedException();
+}
