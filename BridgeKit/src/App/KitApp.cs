@@ -1,26 +1,17 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit.Ipc;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
-
 namespace Bridge.Kit;
 
+/// <summary>What the program tells the Kit before anything else: its data folder and its window class.</summary>
 public static class KitApp
 {
-    public static void Start(string dataFolder, string windowClass) => throw new NotImplementedException();
+    /// <summary>The data folder's name under %LOCALAPPDATA%.</summary>
+    public static string DataFolder { get; private set; } = "Bridge";
+
+    /// <summary>The Win32 class of the program's windows, which SingleInstance looks for.</summary>
+    public static string WindowClass { get; private set; } = "Bridge.Host";
+
+    public static void Start(string dataFolder, string windowClass)
+    {
+        DataFolder = dataFolder;
+        WindowClass = windowClass;
+    }
 }

@@ -22,7 +22,8 @@ namespace Bridge.Kit.Ipc;
 
 public class Rpc
 {
-    public static JsonSerializerOptions Json => throw new NotImplementedException();
+    /// <summary>The one set of options for messages.</summary>
+    public static JsonSerializerOptions Json { get; } = new(JsonSerializerDefaults.Web);
     public void On<T>(string method, Func<T, Peer, Task<object?>> handler) => throw new NotImplementedException();
     public void On<T>(string method, Action<T, Peer> handler) => throw new NotImplementedException();
     public void On(string method, Func<JsonElement?, Peer, Task<object?>> handler) => throw new NotImplementedException();

@@ -1,30 +1,13 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Ipc;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
-
 namespace Bridge.Kit.Storage;
 
+/// <summary>Where Bridge keeps its files: %LOCALAPPDATA%\&lt;the data folder given to KitApp.Start&gt;.</summary>
 public static class Paths
 {
-    public static string Root => throw new NotImplementedException();
-    public static string Settings => throw new NotImplementedException();
-    public static string State => throw new NotImplementedException();
-    public static string WallpaperFolder => throw new NotImplementedException();
-    public static string Logs => throw new NotImplementedException();
+    public static string Root => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), KitApp.DataFolder);
+    public static string Settings => Path.Combine(Root, "settings.json");
+    public static string State => Path.Combine(Root, "state.json");
+    public static string Logs => Path.Combine(Root, "logs");
+
+    /// <summary>The user's own wallpapers, which wallpaper.openFolder opens.</summary>
+    public static string WallpaperFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), KitApp.DataFolder + " Wallpapers");
 }
