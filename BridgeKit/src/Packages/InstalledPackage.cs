@@ -1,9 +1,12 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace Bridge.Kit.Packages;
 
 /// <summary>One installed add-on: its id, folder, version, manifest file and manifest, and why it can't be used, if it can't.</summary>
 public sealed record InstalledPackage(string Id, string Folder, string Version, string ManifestPath, PackageManifest? Manifest, string? Problem)
 {
     /// <summary>Usable when its manifest was read and nothing stands in the way.</summary>
+    [MemberNotNullWhen(true, nameof(Manifest))]
     public bool Usable => Manifest != null && Problem == null;
 
     /// <summary>The manifest's name, else the id.</summary>

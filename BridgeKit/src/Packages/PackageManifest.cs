@@ -1,25 +1,9 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Ipc;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
-
 namespace Bridge.Kit.Packages;
 
+/// <summary>
+/// An add-on's bridge-package.json, as Manifests.Read reads it: the JSON field names are these
+/// names in camelCase ("shortName", "contributes", …).
+/// </summary>
 public class PackageManifest
 {
     public string Id { get; set; } = "";
@@ -37,19 +21,24 @@ public class PackageManifest
     public ManifestUi? Ui { get; set; }
     public ManifestMobile? Mobile { get; set; }
     public ManifestWindow? Window { get; set; }
+    /// <summary>The intents its program takes (Intents.Run starts it with one).</summary>
+    public IReadOnlyList<string>? Intents { get; set; }
 }
 
+/// <summary>Who publishes the add-on; Key ("ed25519:" and 64 hex digits) checks its downloads.</summary>
 public class Publisher
 {
     public string? Name { get; set; }
     public string? Key { get; set; }
 }
 
+/// <summary>Where the add-on's updates are offered: the address of its feed.</summary>
 public class Updates
 {
     public string? Feed { get; set; }
 }
 
+/// <summary>What the add-on adds to Bridge: bar entries, panels, search groups, settings, power actions.</summary>
 public class Contributes
 {
     public BarItem? Tab { get; set; }
