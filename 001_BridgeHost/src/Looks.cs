@@ -51,7 +51,7 @@ internal static class Looks
     {
         // A value that is missing or not a number gives 50; anything else is clamped, so 140
         // becomes 100 and -5 becomes 0.
-        if (!s.Extra.TryGetValue("glass", out System.Text.Json.JsonElement v) || !v.TryGetDouble(out double g))
+        if (!s.Extra.TryGetValue("glass", out System.Text.Json.JsonElement v) || v.ValueKind != System.Text.Json.JsonValueKind.Number || !v.TryGetDouble(out double g))
             return 50;
         return Math.Clamp(g, 0, 100);
     }

@@ -1,26 +1,27 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Ipc;
-using Bridge.Kit.Packages;
+using System.Text.Json.Nodes;
 using Bridge.Kit.Storage;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
 
 namespace Bridge.Kit.Theming;
 
+/// <summary>The accents Bridge shows now, in the shared folder's accents.json, where add-ons read them.</summary>
 public static class ThemeFile
 {
-    public static void Write(string accent, string accent2) => throw new NotImplementedException();
+    /// <summary>What was written last, so accents that haven't changed aren't written again.</summary>
+    private static string? _last;
+
+    public static void Write(string accent, string accent2)
+    {
+        var json = new JsonObject { ["accent"] = accent, ["accent2"] = accent2 }.ToJsonString();
+        if (json == _last) return;
+        try
+        {
+            Directory.CreateDirectory(ThemeStore.Folder);
+            ThemeStore.Write(Path.Combine(ThemeStore.Folder, "accents.json"), json);
+            _last = json;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Log.Warn("themes: the accents couldn't be shared: " + ex.Message);
+        }
+    }
 }

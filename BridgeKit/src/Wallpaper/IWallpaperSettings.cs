@@ -22,4 +22,6 @@ namespace Bridge.Kit.Wallpaper;
 
 public interface IWallpaperSettings
 {
+    /// <summary>The settings without a named property, such as "theme" and "accent".</summary>
+    Dictionary<string, JsonElement> Extra { get; }
 }
