@@ -32,7 +32,7 @@ internal sealed partial class App
     float TextZoom()
     {
         if (Looks.Kind(_settings) == "custom" && SharedTheme.TextSize(SharedTheme.Read("bridge")) is { } size) return size;
-        return _settings.Extra.TryGetValue("textSize", out var el) && el.TryGetDouble(out var pct)
+        return _settings.Extra.TryGetValue("textSize", out var el) && el.ValueKind == System.Text.Json.JsonValueKind.Number && el.TryGetDouble(out var pct)
             ? (float)Math.Clamp(pct, 90, 140) / 100 : 1f;
     }
 
