@@ -1,26 +1,21 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
 using Microsoft.Web.WebView2.Core;
 using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Ipc;
 using Bridge.Kit.Packages;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
 
 namespace Bridge.Kit.Web;
 
+/// <summary>An add-on's pages, each served from the add-on's own folder under a host name of its own.</summary>
 public static class PackagePages
 {
-    public static Task<CoreWebView2CompositionController> CreateAsync(nint hwnd, ContainerVisual parent, InstalledPackage package, string page, float scale) => throw new NotImplementedException();
+    /// <summary>
+    /// A view of one of the add-on's pages, from its ui/ folder ("" is index.html, "x" is x.html), drawn into a new
+    /// child of parent. The caller attaches it as the add-on's peer.
+    /// </summary>
+    public static async Task<CoreWebView2CompositionController> CreateAsync(nint hwnd, ContainerVisual parent, InstalledPackage package, string page, float scale)
+    {
+        var host = package.Id.ToLowerInvariant() + ".addon.bridge";
+        var c = await WebHost.CreateAsync(hwnd, parent, scale, host, package.Folder);
+        c.CoreWebView2.Navigate($"https://{host}/ui/{WebHost.PageFile(page)}");
+        return c;
+    }
 }
