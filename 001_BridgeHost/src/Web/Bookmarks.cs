@@ -1,37 +1,21 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Ipc;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
-using Bridge.Host;
 using Bridge.Host.Contracts;
-using Bridge.Host.Storage;
-using Bridge.Host.Input;
-using Bridge.Host.Desktop;
-using Bridge.Mode;
-using Bridge.Host.Web.Shields;
-using Bridge.Host.SystemInfo;
-using Bridge.Host.Packages;
+using Bridge.Kit.Storage;
 
 namespace Bridge.Host.Web;
 
-internal class Bookmarks
+/// <summary>The bookmarks, kept whole in bookmarks.json in Bridge's data folder, the file a backup carries.</summary>
+internal sealed class Bookmarks
 {
-    public BookmarkList Get() => throw new NotImplementedException();
-    public void Set(BookmarkList list) => throw new NotImplementedException();
+    static string File => Path.Combine(Paths.Root, "bookmarks.json");
+
+    BookmarkList _list = AtomicFile.Read<BookmarkList>(File);
+
+    public BookmarkList Get() => new() { Items = [.. _list.Items] };
+
+    /// <summary>The shell's list replaces the kept one; a list without items empties it.</summary>
+    public void Set(BookmarkList list)
+    {
+        _list = new BookmarkList { Items = list.Items ?? [] };
+        AtomicFile.Write(File, _list);
+    }
 }

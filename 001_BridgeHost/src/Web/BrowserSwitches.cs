@@ -1,36 +1,26 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Ipc;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
-using Bridge.Host;
-using Bridge.Host.Contracts;
 using Bridge.Host.Storage;
-using Bridge.Host.Input;
-using Bridge.Host.Desktop;
-using Bridge.Mode;
-using Bridge.Host.Web.Shields;
-using Bridge.Host.SystemInfo;
-using Bridge.Host.Packages;
 
 namespace Bridge.Host.Web;
 
+/// <summary>The browser's switches that the settings imply, given to WebView2 when its environment is made.</summary>
 internal static class BrowserSwitches
 {
-    public static string For(Settings settings) => throw new NotImplementedException();
+    /// <summary>
+    /// Https on: Chromium's HttpsUpgrades, which loads pages over https and falls back to http where a site has none;
+    /// off, it is switched off. Fingerprinting protection: ReduceAcceptLanguage, which sends sites one language rather
+    /// than the whole list, and WebRTC kept to the public interface, so sites aren't told the private network addresses.
+    /// </summary>
+    public static string For(Settings settings)
+    {
+        List<string> enable = [], disable = [], switches = [];
+        (settings.ShieldsHttps ? enable : disable).Add("HttpsUpgrades");
+        if (settings.ShieldsFingerprint)
+        {
+            enable.Add("ReduceAcceptLanguage");
+            switches.Add("--force-webrtc-ip-handling-policy=default_public_interface_only");
+        }
+        if (disable.Count > 0) switches.Insert(0, "--disable-features=" + string.Join(',', disable));
+        if (enable.Count > 0) switches.Insert(0, "--enable-features=" + string.Join(',', enable));
+        return string.Join(' ', switches);
+    }
 }
