@@ -116,6 +116,7 @@ internal sealed class Pages
         Track(web.Profile);
         await web.AddScriptToExecuteOnDocumentCreatedAsync(Volume.Script);
         await web.AddScriptToExecuteOnDocumentCreatedAsync(WebMedia.Script);
+        if (!_tabs.Contains(t)) return;                    // closed meanwhile
         _ = Shields.WatchAsync(web, n => { t.Blocked = n; t.Screen.Shell?.Notify("shields.blocked", ShieldsOf(t, t.Id)); });
 
         web.NavigationStarting += (_, e) =>
