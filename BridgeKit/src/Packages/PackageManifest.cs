@@ -117,6 +117,8 @@ public class ManifestChoice
 
 public class ManifestUi
 {
+    /// <summary>The add-on's main page, relative to its folder; its other pages sit beside it.</summary>
+    public string Page { get; set; } = "ui/index.html";
 }
 
 public class ManifestMobile

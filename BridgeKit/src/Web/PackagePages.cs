@@ -8,14 +8,16 @@ namespace Bridge.Kit.Web;
 public static class PackagePages
 {
     /// <summary>
-    /// A view of one of the add-on's pages, from its ui/ folder ("" is index.html, "x" is x.html), drawn into a new
-    /// child of parent. The caller attaches it as the add-on's peer.
+    /// A view of one of the add-on's pages, from the folder of its manifest's ui page ("" is that page, "x" is x.html
+    /// beside it), drawn into a new child of parent. The caller attaches it as the add-on's peer.
     /// </summary>
     public static async Task<CoreWebView2CompositionController> CreateAsync(nint hwnd, ContainerVisual parent, InstalledPackage package, string page, float scale)
     {
         var host = package.Id.ToLowerInvariant() + ".addon.bridge";
         var c = await WebHost.CreateAsync(hwnd, parent, scale, host, package.Folder);
-        c.CoreWebView2.Navigate($"https://{host}/ui/{WebHost.PageFile(page)}");
+        var ui = package.Manifest?.Ui?.Page ?? "ui/index.html";
+        var slash = ui.LastIndexOf('/');
+        c.CoreWebView2.Navigate($"https://{host}/" + (page == "" ? ui : ui[..(slash + 1)] + WebHost.PageFile(page)));
         return c;
     }
 }
