@@ -1,25 +1,16 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Ipc;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
 
 namespace Bridge.Kit.Wallpaper;
 
+/// <summary>What the Kit reads of Bridge's settings (Bridge's Settings class has these members).</summary>
 public interface IWallpaperSettings
 {
+    /// <summary>The main screen's wallpaper: a file's path or a live wallpaper's key.</summary>
+    string? Wallpaper { get; }
+
+    /// <summary>The keys without a property of their own (wallpaperAuto, wallpaperEvery, wallpaperOrder, …).</summary>
+    Dictionary<string, JsonElement> Extra { get; }
+
+    /// <summary>A JSON true or false under the key, else the fallback.</summary>
+    bool Flag(string key, bool fallback);
 }
