@@ -56,14 +56,16 @@ public class Wallpapers
             else MissingThumbs?.Invoke(live);
             items.Add(new WallpaperItem { Path = live.Key, Name = live.Name, Kind = "live", Current = live.Key == current, Picture = picture });
         }
-        foreach (var file in Files())
+        var files = Files().ToList();
+        var pictures = await Task.WhenAll(files.Select(Picture));
+        for (var i = 0; i < files.Count; i++)
             items.Add(new WallpaperItem
             {
-                Path = file,
-                Name = Path.GetFileNameWithoutExtension(file),
-                Kind = IsVideo(file) ? "video" : "picture",
-                Current = string.Equals(file, current, StringComparison.OrdinalIgnoreCase),
-                Picture = await Picture(file),
+                Path = files[i],
+                Name = Path.GetFileNameWithoutExtension(files[i]),
+                Kind = IsVideo(files[i]) ? "video" : "picture",
+                Current = string.Equals(files[i], current, StringComparison.OrdinalIgnoreCase),
+                Picture = pictures[i],
             });
         return new WallpaperList { Folder = Paths.WallpaperFolder, Items = items };
     }
