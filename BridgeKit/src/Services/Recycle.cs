@@ -1,26 +1,34 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Ipc;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
+using System.Runtime.InteropServices;
 
 namespace Bridge.Kit.Services;
 
+/// <summary>Files and folders to the Recycle Bin, never deleted outright.</summary>
 public static class Recycle
 {
-    public static bool ToBin(string[] paths) => throw new NotImplementedException();
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    struct FileOp
+    {
+        public nint Hwnd;
+        public uint Func;
+        public string From;
+        public string? To;
+        public ushort Flags;
+        public bool Aborted;
+        public nint Mappings;
+        public string? Title;
+    }
+
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    static extern int SHFileOperationW(ref FileOp op);
+
+    // FOF_SILENT | FOF_NOCONFIRMATION | FOF_ALLOWUNDO | FOF_NOERRORUI | FOF_WANTNUKEWARNING: no questions, except
+    // when something can't go to the Recycle Bin and would be deleted outright, which Windows asks about first.
+    const ushort Flags = 0x4 | 0x10 | 0x40 | 0x400 | 0x4000;
+
+    /// <summary>Moves these full paths to the Recycle Bin; false when Windows didn't (an error, or the user said no).</summary>
+    public static bool ToBin(string[] paths)
+    {
+        var op = new FileOp { Func = 3 /*FO_DELETE*/, From = string.Join('\0', paths) + '\0', Flags = Flags };   // a double-null-ended list
+        return SHFileOperationW(ref op) == 0 && !op.Aborted;
+    }
 }
