@@ -87,6 +87,13 @@ public static class Picker
             var paths = new List<string>();
             if (hr == Cancelled) return paths;
             Marshal.ThrowExceptionForHR(hr);
+            if (!ask.Multiple)
+            {
+                dialog.GetResult(out var one);
+                one.GetDisplayName(FileSystemPath, out var path);
+                paths.Add(path);
+                return paths;
+            }
             dialog.GetResults(out var items);
             items.GetCount(out var count);
             for (uint i = 0; i < count; i++)
