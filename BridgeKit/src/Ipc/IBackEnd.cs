@@ -1,27 +1,13 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
 
 namespace Bridge.Kit.Ipc;
 
+/// <summary>An add-on's back end as AppHost serves it to Bridge: calls in, notices out.</summary>
 public interface IBackEnd
 {
+    /// <summary>A notice for the add-on's pages: its method and its params.</summary>
     event Action<string, object?>? Notify;
+
+    /// <summary>Answers one call; a <see cref="Plain"/> error goes back with its message as it is.</summary>
     Task<object?> Call(string method, JsonElement? param);
 }

@@ -1,27 +1,20 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
-
 namespace Bridge.Kit.Ipc;
 
-public class RateLimit
+/// <summary>At most <c>count</c> takes in any <c>periodMs</c> milliseconds.</summary>
+public sealed class RateLimit(int count, int periodMs)
 {
-    public RateLimit(int count, int periodMs) { throw new NotImplementedException(); }
-    public bool Take() => throw new NotImplementedException();
+    readonly Queue<long> _taken = new();
+
+    /// <summary>The clock, in milliseconds.</summary>
+    internal Func<long> Now = () => Environment.TickCount64;
+
+    /// <summary>True when there was room, and takes it; false when the window is full.</summary>
+    public bool Take()
+    {
+        var now = Now();
+        while (_taken.Count > 0 && now - _taken.Peek() >= periodMs) _taken.Dequeue();
+        if (_taken.Count >= count) return false;
+        _taken.Enqueue(now);
+        return true;
+    }
 }

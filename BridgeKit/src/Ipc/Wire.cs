@@ -1,75 +1,75 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
 
 namespace Bridge.Kit.Ipc;
 
+/// <summary>A rectangle in the page's CSS pixels.</summary>
 public class Rect
 {
-    public double X { get; set; }
-    public double Y { get; set; }
-    public double W { get; set; }
-    public double H { get; set; }
+    [JsonPropertyName("x")] public double X { get; set; }
+    [JsonPropertyName("y")] public double Y { get; set; }
+    [JsonPropertyName("w")] public double W { get; set; }
+    [JsonPropertyName("h")] public double H { get; set; }
 }
 
+/// <summary>Whether a call did what it asked.</summary>
 public class Ack
 {
-    public bool Ok { get; set; }
+    [JsonPropertyName("ok")] public bool Ok { get; set; }
 }
 
+/// <summary>One glass panel a page lays out: its place and its corner radius, in CSS pixels.</summary>
 public class GlassPanel
 {
-    public string Id { get; set; } = "";
-    public double X { get; set; }
-    public double Y { get; set; }
-    public double W { get; set; }
-    public double H { get; set; }
-    public double R { get; set; }
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("x")] public double X { get; set; }
+    [JsonPropertyName("y")] public double Y { get; set; }
+    [JsonPropertyName("w")] public double W { get; set; }
+    [JsonPropertyName("h")] public double H { get; set; }
+    [JsonPropertyName("r")] public double R { get; set; }
 }
 
+/// <summary>A page's glass panels, and the rows of text over them whose background brightness is measured.</summary>
 public class GlassLayout
 {
-    public List<GlassPanel> Panels { get; set; } = new();
-    public List<GlassRow> Rows { get; set; } = new();
+    [JsonPropertyName("panels")] public List<GlassPanel> Panels { get; set; } = new();
+    [JsonPropertyName("rows")] public List<GlassRow> Rows { get; set; } = new();
 }
 
+/// <summary>One row of text over the glass, in CSS pixels.</summary>
 public class GlassRow
 {
-    public string Id { get; set; } = "";
-    public double X { get; set; }
-    public double Y { get; set; }
-    public double W { get; set; }
-    public double H { get; set; }
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("x")] public double X { get; set; }
+    [JsonPropertyName("y")] public double Y { get; set; }
+    [JsonPropertyName("w")] public double W { get; set; }
+    [JsonPropertyName("h")] public double H { get; set; }
 }
 
+/// <summary>What an add-on's page offers in Bridge's bar (tools.set): back, forward, reload and its own tools.</summary>
 public class PageTools
 {
-    public bool? Back { get; set; }
-    public bool? Forward { get; set; }
-    public bool? Reload { get; set; }
-    public List<PageTool>? Tools { get; set; }
+    [JsonPropertyName("back")] public bool? Back { get; set; }
+    [JsonPropertyName("forward")] public bool? Forward { get; set; }
+    [JsonPropertyName("reload")] public bool? Reload { get; set; }
+    [JsonPropertyName("tools")] public List<PageTool>? Tools { get; set; }
 }
 
+/// <summary>One tool of an add-on's page in Bridge's bar; a click on it comes back to the page as tools.use with its id.</summary>
 public class PageTool
 {
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("label")] public string? Label { get; set; }
+    [JsonPropertyName("icon")] public string? Icon { get; set; }
 }
 
+/// <summary>
+/// The parts of the shell's page that act as the window's frame (window.areas), in CSS pixels from the
+/// window's top left: <see cref="Drag"/> moves the window like a title bar (a double click maximizes),
+/// and <see cref="Buttons"/> are the page's own buttons lying inside those areas, whose presses stay
+/// with the page. Each message replaces the areas sent before.
+/// </summary>
 public class WindowAreas
 {
+    [JsonPropertyName("drag")] public List<Rect> Drag { get; set; } = new();
+    [JsonPropertyName("buttons")] public List<Rect> Buttons { get; set; } = new();
 }
