@@ -26,6 +26,7 @@ public class WallpaperTests
         foreach (var name in new[] { "b.JPG", "a.mp4", "notes.txt", "c.webp" }) File.WriteAllText(Path.Combine(Paths.WallpaperFolder, name), "x");
         var current = Path.Combine(Paths.WallpaperFolder, "b.JPG");
         var missing = new List<string>();
+        Wallpapers.Thumb = f => f.EndsWith(".webp") ? throw new IOException() : Task.FromResult("data:" + Path.GetFileName(f));
         var walls = new Wallpapers(() => new Prefs(current), (_, _) => { });
         walls.MissingThumbs += w => missing.Add(w.Key);
 
@@ -38,6 +39,7 @@ public class WallpaperTests
         var live = list.Items.Where(i => i.Kind == "live").Select(i => i.Path).ToList();
         Assert.Contains(LiveWallpapers.Default, live);
         Assert.Equal(live, missing);                              // none has its picture yet
+        Assert.Equal(["data:a.mp4", "data:b.JPG", null], files.Select(i => i.Picture));   // one Windows can't decode has none
         Assert.All(Wallpapers.Kinds, k => Assert.Equal("." + k.TrimStart('.').ToLowerInvariant(), k));
         Assert.Contains(".webm", Wallpapers.Kinds);
         Directory.Delete(Paths.WallpaperFolder, true);

@@ -110,12 +110,15 @@ public class Wallpapers
         : [];
 
     // A file's small picture, made once for each version of the file.
+    /// <summary>Makes a file's picture for the list (Windows' decoders; the tests, which run without them, set their own).</summary>
+    internal static Func<string, Task<string>> Thumb = WallpaperImage.Thumb;
+
     async Task<string?> Picture(string file)
     {
         var at = File.GetLastWriteTimeUtc(file);
         lock (_pictures) if (_pictures.TryGetValue(file, out var known) && known.At == at) return known.Picture;
         string? picture;
-        try { picture = await WallpaperImage.Thumb(file); }
+        try { picture = await Thumb(file); }
         catch (Exception) { picture = null; }      // a file Windows can't decode is listed without a picture
         lock (_pictures) _pictures[file] = (at, picture);
         return picture;
