@@ -70,6 +70,14 @@ public class PageTool
 {
 }
 
+/// <summary>
+/// The parts of the shell's page that act as the window's frame (window.areas), in CSS pixels from the
+/// window's top left: <see cref="Drag"/> moves the window like a title bar (a double click maximizes),
+/// and <see cref="Buttons"/> are the page's own buttons lying inside those areas, whose presses stay
+/// with the page. Each message replaces the areas sent before.
+/// </summary>
 public class WindowAreas
 {
+    [JsonPropertyName("drag")] public List<Rect> Drag { get; set; } = new();
+    [JsonPropertyName("buttons")] public List<Rect> Buttons { get; set; } = new();
 }

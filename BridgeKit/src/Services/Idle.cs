@@ -1,27 +1,54 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Ipc;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
+using System.Runtime.InteropServices;
 
 namespace Bridge.Kit.Services;
 
+/// <summary>
+/// Watches for the desktop going idle: once no key or pointer has been used for the screensaver's minutes, and no
+/// add-on says someone is present, the screensaver is started, once for each idle stretch. The check runs on a
+/// timer of the given window, so on its thread.
+/// </summary>
 public class Idle
 {
-    public Idle(nint hwnd, Func<int> minutes, Func<bool> presenceActive, Action startScreensaver) { throw new NotImplementedException(); }
-    public static long SinceInput() => throw new NotImplementedException();
+    const int CheckMs = 10_000;
+    static readonly nint TimerId = 0x1D1E;
+
+    delegate void TimerProc(nint hwnd, uint msg, nint id, uint time);
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct LastInputInfo
+    {
+        public int Size;
+        public uint Time;
+    }
+
+    [DllImport("user32.dll")] static extern bool GetLastInputInfo(ref LastInputInfo info);
+    [DllImport("user32.dll")] static extern nint SetTimer(nint hwnd, nint id, uint ms, TimerProc proc);
+
+    readonly TimerProc _tick;         // kept alive while the timer calls it
+    long _lastIdle;
+    bool _started;
+
+    /// <summary>Starts watching; <paramref name="minutes"/> gives the screensaver's delay, 0 for none.</summary>
+    public Idle(nint hwnd, Func<int> minutes, Func<bool> presenceActive, Action startScreensaver)
+    {
+        _tick = (_, _, _, _) =>
+        {
+            var idle = SinceInput();
+            if (idle < _lastIdle) _started = false;            // there was input since the last check
+            _lastIdle = idle;
+            if (_started || presenceActive()) return;
+            var m = minutes();
+            if (m <= 0 || idle < m * 60_000L) return;
+            _started = true;
+            startScreensaver();
+        };
+        SetTimer(hwnd, TimerId, CheckMs, _tick);
+    }
+
+    /// <summary>Milliseconds since the last keyboard or pointer input anywhere in the session.</summary>
+    public static long SinceInput()
+    {
+        var info = new LastInputInfo { Size = Marshal.SizeOf<LastInputInfo>() };
+        return GetLastInputInfo(ref info) ? unchecked((uint)Environment.TickCount - info.Time) : 0;
+    }
 }

@@ -1,25 +1,17 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
-using System.Reflection;
-using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Ipc;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Composition;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
 
 namespace Bridge.Kit.Storage;
 
+/// <summary>
+/// Where a window was left, as State keeps it: its restored rectangle in workspace pixels (what
+/// GetWindowPlacement gives), whether it was maximized, and the display it was on.
+/// </summary>
 public class WindowPlacement
 {
+    [JsonPropertyName("x")] public int X { get; set; }
+    [JsonPropertyName("y")] public int Y { get; set; }
+    [JsonPropertyName("width")] public int Width { get; set; }
+    [JsonPropertyName("height")] public int Height { get; set; }
+    [JsonPropertyName("maximized")] public bool Maximized { get; set; }
+    [JsonPropertyName("monitor")] public string? Monitor { get; set; }
 }
