@@ -1,26 +1,27 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Diagnostics;
-using Microsoft.Web.WebView2.Core;
-using Windows.UI.Composition;
-using System.Numerics;
-using System.Collections.Concurrent;
 using System.Reflection;
 using Windows.System;
-using Bridge.Kit;
-using Bridge.Kit.Ipc;
-using Bridge.Kit.Packages;
-using Bridge.Kit.Storage;
-using Bridge.Kit.Theming;
-using Bridge.Kit.Web;
-using Bridge.Kit.Wallpaper;
-using Bridge.Kit.Glass;
-using Bridge.Kit.Input;
-using Bridge.Kit.Services;
 
 namespace Bridge.Kit.Composition;
 
-public class DispatcherQueueSyncContext : SynchronizationContext
+/// <summary>Awaits resume on the dispatcher queue's thread: posts go onto the queue, sends run there and wait.</summary>
+public class DispatcherQueueSyncContext(DispatcherQueue queue) : SynchronizationContext
 {
-    public DispatcherQueueSyncContext(DispatcherQueue queue) { throw new NotImplementedException(); }
+    public override void Post(SendOrPostCallback d, object? state) => queue.TryEnqueue(() => d(state));
+
+    public override void Send(SendOrPostCallback d, object? state)
+    {
+        if (queue.HasThreadAccess) { d(state); return; }
+        using var done = new ManualResetEventSlim();
+        Exception? error = null;
+        if (!queue.TryEnqueue(() =>
+        {
+            try { d(state); }
+            catch (Exception ex) { error = ex; }
+            finally { done.Set(); }
+        })) throw new InvalidOperationException("the dispatcher queue has shut down");
+        done.Wait();
+        if (error is not null) throw new TargetInvocationException(error);
+    }
+
+    public override SynchronizationContext CreateCopy() => new DispatcherQueueSyncContext(queue);
 }
