@@ -311,7 +311,8 @@ $('#addr').onkeydown = e => { if (e.key === 'Enter') go(); };
 $('#addr').oninput = () => {
   clearTimeout(suggesting);
   const text = $('#addr').value.trim();
-  suggesting = setTimeout(() => text && call('search.suggest', { text }).then(r => $('#suggest').replaceChildren(
+  // The suggestions come from the search engine the settings name.
+  suggesting = setTimeout(() => text && call('settings.get').then(s => call('search.suggest', { text, engine: s.searchEngine })).then(r => $('#suggest').replaceChildren(
     ...(r.items || []).slice(0, 6).map(s => btn(s, () => { $('#addr').value = s; go(); }))), () => {}), 250);
 };
 $('#dlfolder').onclick = () => show($('#bout'), call('downloads.act', { action: 'folder' }));

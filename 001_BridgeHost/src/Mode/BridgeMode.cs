@@ -187,7 +187,8 @@ internal static class BridgeMode
         var since = Stopwatch.StartNew();
         while (true)
         {
-            var decided = PutBack(ExitedToDesktop, Session("Updating") == 1, Session("Watched") ?? bridgePid, bridgePid, since.Elapsed);
+            // No record of the watch at all: Bridge Mode was switched off (TurnOff drops the session), nothing to put back.
+            var decided = PutBack(ExitedToDesktop, Session("Updating") == 1, Session("Watched") ?? 0, bridgePid, since.Elapsed);
             if (decided == false) return 0;
             if (decided == true) break;
             Thread.Sleep(500);
