@@ -126,7 +126,6 @@ internal static class Program
         });
         HostWindow.Run();
         Log.Info("Bridge closed");
-        Log.Flush();
         // Keeps the controller reachable, because a collected controller would shut down the queue
         // the loop depends on.
         GC.KeepAlive(controller); // alive for the whole message loop

@@ -37,6 +37,7 @@ internal class InputRouter
         _surfaceAt = surfaceAt;
         _focused = shell;
         window.Message += OnMessage;
+        shell.AcceleratorKeyPressed += KeyPressed;
     }
 
     /// <summary>The browser page (or add-on page) under a point.</summary>
@@ -55,6 +56,13 @@ internal class InputRouter
         if (!_watched.Add(view)) return;
         view.CursorChanged += (_, _) => { if (_hover == view) SetCursor(view.Cursor); };
         view.GotFocus += (_, _) => _focused = view;
+        view.AcceleratorKeyPressed += KeyPressed;
+    }
+
+    // A key with Ctrl, Alt or a function key (what WebView2 tells its host of) counts as a press.
+    static void KeyPressed(object? sender, CoreWebView2AcceleratorKeyPressedEventArgs e)
+    {
+        if (e.KeyEventKind is CoreWebView2KeyEventKind.KeyDown or CoreWebView2KeyEventKind.SystemKeyDown) Gesture.Pressed();
     }
 
     /// <summary>A view that is going away: the pointer and the keyboard let go of it.</summary>

@@ -26,6 +26,8 @@ public static class Log
                 if (File.Exists(path) && new FileInfo(path).Length > 1 << 20) File.Move(path, Path.ChangeExtension(path, ".old.log"), true);
                 _file = new StreamWriter(new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
                 foreach (var line in Recent) _file.WriteLine(line);
+                // What is still buffered when the process ends goes to the file too.
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => Flush();
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _file = null; }
         }
