@@ -59,7 +59,6 @@ public class PageTool
 {
     [JsonPropertyName("id")] public string Id { get; set; } = "";
     [JsonPropertyName("label")] public string? Label { get; set; }
-    [JsonPropertyName("icon")] public string? Icon { get; set; }
 }
 
 /// <summary>

@@ -4,7 +4,7 @@ namespace Bridge.Kit.Storage;
 
 /// <summary>
 /// Where a window was left, as State keeps it: its restored rectangle in workspace pixels (what
-/// GetWindowPlacement gives), whether it was maximized, and the display it was on.
+/// GetWindowPlacement gives) and whether it was maximized.
 /// </summary>
 public class WindowPlacement
 {
@@ -13,5 +13,4 @@ public class WindowPlacement
     [JsonPropertyName("width")] public int Width { get; set; }
     [JsonPropertyName("height")] public int Height { get; set; }
     [JsonPropertyName("maximized")] public bool Maximized { get; set; }
-    [JsonPropertyName("monitor")] public string? Monitor { get; set; }
 }

@@ -31,7 +31,7 @@ public static class Theme
             && settings.Extra.TryGetValue("accent", out var a) && a.ValueKind == JsonValueKind.String && ThemeColours.IsHex(a.GetString()))
         {
             var own = a.GetString()!.ToLowerInvariant();
-            return (own, ThemeColours.Turn(own, 40));
+            return (own, ThemeColours.Turn(own));
         }
         lock (Gate)
             return source is not null && Cache().TryGetValue(source, out var c) ? (c.Accent, c.Accent2) : (Accent, Accent2);
@@ -97,7 +97,7 @@ public static class Theme
         var second = Enumerable.Range(0, 12).Where(k => Math.Min((k - first + 12) % 12, (first - k + 12) % 12) >= 2 && weight[k] > 0)
             .OrderByDescending(k => weight[k]).DefaultIfEmpty(-1).First();
         var accent = Readable(first);
-        return (accent, second < 0 ? ThemeColours.Turn(accent, 40) : Readable(second));
+        return (accent, second < 0 ? ThemeColours.Turn(accent) : Readable(second));
 
         string Readable(int k)
         {

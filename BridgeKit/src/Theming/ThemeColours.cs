@@ -27,11 +27,11 @@ public static class ThemeColours
         return Hex(r + m, g + m, b + m);
     }
 
-    /// <summary>The same colour with its hue turned by the given degrees: a second accent that goes with the first.</summary>
-    internal static string Turn(string hex, double degrees)
+    /// <summary>The same colour with its hue turned by 40 degrees: a second accent that goes with the first.</summary>
+    internal static string Turn(string hex)
     {
         var (h, s, l) = Hsl(Channel(hex, 1), Channel(hex, 3), Channel(hex, 5));
-        return FromHsl((h + degrees + 360) % 360, s, l);
+        return FromHsl((h + 40) % 360, s, l);
     }
 
     private static double Channel(string hex, int at) => Convert.ToInt32(hex.Substring(at, 2), 16) / 255.0;

@@ -65,7 +65,7 @@ public static class Monitors
         return new MonitorInfo
         {
             Name = info.Device, Primary = (info.Flags & MONITORINFOF_PRIMARY) != 0, Dpi = dpi,
-            Bounds = info.Monitor, Work = info.Work, Handle = handle,
+            Bounds = info.Monitor, Work = info.Work,
         };
     }
 }
@@ -82,7 +82,6 @@ public class MonitorInfo
     public MonitorRect Bounds { get; set; }
     /// <summary>The display less the taskbar and docked bars.</summary>
     internal MonitorRect Work { get; set; }
-    internal nint Handle { get; set; }
 }
 
 /// <summary>A Win32 RECT.</summary>
