@@ -123,16 +123,9 @@ internal static class BridgeMode
     {
         Active = false;
         SetSession("ExitedToDesktop", 1);
-        if (FindWindowW("Shell_TrayWnd", null) == 0)
-        {
-            try
-            {
-                using var explorer = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe")) { UseShellExecute = false });
-                // The desktop is in place before the caller's window goes: explorer's taskbar is waited for, 10 s at most.
-                for (var i = 0; i < 100 && FindWindowW("Shell_TrayWnd", null) == 0; i++) Thread.Sleep(100);
-            }
-            catch (System.ComponentModel.Win32Exception ex) { Log.Error("Bridge Mode: explorer didn't start", ex); }
-        }
+        // The desktop is in place before the caller's window goes: explorer's taskbar is waited for, 10 s at most.
+        if (StartExplorer())
+            for (var i = 0; i < 100 && FindWindowW("Shell_TrayWnd", null) == 0; i++) Thread.Sleep(100);
         TaskbarBack();
         Log.Info("Bridge Mode: Windows' desktop is back");
     }
@@ -158,10 +151,24 @@ internal static class BridgeMode
             own?.DeleteSubKey("Session", false);
         }
         Active = false;
-        if (FindWindowW("Shell_TrayWnd", null) == 0)
-            try { using var explorer = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe")) { UseShellExecute = false }); }
-            catch (System.ComponentModel.Win32Exception ex) { Log.Error("Bridge Mode: explorer didn't start", ex); }
+        StartExplorer();
         Log.Info("Bridge Mode: switched off");
+    }
+
+    /// <summary>Starts explorer.exe when its taskbar isn't there; false when it was there or didn't start.</summary>
+    static bool StartExplorer()
+    {
+        if (FindWindowW("Shell_TrayWnd", null) != 0) return false;
+        try
+        {
+            using var explorer = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe")) { UseShellExecute = false });
+            return true;
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            Log.Error("Bridge Mode: explorer didn't start", ex);
+            return false;
+        }
     }
 
     /// <summary>An installer runs from Bridge Mode (on), or didn't start (off): the watchdog doesn't take its closing Bridge for a crash.</summary>
