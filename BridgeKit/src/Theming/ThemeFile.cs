@@ -15,7 +15,6 @@ public static class ThemeFile
         if (json == _last) return;
         try
         {
-            Directory.CreateDirectory(ThemeStore.Folder);
             ThemeStore.Write(Path.Combine(ThemeStore.Folder, "accents.json"), json);
             _last = json;
         }

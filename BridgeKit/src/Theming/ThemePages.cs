@@ -57,7 +57,6 @@ public static class ThemePages
         {
             var all = ThemeStore.Json(file) is { ValueKind: JsonValueKind.Object } o ? JsonObject.Create(o)! : new JsonObject();
             all[packageId ?? "bridge"] = follow;
-            Directory.CreateDirectory(folder);
             ThemeStore.Write(file, all.ToJsonString());
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -69,11 +68,9 @@ public static class ThemePages
     /// <summary>Asks the themes add-on to show its page, or the named part of it: it watches the folder's open.json.</summary>
     public static void Open(string? part)
     {
-        var folder = ThemeStore.Folder;
         try
         {
-            Directory.CreateDirectory(folder);
-            ThemeStore.Write(Path.Combine(folder, "open.json"), new JsonObject { ["part"] = part ?? "", ["at"] = DateTime.UtcNow }.ToJsonString());
+            ThemeStore.Write(Path.Combine(ThemeStore.Folder, "open.json"), new JsonObject { ["part"] = part ?? "", ["at"] = DateTime.UtcNow }.ToJsonString());
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

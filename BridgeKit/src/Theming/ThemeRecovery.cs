@@ -34,7 +34,6 @@ public static class ThemeRecovery
         lock (Gate)
         {
             var before = Read(folder)?.Before ?? ThemeStore.ReadState(folder);
-            Directory.CreateDirectory(folder);
             ThemeStore.Write(File(folder), JsonSerializer.Serialize(new Pending(DateTime.UtcNow, before), AtomicFile.Json));
             _timer?.Dispose();
             _timer = new Timer(_ =>

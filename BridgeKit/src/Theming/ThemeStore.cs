@@ -31,9 +31,10 @@ public static class ThemeStore
     /// <summary>The file with Bridge's wallpaper and its colours; its folder also holds handover.json.</summary>
     public static string HomeWallpaper(string folder) => Path.Combine(folder, "home", "wallpaper.json");
 
-    /// <summary>Writes beside the file, then moves it over, so a reader sees the whole file or the old one.</summary>
+    /// <summary>Writes beside the file (its folder made first), then moves it over, so a reader sees the whole file or the old one.</summary>
     public static void Write(string file, string json)
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
         var temp = $"{file}.{Environment.ProcessId}.tmp";
         File.WriteAllText(temp, json);
         File.Move(temp, file, true);
@@ -60,11 +61,7 @@ public static class ThemeStore
     /// <summary>Changes the record, writing it whole.</summary>
     public static void Update(string folder, Func<ThemeState, ThemeState> change)
     {
-        lock (Gate)
-        {
-            Directory.CreateDirectory(folder);
-            Write(StateFile(folder), JsonSerializer.Serialize(change(ReadState(folder)), AtomicFile.Json));
-        }
+        lock (Gate) Write(StateFile(folder), JsonSerializer.Serialize(change(ReadState(folder)), AtomicFile.Json));
     }
 
     /// <summary>The themes on offer, by name.</summary>
