@@ -41,13 +41,7 @@ public sealed class BackEndLink : IDisposable
         Process process;
         try
         {
-            var start = new ProcessStartInfo(Path.Combine(_package.Folder, _package.Manifest!.Exe!))
-            {
-                UseShellExecute = false,
-                WorkingDirectory = _package.Folder,
-                ArgumentList = { "--bridge-pipe", name },
-            };
-            process = Process.Start(start) ?? throw new InvalidOperationException(_package.Name + "'s program didn't start");
+            process = Process.Start(_package.Program("--bridge-pipe", name)) ?? throw new InvalidOperationException(_package.Name + "'s program didn't start");
         }
         catch
         {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Bridge.Kit.Packages;
@@ -11,4 +12,12 @@ public sealed record InstalledPackage(string Id, string Folder, string Version, 
 
     /// <summary>The manifest's name, else the id.</summary>
     public string Name => string.IsNullOrWhiteSpace(Manifest?.Name) ? Id : Manifest.Name;
+
+    /// <summary>How its manifest's program is started: from its folder, with these arguments.</summary>
+    internal ProcessStartInfo Program(params string[] args)
+    {
+        var start = new ProcessStartInfo(Path.Combine(Folder, Manifest!.Exe!)) { UseShellExecute = false, WorkingDirectory = Folder };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        return start;
+    }
 }

@@ -36,13 +36,7 @@ public static class Intents
         }
         try
         {
-            var start = new ProcessStartInfo(Path.Combine(chosen.Folder, chosen.Manifest!.Exe!))
-            {
-                UseShellExecute = false,
-                WorkingDirectory = chosen.Folder,
-            };
-            foreach (var arg in new[] { "--intent", intent, "--kind", what?.Kind ?? "", "--value", what?.Value ?? "" }) start.ArgumentList.Add(arg);
-            Process.Start(start)?.Dispose();
+            Process.Start(chosen.Program("--intent", intent, "--kind", what?.Kind ?? "", "--value", what?.Value ?? ""))?.Dispose();
             return null;
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
