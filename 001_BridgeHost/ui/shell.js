@@ -1,4 +1,5 @@
-// Bridge's shell page: every job a page starts, each with its plainest control, over WebView2 web messages.
+// Bridge's shell: the page in each display's window that holds the browser's tabs, the add-ons, the settings, looks,
+// wallpapers and the rest of Bridge's controls, and talks to Bridge over WebView2 web messages.
 'use strict';
 const $ = s => document.querySelector(s);
 const web = window.chrome && window.chrome.webview;
@@ -40,7 +41,7 @@ web && web.addEventListener('message', e => {
   if (m.id != null && waiting.has(m.id)) {
     const w = waiting.get(m.id);
     waiting.delete(m.id);
-    if (m.error) w.fail(new Error(m.error.message + ' (' + m.error.code + ')')); else w.ok(m.result);
+    if (m.error) w.fail(Object.assign(new Error(m.error.message + ' (' + m.error.code + ')'), { code: m.error.code })); else w.ok(m.result);
   } else if (m.method) {
     note(m.method, m.params);
     try { on[m.method] && on[m.method](m.params || {}); } catch (x) { note('error', m.method + ': ' + x.message); }
@@ -84,7 +85,8 @@ function forms(box) {
   for (const line of lines) {
     const [method, ...specs] = line.split(/\s+/);
     const out = el('pre'), fields = [];
-    const row = el('div', { className: 'row' }, btn(method, () => {
+    // files.dragOut goes while the mouse button is still held, so the drag that Bridge starts has it.
+    const row = el('div', { className: 'row' }, el('button', { textContent: method, [method === 'files.dragOut' ? 'onpointerdown' : 'onclick']: () => {
       const params = {};
       try {
         for (const [name, type, input] of fields) {
@@ -94,7 +96,7 @@ function forms(box) {
         }
       } catch (e) { out.textContent = 'error: ' + e.message; return; }
       show(out, call(method, specs.length ? params : undefined));
-    }));
+    } }));
     for (const spec of specs) {
       const [, name, type = 's', def = ''] = spec.match(/^(\w+)(?::(\w))?(?:=(.*))?$/);
       const input = type === 'b' ? el('select', {}, el('option'), el('option', { textContent: 'true' }), el('option', { textContent: 'false' }))
@@ -146,6 +148,7 @@ function newTab(url, priv) {
   show($('#bout'), call('page.open', { url, private: !!priv }).then(r => {
     gone.delete(r.id);
     if (!tabs.has(r.id)) tabs.set(r.id, { id: r.id, url });
+    tabs.get(r.id).private = !!priv;
     showView({ kind: 'page', id: r.id });
     return r;
   }));
@@ -177,7 +180,7 @@ on['page.state'] = s => {
   if (cur && cur.kind === 'page' && cur.id === s.id && document.activeElement !== $('#addr')) $('#addr').value = s.url;
   renderTabs();
 };
-on['page.new'] = n => newTab(n.url);
+on['page.new'] = n => newTab(n.url, (tabs.get(n.from) || {}).private);   // a private tab's new window is private too
 on['page.moved'] = p => { if (cur && cur.id === p.id) cur = null; gone.add(p.id); tabs.delete(p.id); delete sent['page:' + p.id]; renderTabs(); };
 on['page.found'] = f => { $('#found').textContent = `found ${f.index} of ${f.count}`; };
 on['page.popup'] = p => alertBox(`A popup was held back: ${p.url} (${p.count})`, [['Allow popups', () => quiet('page.allowPopups', { id: p.id })]]);
@@ -197,6 +200,21 @@ on['page.key'] = k => ({
 }[k.key] || (() => {}))();
 on['home.search'] = () => { $('#addr').closest('details').open = true; $('#addr').focus(); };
 
+// A controller: the d-pad moves the focus among the page's controls, a presses the focused one, and b is Escape: it
+// closes the newest alert, else the open section holding the focus, else goes back in the shown tab.
+on['input.pad'] = p => {
+  if (!p.down) return;
+  const controls = [...document.querySelectorAll('button, input, select, summary')].filter(e => e.checkVisibility());
+  const step = { up: -1, left: -1, down: 1, right: 1 }[p.button], focused = document.activeElement;
+  const open = focused && focused.closest('details[open]');
+  if (step) { const i = Math.min(Math.max(controls.indexOf(focused) + step, 0), controls.length - 1); controls[i] && controls[i].focus(); }
+  else if (p.button === 'a') focused && focused.click();
+  else if (p.button !== 'b') return;
+  else if ($('#alerts').firstChild) $('#alerts').firstChild.remove();
+  else if (open) { open.open = false; open.querySelector('summary').focus(); }
+  else nav('back');
+};
+
 // Downloads.
 function renderDownloads(list) {
   $('#downloads').replaceChildren(...(list.items || []).map(d => el('div', { className: 'row' },
@@ -214,19 +232,22 @@ on['media.state'] = s => {
 let pkgs = [];
 const pkgOut = p => show($('#pkgout'), p);
 function loadPkgs() {
-  return call('packages.list').then(r => { pkgs = r.packages || []; renderPkgs(); }, e => { $('#pkglist').textContent = 'error: ' + e.message; });
+  return call('packages.list').then(r => { pkgs = r.packages || []; renderPkgs(); return true; },
+                                   e => { $('#pkglist').textContent = 'error: ' + e.message; return e.code !== -32601; });
 }
 function renderPkgs() {
   $('#pkglist').replaceChildren(...pkgs.map(p => el('div', { className: 'row' + (cur && cur.kind === 'pkg' && cur.id === p.id ? ' cur' : '') },
     el('span', { textContent: `${p.name} ${p.version} · ${p.state}${p.problem ? ' · ' + p.problem : ''}${p.update ? ' · update ' + p.update : ''}` }),
     p.hasUi && p.shown ? btn('Open', () => showView({ kind: 'pkg', id: p.id, page: (p.tab || p.icon || {}).page || '' })) : null,
-    btn(p.shown ? 'Hide' : 'Show', () => pkgOut(call('packages.show', { id: p.id, shown: !p.shown }))),
+    ...(p.fresh ? [btn('Add', () => pkgOut(call('packages.accept', { id: p.id, add: true }))), btn('Leave out', () => pkgOut(call('packages.accept', { id: p.id, add: false })))]
+                : [btn(p.shown ? 'Hide' : 'Show', () => pkgOut(call('packages.show', { id: p.id, shown: !p.shown })))]),
     btn('Retry', () => pkgOut(call('packages.retry', { id: p.id }))),
     p.settings ? btn('Settings', () => pkgOut(call('packages.settings', { id: p.id }))) : null,
     p.update ? btn('Update', () => pkgOut(call('packages.update', { id: p.id }))) : null,
     p.removable ? btn('Remove', () => pkgOut(call('packages.remove', { id: p.id }))) : null)));
 }
-on['packages.changed'] = loadPkgs;
+// Bridge drops an add-on's views when it changes (hidden, updated, removed, installed): their layouts are sent again.
+on['packages.changed'] = () => { for (const key in sent) if (/^(pkg|overlay):/.test(key)) delete sent[key]; relayout(); return loadPkgs(); };
 on['packages.state'] = s => { const p = pkgs.find(x => x.id === s.id); if (p) { p.state = s.state; renderPkgs(); } };
 on['packages.opened'] = o => { const p = pkgs.find(x => x.id === o.id); if (p) showView({ kind: 'pkg', id: p.id, page: (p.tab || p.icon || {}).page || '' }); };
 on['packages.overlay'] = o => {
@@ -234,6 +255,7 @@ on['packages.overlay'] = o => {
   if (o.show) overlays.set(o.id, page); else overlays.delete(o.id);
   quiet('packages.layout', { id: o.id, page, layer: 'overlay', rect: fullRect(), visible: o.show });
 };
+on['screensaver.start'] = () => on['packages.overlay']({ id: 'bridge-screensaver', show: true });
 on['packages.tools'] = t => {
   const tool = (label, name) => btn(label, () => quiet('packages.tool', { id: t.id, tool: name }));
   $('#tools').replaceChildren(...(t.back ? [tool('◀', 'back')] : []), ...(t.forward ? [tool('▶', 'forward')] : []),
@@ -327,9 +349,11 @@ $('#side').addEventListener('scroll', relayout);
 new MutationObserver(relayout).observe($('#side'), { childList: true, subtree: true, characterData: true, attributes: true, attributeFilter: ['open'] });
 
 // Ready: Bridge answers with host.env; then the lists the page shows from the start.
+// With several displays Bridge makes its add-ons once every shell is up; until then their calls are unknown (-32601),
+// so the page asks again.
+const readyPkgs = () => loadPkgs().then(known => known ? pkgOut(call('packages.ready')) : setTimeout(readyPkgs, 500));
 call('app.ready').then(() => {
-  loadPkgs();
-  pkgOut(call('packages.ready'));
+  readyPkgs();
   call('downloads.get').then(renderDownloads, () => {});
   call('media.get').then(on['media.state'], () => {});
 }, e => note('error', 'app.ready: ' + e.message));
