@@ -12,11 +12,14 @@
     const p = pattern(not ? s.slice(1) : s);
     return t => p.test(t) !== not;
   };
-  const constant = v => ({
-    undefined: undefined, false: false, true: true, null: null, '': '', emptyStr: '',
-    noopFunc: () => {}, trueFunc: () => true, falseFunc: () => false,
-    emptyArr: [], emptyObj: {}, noopPromise: () => Promise.resolve(), yes: 'yes', no: 'no'
-  })[v] ?? (/^-?\d+(\.\d+)?$/.test(v) ? Number(v) : undefined);
+  const constant = v => {
+    const known = {
+      undefined: undefined, false: false, true: true, null: null, '': '', emptyStr: '',
+      noopFunc: () => {}, trueFunc: () => true, falseFunc: () => false,
+      emptyArr: [], emptyObj: {}, noopPromise: () => Promise.resolve(), yes: 'yes', no: 'no'
+    };
+    return Object.hasOwn(known, v) ? known[v] : /^-?\d+(\.\d+)?$/.test(v) ? Number(v) : undefined;
+  };
 
   // Defines the last part of a.b.c on the object the rest names, waiting for the parts not made yet.
   const trap = (chain, descriptor) => {
@@ -114,7 +117,7 @@
         return real.call(this, fn, ms, ...rest);
       };
     },
-    'nano-setTimeout-booster': (text, delay, boost) => {
+    'nano-stb': (text, delay, boost) => {
       const fits = needle(text), at = Number(delay || 1000), by = Number(boost || 0.05);
       const real = window.setTimeout;
       window.setTimeout = function (fn, ms, ...rest) {
@@ -131,7 +134,7 @@
   Object.assign(run, {
     set: run['set-constant'], aopr: run['abort-on-property-read'], aopw: run['abort-on-property-write'],
     'trusted-rpfr': run['trusted-replace-fetch-response'], nostif: run['no-setTimeout-if'],
-    'nano-stb': run['nano-setTimeout-booster'], nowoif: run['no-window-open-if']
+    nowoif: run['no-window-open-if']
   });
 
   window[Symbol.for('bridge.shields')] = { rules: __BRIDGE_RULES__, run };

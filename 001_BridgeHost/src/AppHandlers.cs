@@ -253,7 +253,7 @@ internal sealed partial class App
         _winKeyHeld = WinKeySignals.Bridge();
         _winKey = new WinKey(WinKeySignals.TellDock, () => _ui.TryEnqueue(() => HomeSearch(false)));
 
-        _pad = new Pad((b, down) => { if (down) Gesture.Pad(); _ui.TryEnqueue(() => _active.Shell?.Notify("input.pad", new PadButton { Button = b, Down = down })); },
+        _pad = new Pad((b, down) => { if (down) { Gesture.Pad(); Idle.Pad(); } _ui.TryEnqueue(() => _active.Shell?.Notify("input.pad", new PadButton { Button = b, Down = down })); },
                        () => { if (!WinKeySignals.TellDock()) _ui.TryEnqueue(() => HomeSearch(true)); }, // the dock, else the home search
                        () => _ui.TryEnqueue(() => HomeSearch(true)))            // the home search
         {

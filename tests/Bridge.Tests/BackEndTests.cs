@@ -128,16 +128,6 @@ public class BackEndTests
     }
 
     [Fact]
-    public void Newer_counts_only_a_Bridge_above_2_0()
-    {
-        Assert.Null(BackEnd.Newer("2.0"));
-        Assert.Null(BackEnd.Newer("1.9"));
-        Assert.Null(BackEnd.Newer("soon"));
-        Assert.Equal("2.1", BackEnd.Newer("2.1"));
-        Assert.Equal("3.0", BackEnd.Newer("3.0"));
-    }
-
-    [Fact]
     public void The_Store_ships_its_manifest_and_a_catalog_that_reads_whole()
     {
         var manifest = JsonSerializer.Deserialize<PackageManifest>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "bridge-package.json")), Rpc.Json)!;

@@ -122,4 +122,11 @@ public class BrowserTests
         Assert.Equal("https://duckduckgo.com/?q=what%20is%20x.js", Pages.Address("what is x.js", "duckduckgo"));
         Assert.StartsWith("https://search.brave.com/search?q=javascript%3A", Pages.Address("javascript:alert(1)", "brave"));
     }
+
+    [Fact]
+    public void A_tab_gives_the_shell_only_the_keys_it_acts_on()
+    {
+        Assert.Equal(["l", "f5", "left", "escape"], new[] { Pages.ShellKey(0x4C, true, false), Pages.ShellKey(0x74, false, false), Pages.ShellKey(0x25, false, true), Pages.ShellKey(0x1B, false, false) });
+        Assert.All(new[] { Pages.ShellKey(0x44, true, false), Pages.ShellKey(0x31, true, false), Pages.ShellKey(0x7A, false, false), Pages.ShellKey(0x24, false, true), Pages.ShellKey(0x4C, false, false) }, Assert.Null);
+    }
 }

@@ -658,25 +658,21 @@ internal sealed class Pages
         bool ctrl = Down(0x11), shift = Down(0x10), alt = Down(0x12);
         if (ShellKey(e.VirtualKey, ctrl, alt) is not { } key) return;
         e.Handled = key != "escape";
+        if (key is "l" or "f6" or "t") FocusView?.Invoke(t.Screen, null);   // these move the typing into the shell
         t.Screen.Shell?.Notify("page.key", new PageKey { Id = t.Id, Key = key, Ctrl = ctrl, Shift = shift, Alt = alt });
     }
 
     /// <summary>
-    /// The shell's keys: Ctrl with a digit, Tab, or D F H J L N R T W (bookmark, find, history, downloads, address,
-    /// window, reload, tab, close); Alt with Left, Right or Home; F5, F6, F11 and Esc.
+    /// The shell's keys: Ctrl with L R T W (address, reload, tab, close); Alt with Left or Right; F5, F6 and Esc.
     /// </summary>
-    static string? ShellKey(uint key, bool ctrl, bool alt) => key switch
+    internal static string? ShellKey(uint key, bool ctrl, bool alt) => key switch
     {
         0x1B => "escape",
         0x74 => "f5",
         0x75 => "f6",
-        0x7A => "f11",
-        0x09 when ctrl => "tab",
-        >= 0x31 and <= 0x39 when ctrl => ((char)key).ToString(),
-        >= 0x41 and <= 0x5A when ctrl && "DFHJLNRTW".Contains((char)key) => char.ToLowerInvariant((char)key).ToString(),
+        >= 0x41 and <= 0x5A when ctrl && "LRTW".Contains((char)key) => char.ToLowerInvariant((char)key).ToString(),
         0x25 when alt => "left",
         0x27 when alt => "right",
-        0x24 when alt => "home",
         _ => null,
     };
 

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace Bridge.Kit.Services;
 
 /// <summary>
-/// Watches for the desktop going idle: once no key or pointer has been used for the screensaver's minutes, and no
+/// Watches for the desktop going idle: once no key, pointer or controller has been used for the screensaver's minutes, and no
 /// add-on says someone is present, the screensaver is started, once for each idle stretch. The check runs on a
 /// timer of the given window, so on its thread.
 /// </summary>
@@ -45,10 +45,16 @@ public class Idle
         SetTimer(hwnd, TimerId, CheckMs, _tick);
     }
 
-    /// <summary>Milliseconds since the last keyboard or pointer input anywhere in the session.</summary>
+    static long _padAt = long.MinValue / 2;
+
+    /// <summary>A controller button went down: input that GetLastInputInfo doesn't see.</summary>
+    public static void Pad() => Interlocked.Exchange(ref _padAt, Environment.TickCount64);
+
+    /// <summary>Milliseconds since the last keyboard, pointer or controller input anywhere in the session.</summary>
     public static long SinceInput()
     {
         var info = new LastInputInfo { Size = Marshal.SizeOf<LastInputInfo>() };
-        return GetLastInputInfo(ref info) ? unchecked((uint)Environment.TickCount - info.Time) : 0;
+        var since = GetLastInputInfo(ref info) ? unchecked((uint)Environment.TickCount - info.Time) : 0;
+        return Math.Min(since, Environment.TickCount64 - Interlocked.Read(ref _padAt));
     }
 }

@@ -109,10 +109,10 @@ public class Wallpapers
         ? Directory.EnumerateFiles(Paths.WallpaperFolder).Where(f => Kinds.Contains(Path.GetExtension(f).ToLowerInvariant())).Order(StringComparer.OrdinalIgnoreCase)
         : [];
 
-    // A file's small picture, made once for each version of the file.
     /// <summary>Makes a file's picture for the list (Windows' decoders; the tests, which run without them, set their own).</summary>
     internal static Func<string, Task<string>> Thumb = WallpaperImage.Thumb;
 
+    // A file's small picture, made once for each version of the file.
     async Task<string?> Picture(string file)
     {
         var at = File.GetLastWriteTimeUtc(file);
