@@ -50,6 +50,7 @@ internal sealed partial class App
     public App(DispatcherQueue ui, Options options) { _ui = ui; _options = options; }
 
     bool _placementDirty;
+    bool _restored;         // a backup was read in: Bridge starts again on its files and saves nothing over them
 
     SystemInfo.Media _media;
     Web.Pages _pages;
@@ -132,7 +133,7 @@ internal sealed partial class App
                 s.Scene.Root.Children.InsertAtBottom(panel);
                 LiveWallpapers.UseWindow(s.Window.Handle, panel);
             }
-            s.Wallpaper.Show(WallpaperFor(s), s.Window.Width, s.Window.Height, Looks.Dimming(_settings));
+            s.Wallpaper.Show(WallpaperFor(s), s.Window.Width, s.Window.Height, Looks.Dimming(_settings), false, VideoSpeed(WallpaperFor(s)));
             s.Glass = new GlassLayer(_compositor, s.Scene.Glass, s.Window.Scale);
             _screens.Add(s);
         }
@@ -243,7 +244,7 @@ internal sealed partial class App
             _frames.Stop();
             _packageHost?.Dispose();
             foreach (var s in _screens) { if (s.Luma != null) Log.Info($"GPU brightness model, display {s.Index + 1}: {JsonSerializer.Serialize<object>(s.Luma.Summary())}"); s.Luma?.Dispose(); }
-            _state.Save();
+            if (!_restored) _state.Save();
             Mode.BridgeMode.TaskbarBack();
             foreach (var s in _screens.Skip(1)) s.Window.Close();
         };

@@ -203,6 +203,7 @@ internal sealed partial class App
             _packageHost?.StopAll();         // the running packages are over the files that are about to be replaced
             var result = await Task.Run(() => Backup.Import(p.Path));
             if (skipped.Count > 0) result.Skipped = skipped;
+            if (result.Ok) { _restored = true; Power.Run("restart-bridge", Main.Window); }   // Bridge starts again on the restored files
             return result;
         });
         _rpc.On("backup.pending", (_, _) => Task.Run<object>(Backup.Pending));

@@ -33,7 +33,7 @@ internal sealed record Options
             o = name switch
             {
                 "--bridge-mode" => o with { BridgeMode = true },
-                "--return" => o with { Return = true },
+                "--return" => o with { BridgeMode = true, Return = true },
                 "--test" => o with { Test = true },
                 "--perf-test" => o with { PerfTest = true },
                 "--ask-packages" => o with { AskPackages = true },

@@ -130,6 +130,14 @@ public class LooksTests : IDisposable
     }
 
     [Fact]
+    public void A_change_to_a_live_wallpaper_ends_in_the_callback_too()
+    {
+        var heard = false;
+        Theme.Learn("live:waves", () => heard = true);
+        Assert.True(heard);
+    }
+
+    [Fact]
     public async Task A_reset_goes_back_to_the_default_and_is_heard_as_a_change()
     {
         Installed();

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using Bridge.Host.Contracts;
 using Bridge.Host.Packages;
 using Bridge.Host.Storage;
 using Bridge.Kit;
@@ -191,6 +192,13 @@ public class PackagesTests
         Assert.Equal(19, results.Count);
         Assert.Equal((200, 32), (results[0].Title.Length, results[0].Icon!.Length));
         Assert.Null(PackageHost.Results(JsonSerializer.SerializeToElement(new { results = "none" })));
+    }
+
+    [Fact]
+    public void The_outputs_the_multi_displays_add_on_answers_reach_the_page_whole()
+    {
+        const string answer = """{"outputs":[{"key":"DISPLAY2","name":"Dell","on":true}]}""";
+        Assert.Equal(answer, JsonSerializer.Serialize(JsonSerializer.Deserialize<DisplayOutputs>(answer, Rpc.Json), Rpc.Json));
     }
 
     [Theory]

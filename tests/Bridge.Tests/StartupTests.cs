@@ -32,6 +32,9 @@ public class StartupTests
     public void AnOptionWithoutItsValueLeavesTheNextOptionAlone() =>
         Assert.True(Options.Parse(["--mode", "--test"]) is { Mode: null, Test: true });
 
+    [Fact]
+    public void ReturnGoesBackIntoBridgeMode() => Assert.True(Options.Parse(["--return"]) is { BridgeMode: true, Return: true });
+
     [Theory]
     [InlineData("--test https://example.com/a?b=1 --mode dark", "https://example.com/a?b=1", "--test --mode dark")]
     [InlineData("--wallpaper https://example.com/w.jpg --test", null, "--wallpaper https://example.com/w.jpg --test")]

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Bridge.Host.Contracts;
@@ -17,6 +18,8 @@ public sealed class DisplayResolution
 {
 }
 
+/// <summary>One output as the multi-displays add-on describes it (its key for displays.only among the rest), passed on to the page as it came.</summary>
 public sealed class DisplayOutput
 {
+    [JsonExtensionData] public Dictionary<string, JsonElement> Fields { get; set; } = [];
 }

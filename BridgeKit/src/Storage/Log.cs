@@ -24,10 +24,9 @@ public static class Log
                 var path = Path.Combine(Paths.Logs, Process.GetCurrentProcess().ProcessName + ".log");
                 // One earlier log is kept beside the new one once it passes 1 MB.
                 if (File.Exists(path) && new FileInfo(path).Length > 1 << 20) File.Move(path, Path.ChangeExtension(path, ".old.log"), true);
-                _file = new StreamWriter(new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
+                // Each line is written through, so the file is whole while Bridge runs.
+                _file = new StreamWriter(new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
                 foreach (var line in Recent) _file.WriteLine(line);
-                // What is still buffered when the process ends goes to the file too.
-                AppDomain.CurrentDomain.ProcessExit += (_, _) => Flush();
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _file = null; }
         }
@@ -59,7 +58,6 @@ public static class Log
             try
             {
                 _file?.WriteLine(line);
-                if (level == "ERROR") _file?.Flush();
             }
             catch (IOException) { }
         }

@@ -38,30 +38,28 @@ public static class Theme
     }
 
     /// <summary>Learns the picture's colours off the window's thread, unless they are known for it as it is now;
-    /// <paramref name="learned"/> is called when they differ from what was known.</summary>
+    /// <paramref name="learned"/> is called once they are known, at once when there is nothing to learn (a live
+    /// wallpaper, a picture already known).</summary>
     public static void Learn(string? path, Action learned)
     {
-        if (path is null || !File.Exists(path)) return;
+        if (path is null || !File.Exists(path)) { learned(); return; }
         var stamp = File.GetLastWriteTimeUtc(path).Ticks;
         lock (Gate)
         {
-            if (Cache().TryGetValue(path, out var known) && known.Stamp == stamp || !Learning.Add(path)) return;
+            if (Cache().TryGetValue(path, out var known) && known.Stamp == stamp || !Learning.Add(path)) { learned(); return; }
         }
         _ = Task.Run(async () =>
         {
             try
             {
                 var (accent, accent2) = Pick(await Pixels(path));
-                bool changed;
                 lock (Gate)
                 {
                     var cache = Cache();
-                    changed = !cache.TryGetValue(path, out var old) || old.Accent != accent || old.Accent2 != accent2;
                     cache[path] = new Learned(accent, accent2, stamp);
                     if (cache.Count > 200) cache.Remove(cache.Keys.First(k => k != path));    // kept small: another picture is forgotten
                     AtomicFile.Write(CacheFile, cache);
                 }
-                if (changed) learned();
             }
             catch (Exception ex)    // a picture the decoders can't read (a video, a damaged file) keeps Bridge's colours
             {
@@ -71,6 +69,7 @@ public static class Theme
             {
                 lock (Gate) Learning.Remove(path);
             }
+            learned();
         });
     }
 
