@@ -44,7 +44,7 @@ internal sealed partial class App
         return new Env
         {
             Scale = s.Window.Scale,
-            Mode = "dark",
+            Mode = _settings.Mode,
             Dev = WebHost.Dev,
             Surface = surface,
             Page = page,

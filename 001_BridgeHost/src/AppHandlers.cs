@@ -219,7 +219,7 @@ internal sealed partial class App
         _rpc.On("updates.install", async (_, _) => { var r = await Backup.Install(); if (r.Ok) Main.Window.Command("close"); return r; });
         _rpc.On("logs.tail", (_, _) => Task.FromResult<object>(new LogLines { Lines = Log.RecentLines().ToList() }));
         _rpc.On("logs.show", (_, _) => { Process.Start(new ProcessStartInfo(Paths.Logs) { UseShellExecute = true }); return Task.FromResult<object>(null); });
-        _rpc.On("settings.get", (_, _) => Task.FromResult<object>(new SettingsView { Mode = "dark", WallpaperDimming = _settings.WallpaperDimming, TopBarSystem = _settings.TopBarSystem, SearchEngine = _settings.SearchEngine }));
+        _rpc.On("settings.get", (_, _) => Task.FromResult<object>(new SettingsView { Mode = _settings.Mode, WallpaperDimming = _settings.WallpaperDimming, TopBarSystem = _settings.TopBarSystem, SearchEngine = _settings.SearchEngine }));
 
         _rpc.On<StateKey>("state.get", (k, _) => Task.FromResult<object>(new StateValue { Area = k.Area, Value = _state.Areas.TryGetValue(k.Area, out var v) ? v : (System.Text.Json.JsonElement?)null }));
         _rpc.On<StateValue>("state.set", (v, from) =>

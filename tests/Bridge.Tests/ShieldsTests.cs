@@ -48,6 +48,7 @@ public class ShieldsTests
 
         var manifest = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "manifest.json"))).RootElement;
         Assert.Equal("sw.js", manifest.GetProperty("background").GetProperty("service_worker").GetString());
+        Assert.All(manifest.GetProperty("version").GetString()!.Split('.'), part => Assert.True(ushort.TryParse(part, out var n) && n.ToString() == part, part));
         foreach (var f in new[] { "sw.js", "cosmetic.js", "scripts.js", "control.html", "control.js" })
             Assert.Equal(File.ReadAllText(Path.Combine(templates, f)), File.ReadAllText(Path.Combine(dir, f)));
         var built = File.ReadAllText(Path.Combine(dir, "scriptlets.js"));

@@ -61,6 +61,7 @@ sealed class PackageHost : IDisposable
     readonly Dictionary<string, AppOpened> _toOpen = new();
     readonly List<Fly> _flys = [];
     readonly HashSet<string> _updating = [];          // being reinstalled by Bridge
+    readonly HashSet<string> _fetching = [];          // an update's installer being downloaded
     HashSet<string> _fresh = [];                      // new add-ons the user hasn't accepted or left out yet
     // The versions available for each add-on, from the last update check.
     readonly Dictionary<string, string> _ready = [];
@@ -692,8 +693,10 @@ sealed class PackageHost : IDisposable
     {
         if (p == null)
             return new UpdateResult { Ok = false, Error = "This copy isn't installed (it runs from its build folder), so it doesn't update itself." };
-        if (_updating.Contains(p.Id)) return new UpdateResult { Ok = false, Error = "It is already updating." };
+        // _fetching marks the download, so a second press while it runs is refused too.
+        if (_updating.Contains(p.Id) || !_fetching.Add(p.Id)) return new UpdateResult { Ok = false, Error = "It is already updating." };
         var (installer, version, error) = await Updater.Fetch(p, null);
+        _fetching.Remove(p.Id);
         if (installer == null) return new UpdateResult { Ok = false, Error = error };
         _updating.Add(p.Id);
         // The add-on is unloaded before its installer runs, so its files aren't in use. It stays
@@ -872,11 +875,13 @@ sealed class PackageHost : IDisposable
                     // If the process has already exited, the request gets no link.
                     try { exe = Process.GetProcessById(r.Pid); }
                     catch (ArgumentException) { return; }
+                    // The link is made here, on the UI thread, where _links and its handlers live.
+                    var backEnd = LinkFor(p);
                     _ = Linking(r.Id, Task.Run(async () =>
                     {
                         // The short wait gives the process a moment before attaching.
                         await Task.Delay(150);
-                        await LinkFor(p).Attach(exe);
+                        await backEnd.Attach(exe);
                     }));
                 }
                 // A start with --link only asks to attach, so it is not reported as an open.

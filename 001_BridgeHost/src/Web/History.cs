@@ -33,36 +33,40 @@ internal sealed class History
 		// Only URLs starting with "http" in any case are recorded.
 		if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return;
 		var host = Host(url);
-		if (favicon != null && host != "")
+		// The save timer writes the store under the same lock, so no change lands mid-write.
+		lock (_s)
 		{
-			_s.Icons[host] = favicon;
-		}
-
-		var now = DateTimeOffset.Now;
-		var top = _s.Entries.Count > 0 ? _s.Entries[0] : null;
-		// Repeat visits merge only against the newest entry, and only within one minute of its
-		// last time, which is refreshed on each merge.
-		if (top != null && top.Url == url && now - DateTimeOffset.Parse(top.Time) < TimeSpan.FromMinutes(1))
-		{
-			top.Title = title;
-			top.Time = now.ToString("o");
-		}
-		else
-		{
-			// Entries stay newest first, so index 0 is the latest visit and trimming from the end
-			// drops the oldest.
-			_s.Entries.Insert(0, new HistoryEntry
+			if (favicon != null && host != "")
 			{
-				Id = (_s.Next++).ToString(),
-				Url = url,
-				Title = title,
-				Time = now.ToString("o")
-			});
-		}
+				_s.Icons[host] = favicon;
+			}
 
-		// Over the cap of 20000, everything past index 19999 is cut, so a 20001st entry removes
-		// one oldest.
-		if (_s.Entries.Count > Max) _s.Entries.RemoveRange(Max, _s.Entries.Count - Max);
+			var now = DateTimeOffset.Now;
+			var top = _s.Entries.Count > 0 ? _s.Entries[0] : null;
+			// Repeat visits merge only against the newest entry, and only within one minute of its
+			// last time, which is refreshed on each merge.
+			if (top != null && top.Url == url && now - DateTimeOffset.Parse(top.Time) < TimeSpan.FromMinutes(1))
+			{
+				top.Title = title;
+				top.Time = now.ToString("o");
+			}
+			else
+			{
+				// Entries stay newest first, so index 0 is the latest visit and trimming from the end
+				// drops the oldest.
+				_s.Entries.Insert(0, new HistoryEntry
+				{
+					Id = (_s.Next++).ToString(),
+					Url = url,
+					Title = title,
+					Time = now.ToString("o")
+				});
+			}
+
+			// Over the cap of 20000, everything past index 19999 is cut, so a 20001st entry removes
+			// one oldest.
+			if (_s.Entries.Count > Max) _s.Entries.RemoveRange(Max, _s.Entries.Count - Max);
+		}
 		SaveSoon();
 	}
 
@@ -111,23 +115,26 @@ internal sealed class History
 	public void Delete(HistoryDelete d)
 	{
 		// Only the first given criterion applies: ids, then the start time, then all.
-		if (d.Ids is { Count: > 0 })
+		lock (_s)
 		{
-			_s.Entries.RemoveAll(e => d.Ids.Contains(e.Id));
-		}
-		else if (d.Since != null)
-		{
-			var since = DateTimeOffset.Parse(d.Since);
-			_s.Entries.RemoveAll(e => DateTimeOffset.Parse(e.Time) >= since);
-		}
-		else if (d.All == true)
-		{
-			_s.Entries.Clear();
-		}
+			if (d.Ids is { Count: > 0 })
+			{
+				_s.Entries.RemoveAll(e => d.Ids.Contains(e.Id));
+			}
+			else if (d.Since != null)
+			{
+				var since = DateTimeOffset.Parse(d.Since);
+				_s.Entries.RemoveAll(e => DateTimeOffset.Parse(e.Time) >= since);
+			}
+			else if (d.All == true)
+			{
+				_s.Entries.Clear();
+			}
 
-		// Icons whose host no longer appears in any remaining entry are dropped with it.
-		var hosts = _s.Entries.Select(e => Host(e.Url)).ToHashSet();
-		foreach (var h in _s.Icons.Keys.Where(h => !hosts.Contains(h)).ToList()) _s.Icons.Remove(h);
+			// Icons whose host no longer appears in any remaining entry are dropped with it.
+			var hosts = _s.Entries.Select(e => Host(e.Url)).ToHashSet();
+			foreach (var h in _s.Icons.Keys.Where(h => !hosts.Contains(h)).ToList()) _s.Icons.Remove(h);
+		}
 		SaveSoon();
 	}
 

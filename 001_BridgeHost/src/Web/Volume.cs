@@ -8,14 +8,17 @@ internal static class Volume
         (() => { try {
           if (window.__bridgeVolume) return;
           let level = 1;
-          const own = new WeakMap(), media = new Set(), gains = [];
+          // Media elements are held weakly, so an element the page lets go of can be collected.
+          const own = new WeakMap(), media = new Set(), refs = new WeakMap(), gains = [];
+          const gone = new FinalizationRegistry(r => media.delete(r));
+          const keep = m => { if (!refs.has(m)) { const r = new WeakRef(m); refs.set(m, r); media.add(r); gone.register(m, r); } };
           const vol = Object.getOwnPropertyDescriptor(HTMLMediaElement.prototype, 'volume');
           const site = m => (own.has(m) ? own.get(m) : vol.get.call(m));
-          const fit = m => { const v = site(m); own.set(m, v); media.add(m); try { vol.set.call(m, Math.max(0, Math.min(1, v * level))); } catch (e) {} };
+          const fit = m => { const v = site(m); own.set(m, v); keep(m); try { vol.set.call(m, Math.max(0, Math.min(1, v * level))); } catch (e) {} };
           Object.defineProperty(HTMLMediaElement.prototype, 'volume', {
             configurable: true, enumerable: true,
             get() { return site(this); },
-            set(v) { own.set(this, Number(v)); media.add(this); vol.set.call(this, Math.max(0, Math.min(1, Number(v) * level))); },
+            set(v) { own.set(this, Number(v)); keep(this); vol.set.call(this, Math.max(0, Math.min(1, Number(v) * level))); },
           });
           const play = HTMLMediaElement.prototype.play;
           HTMLMediaElement.prototype.play = function (...a) { fit(this); return play.apply(this, a); };
@@ -39,7 +42,7 @@ internal static class Volume
           const tell = () => { for (let i = 0; i < window.frames.length; i++) { try { window.frames[i].postMessage({ __bridgeVolume: level }, '*'); } catch (e) {} } };
           const set = v => {
             level = Math.max(0, Math.min(1, Number(v)));
-            for (const m of media) fit(m);
+            for (const r of media) { const m = r.deref(); if (m) fit(m); }
             document.querySelectorAll('audio,video').forEach(fit);
             for (const r of gains) { const g = r.deref(); if (g) g.gain.value = level; }
             tell();

@@ -120,7 +120,8 @@ internal static class ShieldsBuilder
         {
             ["manifest_version"] = 3,
             ["name"] = "Bridge Shields",
-            ["version"] = "1." + DateTime.UtcNow.ToString("yyMMdd") + "." + DateTime.UtcNow.ToString("HHmm"),
+            // Each part of the version is a number up to 65535 with no leading zero: 1.2026.1214.930.
+            ["version"] = "1." + DateTime.UtcNow.ToString("yyyy.Mdd") + "." + (DateTime.UtcNow.Hour * 100 + DateTime.UtcNow.Minute),
             ["description"] = "Bridge's built-in ad and tracker blocking.",
             ["permissions"] = new[] { "declarativeNetRequest", "scripting", "storage" },
             ["host_permissions"] = new[] { "<all_urls>" },
