@@ -77,7 +77,7 @@ internal sealed class BackEnd : IBackEnd, IDisposable
     }
 
     // A notice has no way back, so a surface that closes without hearing it can't deadlock anything.
-    void Changed() => Notify?.Invoke("store.changed", State());
+    void Changed() => Notify?.Invoke(Methods.StoreChanged, State());
 
     /// <summary>
     /// What it asks above what this Bridge is, or null when nothing is asked at all.
@@ -357,12 +357,12 @@ internal sealed class BackEnd : IBackEnd, IDisposable
     // Back ends don't use .Result to get tasks.
     public async Task<object?> Call(string method, JsonElement? param) => method switch
     {
-        "store.get" => State(),
-        "store.refresh" => await Refresh(),
-        "store.install" => await Install(IdOf(param)),
-        "store.update" => await Update(IdOf(param)),
-        "store.updateAll" => await UpdateAll(),
-        "store.open" => Open(IdOf(param)),
+        Methods.StoreGet => State(),
+        Methods.StoreRefresh => await Refresh(),
+        Methods.StoreInstall => await Install(IdOf(param)),
+        Methods.StoreUpdate => await Update(IdOf(param)),
+        Methods.StoreUpdateAll => await UpdateAll(),
+        Methods.StoreOpen => Open(IdOf(param)),
         _ => throw new Plain("That isn't something Bridge Apps does."),
     };
 
