@@ -138,7 +138,7 @@ internal sealed class BackEnd : IBackEnd, IDisposable
                     Icon = e.Icon,
                     Summary = e.Summary,
                     Description = e.Description,
-                    Adds = e.Adds.Select(a => new StoreLine { Icon = a.Item1, Text = a.Item2 }).ToList(),
+                    Adds = e.Adds.Select(a => new StoreLine { Icon = a.Icon, Text = a.Text }).ToList(),
                     Permissions = e.Permissions.ToList(),
                     Mobile = e.Mobile,
                     Featured = e.Featured,
