@@ -129,7 +129,7 @@ internal static class Catalog
                 var feed = Bound(item, "feed", 100);
                 // The duplicate check is linear over entries already kept, at most 200, so the
                 // first entry with an id wins.
-                if (summary is null || feed != Bridge.Kit.Packages.KitInfo.Feed(id) || id == "bridge"
+                if (summary is null || feed != KitInfo.Feed(id) || id == "bridge"
                     || entries.Any(e => e.Id == id))
                 {
                     continue;

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Bridge.Store.Contracts;
 
 /// <summary>
@@ -6,12 +8,12 @@ namespace Bridge.Store.Contracts;
 /// </summary>
 public sealed class StoreState
 {
-    [System.Text.Json.Serialization.JsonPropertyName("checked")]
+    [JsonPropertyName("checked")]
     public string? Checked { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("bundled")]
+    [JsonPropertyName("bundled")]
     public bool Bundled { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("error")]
+    [JsonPropertyName("error")]
     public string? Error { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("packages")]
+    [JsonPropertyName("packages")]
     public List<StorePackage> Packages { get; set; } = new();
 }
