@@ -175,14 +175,14 @@ internal static class Catalog
                         {
                             continue;
                         }
-                        var i = Bound(raw, "icon", 32);
-                        adds.Add((i is not null && IconForm.IsMatch(i) ? i : null, line));
+                        var lineIcon = Bound(raw, "icon", 32);
+                        adds.Add((lineIcon is not null && IconForm.IsMatch(lineIcon) ? lineIcon : null, line));
                     }
                 }
                 var permissions = new List<string>();
-                if (item.TryGetProperty("permissions", out var req) && req.ValueKind == JsonValueKind.Array)
+                if (item.TryGetProperty("permissions", out var asks) && asks.ValueKind == JsonValueKind.Array)
                 {
-                    foreach (var raw in req.EnumerateArray().Take(32))
+                    foreach (var raw in asks.EnumerateArray().Take(32))
                     {
                         // Permissions are kept as given, one to 32 characters, with duplicates
                         // removed and first order kept; at most 32 items are looked at.
