@@ -180,7 +180,7 @@ internal sealed partial class App
         {
             foreach (var s in _screens) s.Input.Forget(v);
         };
-        _pages.FocusView = (s, v) => s.Input.Focus((CoreWebView2Controller)(v ?? (object)s.ShellView));
+        _pages.FocusView = (s, v) => s.Input.Focus((CoreWebView2Controller)(v ?? s.ShellView));
         _pages.MovedAway += (s, id) => s.Shell?.Notify("page.moved", new PageId { Id = id });
 
         _packageHost = new PackageHost(_rpc, _settings, _ui, () => _screens, p => _screens.FirstOrDefault(s => s.Shell == p), s => Env(s), UpdateGlass, _options.PackageFolders ?? [])
@@ -255,7 +255,7 @@ internal sealed partial class App
         Log.Info($"creating the shell WebView2 for display {s.Index + 1}");
         var demo = s.Index == 0 ? _options.Demo : null;
         s.ShellView = await WebHost.CreateBridgePageAsync(s.Window.Handle, s.Scene.Shell, demo is null ? "index.html" : $"index.html?demo={Uri.EscapeDataString(demo)}", s.Window.Scale);
-        ((CoreWebView2Controller)s.ShellView).Bounds = new Rectangle(0, 0, s.Window.Width, s.Window.Height);
+        s.ShellView.Bounds = new Rectangle(0, 0, s.Window.Width, s.Window.Height);
         s.Shell = _rpc.Attach(s.ShellView.CoreWebView2, s.Index == 0 ? "shell" : $"shell-{s.Index + 1}");
         s.Surfaces = new Surfaces(s.Scene, s.Window, _rpc, (id, page) => Env(s, id, page));
         s.Input = new InputRouter(s.Window, s.ShellView, p =>

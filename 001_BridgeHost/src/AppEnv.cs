@@ -113,7 +113,7 @@ internal sealed partial class App
 
     void AllEnvLater()                            // out of a background completion, onto the window thread
     {
-        _ui.TryEnqueue((Windows.System.DispatcherQueueHandler)AllEnv);
+        _ui.TryEnqueue(AllEnv);
     }
 
     // ---- wallpapers ----

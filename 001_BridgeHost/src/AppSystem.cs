@@ -61,7 +61,7 @@ internal sealed partial class App
         s.Wallpaper.SetScale(s.Window.Scale);
         if (s.ShellView is null) return;
 
-        ((CoreWebView2Controller)s.ShellView).RasterizationScale = s.Window.Scale;
+        s.ShellView.RasterizationScale = s.Window.Scale;
         s.Surfaces.SetScale();         // its own page views, so none is drawn at the wrong density
         _pages.SetScale(s);            // every page view on this screen
         _packageHost?.SetScale(s);
@@ -143,7 +143,7 @@ internal sealed partial class App
         s.Wallpaper.Resize(s.Window.Width, s.Window.Height);
         if (s.Shell is not null && s.Window.Maximized != s.WasMaximized) { s.WasMaximized = s.Window.Maximized; s.Shell.Notify("host.env", Env(s)); }
         if (_placementDirty && s == Main) { _placementDirty = false; _state.Save(); }   // the window's size and place, so a restart puts it back where the user left it
-        if (s.ShellView is not null) ((CoreWebView2Controller)s.ShellView).Bounds = new Rectangle(0, 0, s.Window.Width, s.Window.Height);
+        if (s.ShellView is not null) s.ShellView.Bounds = new Rectangle(0, 0, s.Window.Width, s.Window.Height);
         if (s.ShellView is not null) StartLuma(s);   // the glass model is sampled at the window's own size
     }
 }
