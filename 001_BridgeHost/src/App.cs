@@ -52,9 +52,9 @@ internal sealed partial class App
     bool _placementDirty;
     bool _restored;         // a backup was read in: Bridge starts again on its files and saves nothing over them
 
-    SystemInfo.Media _media;
-    Web.Pages _pages;
-    Web.Extensions _extensions;
+    Media _media;
+    Pages _pages;
+    Extensions _extensions;
     WinKey _winKey;
     EventWaitHandle _winKeyHeld;
     Pad _pad;
@@ -76,26 +76,26 @@ internal sealed partial class App
 
     // The keep-the-layout question after the add-on changed the displays: asked after a pause, and the change is put
     // back when no answer comes in time.
-    System.Threading.Timer _keepLater;
+    Timer _keepLater;
     bool _displaysWaiting;
     bool _displaysBusy;
     Screen _askOn;
-    System.Threading.Timer _askLater;
+    Timer _askLater;
     bool _restarting;
     bool _askedKeep;
 
     // Polls for a lost device or a video wallpaper that stopped drawing.
-    System.Threading.Timer _gpuWatch;
+    Timer _gpuWatch;
 
     // When the visuals were last redrawn, so a burst of changes redraws once.
     long _recoveredAt;
 
     // A redraw asked for later, and the video whose failed redraws are counted.
-    System.Threading.Timer _redrawLater;
+    Timer _redrawLater;
     string _lostVideo;
 
     // The glass is applied on a short timer, so a run of changes applies it once.
-    System.Threading.Timer _glassLater;
+    Timer _glassLater;
 
     public async Task StartAsync()
     {
@@ -230,7 +230,7 @@ internal sealed partial class App
             s.Window.DisplaysChanged += DisplaysChanged;
 
             // A link handed in from another app waits until the main shell is ready.
-            s.Window.LinkSent += url => { Desktop.Links.Waiting.Enqueue(url); if (Main.Ready) OpenWaitingLinks(); };
+            s.Window.LinkSent += url => { Links.Waiting.Enqueue(url); if (Main.Ready) OpenWaitingLinks(); };
             s.Window.Activated += () => { _active = screen; screen.Input.Refocus(); };
         }
         _gpuWatch = new Timer(_ =>
@@ -375,7 +375,7 @@ internal sealed partial class App
     // Links handed in from other apps are opened as new tabs, in the order they arrived.
     void OpenWaitingLinks()
     {
-        while (Desktop.Links.Waiting.TryDequeue(out var url))
+        while (Links.Waiting.TryDequeue(out var url))
         {
             Log.Info("opening a link from another app");
             (_active.Shell ?? Main.Shell)?.Notify("page.new", new PageNew { From = "outside", Url = url });

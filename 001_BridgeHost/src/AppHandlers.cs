@@ -33,7 +33,7 @@ internal sealed partial class App
         _rpc.On<JsonElement?>("theme.open", (p, _) =>
         {
             if (Gesture.Recent())
-                ThemePages.Open(p is { ValueKind: JsonValueKind.Object } o && o.TryGetProperty("part", out var e) && e.ValueKind == System.Text.Json.JsonValueKind.String ? e.GetString() : null);
+                ThemePages.Open(p is { ValueKind: JsonValueKind.Object } o && o.TryGetProperty("part", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null);
         });
         _rpc.On<JsonElement?>("theme.reset", (_, _) => { if (Gesture.Recent()) ThemePages.Reset(); });
         _rpc.On("theme.picture", async (PagePictureAsk p, Peer from) => new PagePicture { Png = await PagePictures.Take(from.Web, p.X, p.Y, p.Width, p.Height, p.PageWidth, (int)p.Out) });
@@ -63,7 +63,7 @@ internal sealed partial class App
             s.ShellPanels = layout.Panels;
             UpdateGlass(s);
             s.Input.SetShellAreas(layout);                        // where the shell's text fields are, inside its glass
-            s.Rows = layout.Rows.Select(r => new Bridge.Kit.Glass.InkRow(r.Id, (float)r.X, (float)r.Y, (float)r.W, (float)r.H)).ToArray();
+            s.Rows = layout.Rows.Select(r => new InkRow(r.Id, (float)r.X, (float)r.Y, (float)r.W, (float)r.H)).ToArray();
         });
 
         _rpc.On<SurfaceOpen>("surface.open", (o, from) => { o.Rect = Placed(o.Rect, from); return S(from).Surfaces.Open(o, from); });
@@ -221,7 +221,7 @@ internal sealed partial class App
         _rpc.On("logs.show", (_, _) => { Process.Start(new ProcessStartInfo(Paths.Logs) { UseShellExecute = true }); return Task.FromResult<object>(null); });
         _rpc.On("settings.get", (_, _) => Task.FromResult<object>(new SettingsView { Mode = _settings.Mode, WallpaperDimming = _settings.WallpaperDimming, TopBarSystem = _settings.TopBarSystem, SearchEngine = _settings.SearchEngine }));
 
-        _rpc.On<StateKey>("state.get", (k, _) => Task.FromResult<object>(new StateValue { Area = k.Area, Value = _state.Areas.TryGetValue(k.Area, out var v) ? v : (System.Text.Json.JsonElement?)null }));
+        _rpc.On<StateKey>("state.get", (k, _) => Task.FromResult<object>(new StateValue { Area = k.Area, Value = _state.Areas.TryGetValue(k.Area, out var v) ? v : (JsonElement?)null }));
         _rpc.On<StateValue>("state.set", (v, from) =>
         {
             if (v.Value is { } json) _state.Areas[v.Area] = json.Clone(); else _state.Areas.Remove(v.Area);
@@ -249,7 +249,7 @@ internal sealed partial class App
         _rpc.On<FilesGrantAsk>("files.grant", (p, _) => Task.FromResult<object>(new FilesGrant { Urls = FilePasses.Grant(p.Paths, Gesture.Recent()) }));
 
         // Shows the dock through the Windows key's signal.
-        _rpc.On("dock.show", (_, _) => Task.FromResult<object>(new Bridge.Host.Contracts.Result { Ok = WinKeySignals.TellDock() }));
+        _rpc.On("dock.show", (_, _) => Task.FromResult<object>(new Result { Ok = WinKeySignals.TellDock() }));
 
         _winKeyHeld = WinKeySignals.Bridge();
         _winKey = new WinKey(WinKeySignals.TellDock, () => _ui.TryEnqueue(() => HomeSearch(false)));

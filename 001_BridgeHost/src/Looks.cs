@@ -101,11 +101,11 @@ internal static class Looks
         {
             string file = Kit.Theming.ThemeStore.HomeWallpaper(Kit.Theming.ThemeStore.Folder);
             // The wallpaper file's folder may not exist yet on first run.
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             Kit.Theming.ThemeStore.Write(file, json);
             _wallpaper = json;
         }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Kit.Storage.Log.Warn("themes: the wallpaper couldn't be shared: " + ex.Message);
         }
@@ -175,8 +175,8 @@ internal static class Looks
         if (!ThemesInstalled)
         {
             // Adopt the handover file once, then delete it.
-            string migrationFile = System.IO.Path.Combine(
-                System.IO.Path.GetDirectoryName(Kit.Theming.ThemeStore.HomeWallpaper(folder))!, "handover.json");
+            string migrationFile = Path.Combine(
+                Path.GetDirectoryName(Kit.Theming.ThemeStore.HomeWallpaper(folder))!, "handover.json");
             // Same dev-build rule as TellWallpaper: no handover is adopted without a dev theme
             // folder.
             if ((!AppInfo.Dev || Kit.Theming.ThemeStore.DevFolder is not null)
@@ -195,8 +195,8 @@ internal static class Looks
                         keys.Add(("glass", System.Text.Json.JsonSerializer.Serialize(
                             Math.Clamp(Math.Round(g.GetDouble()), 0, 100))));
                 }
-                try { System.IO.File.Delete(migrationFile); }
-                catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { }
+                try { File.Delete(migrationFile); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                 // Returns here even when a custom look is set: the "static" look just adopted
                 // replaces it.
                 return keys;
@@ -235,7 +235,7 @@ internal static class Looks
             if (Kit.Theming.ThemeStore.ReadState(Kit.Theming.ThemeStore.Folder).Look == kind) return;
             Kit.Theming.ThemeStore.Update(Kit.Theming.ThemeStore.Folder, st => st with { Look = kind });
         }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Kit.Storage.Log.Warn("themes: the look couldn't be shared: " + ex.Message);
         }
