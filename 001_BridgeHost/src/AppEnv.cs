@@ -92,7 +92,7 @@ internal sealed partial class App
     }
 
     // The screen a peer belongs to, else the main one.
-    Screen S(Peer from) => _screens.FirstOrDefault(s => s.Owns(from)) ?? _packageHost?.ScreenOf(from) ?? Main;
+    Screen ScreenOf(Peer from) => _screens.FirstOrDefault(s => s.Owns(from)) ?? _packageHost?.ScreenOf(from) ?? Main;
 
     // Tells every shell.
     void All(string method, object param)

@@ -41,7 +41,7 @@ internal sealed partial class App
             {
                 Log.Info("app.ready from " + from.Name);    // the launch trail: which page reached it, in what order
                 if (_packageHost?.Ready(from) == true) return;   // a package's own page
-                var s = S(from);
+                var s = ScreenOf(from);
                 if (s.Surfaces?.PageLoaded(from) == true) return;
                 // A shell that loads again after it was ready was reloaded: its surfaces close and the pages and packages
                 // it showed are hidden, kept for it to take back.
@@ -58,7 +58,7 @@ internal sealed partial class App
         _rpc.On<GlassLayout>("glass.layout", (layout, from) =>
         {
             if (_packageHost?.Glass(from, layout) == true) return;    // a package's own layouts, against its own window
-            var s = S(from);
+            var s = ScreenOf(from);
             if (from != s.Shell) return;
             s.ShellPanels = layout.Panels;
             UpdateGlass(s);
@@ -66,11 +66,11 @@ internal sealed partial class App
             s.Rows = layout.Rows.Select(r => new InkRow(r.Id, (float)r.X, (float)r.Y, (float)r.W, (float)r.H)).ToArray();
         });
 
-        _rpc.On<SurfaceOpen>("surface.open", (o, from) => { o.Rect = Placed(o.Rect, from); return S(from).Surfaces.Open(o, from); });
-        _rpc.On<SurfaceMove>("surface.move", (m, from) => { m.Rect = Placed(m.Rect, from); return S(from).Surfaces.Move(m, from); });
-        _rpc.On<SurfaceClose>("surface.close", (c, from) => S(from).Surfaces.Close(c, from));
-        _rpc.On<SurfaceId>("surface.ready", (s, from) => { S(from).Surfaces.PageDrawn(from, s.Id); });
-        _rpc.On<SurfaceId>("surface.focus", (s, from) => { S(from).Surfaces.Focus(s.Id); return Task.FromResult<object>(new Ack { Ok = true }); });
+        _rpc.On<SurfaceOpen>("surface.open", (o, from) => { o.Rect = Placed(o.Rect, from); return ScreenOf(from).Surfaces.Open(o, from); });
+        _rpc.On<SurfaceMove>("surface.move", (m, from) => { m.Rect = Placed(m.Rect, from); return ScreenOf(from).Surfaces.Move(m, from); });
+        _rpc.On<SurfaceClose>("surface.close", (c, from) => ScreenOf(from).Surfaces.Close(c, from));
+        _rpc.On<SurfaceId>("surface.ready", (s, from) => { ScreenOf(from).Surfaces.PageDrawn(from, s.Id); });
+        _rpc.On<SurfaceId>("surface.focus", (s, from) => { ScreenOf(from).Surfaces.Focus(s.Id); return Task.FromResult<object>(new Ack { Ok = true }); });
 
         // Every setting at once, as the settings file holds them.
         _rpc.On("settings.all", (_, _) => Task.FromResult<object>(new SettingsAll { Json = JsonSerializer.Serialize(_settings, AtomicFile.Json) }));
@@ -136,8 +136,8 @@ internal sealed partial class App
             catch (Exception ex) { Log.Warn("live wallpapers: picture of " + w.Key + ": " + ex.Message); }
             finally { drawing.Remove(w.Key); }
         });
-        _rpc.On("wallpaper.list", async (_, from) => await _wallpapers.List(S(from).Wallpaper.Source));
-        _rpc.On<FilePath>("wallpaper.set", (p, from) => { UseWallpaper(S(from), p.Path, true); return Task.FromResult<object>(null); });
+        _rpc.On("wallpaper.list", async (_, from) => await _wallpapers.List(ScreenOf(from).Wallpaper.Source));
+        _rpc.On<FilePath>("wallpaper.set", (p, from) => { UseWallpaper(ScreenOf(from), p.Path, true); return Task.FromResult<object>(null); });
 
         // One display's own wallpaper: the list it chooses from is the one it is showing, and the choice is put up on that
         // display alone and remembered there.
@@ -162,10 +162,10 @@ internal sealed partial class App
             Process.Start(new ProcessStartInfo(Paths.WallpaperFolder) { UseShellExecute = true });
             return Task.FromResult<object>(null);
         });
-        _rpc.On<WallpaperDrift>("wallpaper.drift", (p, from) => { var s = S(from); s.Wallpaper.Drift(p.On, s.Window.Width, s.Window.Height); return Task.FromResult<object>(null); });
+        _rpc.On<WallpaperDrift>("wallpaper.drift", (p, from) => { var s = ScreenOf(from); s.Wallpaper.Drift(p.On, s.Window.Width, s.Window.Height); return Task.FromResult<object>(null); });
         _idle = new Idle(Main.Window.Handle, () => ScreensaverMinutes(_packageHost?.Showing(Screensaver) ?? false, PackageStore.For(Screensaver).Setting("after")), () => _packageHost?.PresenceActive ?? false, () => _ui.TryEnqueue(() => All("screensaver.start", null)));
 
-        _rpc.On("displays.get", (_, from) => Task.FromResult<object>(DisplayList(Monitors.Find(S(from).Monitor).Name, Monitors.Find(_screens.Count > 1 ? Main.Monitor : Chosen).Name)));
+        _rpc.On("displays.get", (_, from) => Task.FromResult<object>(DisplayList(Monitors.Find(ScreenOf(from).Monitor).Name, Monitors.Find(_screens.Count > 1 ? Main.Monitor : Chosen).Name)));
         _rpc.On("input.idle", (_, _) => Task.FromResult<object>(new IdleTime { Ms = Idle.SinceInput() }));    // how long since the last input
 
         // The outputs as the multi-displays add-on sees them; empty without it.
@@ -175,7 +175,7 @@ internal sealed partial class App
             if (!_multi || _packageHost is null) return new Outcome { Ok = false, Error = "That needs Bridge Multi-displays." };
             // While the add-on changes the displays, a display change only redraws; the layout is asked about once it is done.
             _displaysBusy = true;
-            try { var o = await _packageHost.AskAddOn<Outcome>(MultiDisplays, "displays.only", new { p.Key }, TimeSpan.FromSeconds(60)) ?? new Outcome { Ok = false, Error = "Bridge Multi-displays didn't answer. Try again." }; if (o.Ok) _displaysWaiting = p.Key is not null; _ui.TryEnqueue(() => { if (!CoverageChanged()) { RecoverVisuals(); if (o.Ok) AskKeep(S(from)); } }); return o; }
+            try { var o = await _packageHost.AskAddOn<Outcome>(MultiDisplays, "displays.only", new { p.Key }, TimeSpan.FromSeconds(60)) ?? new Outcome { Ok = false, Error = "Bridge Multi-displays didn't answer. Try again." }; if (o.Ok) _displaysWaiting = p.Key is not null; _ui.TryEnqueue(() => { if (!CoverageChanged()) { RecoverVisuals(); if (o.Ok) AskKeep(ScreenOf(from)); } }); return o; }
             finally { _displaysBusy = false; }
         });
         _rpc.On<DisplayKeep>("displays.keep", async (p, _) => await KeepDisplays(p.Keep));
@@ -267,11 +267,11 @@ internal sealed partial class App
         _rpc.On<PadMode>("input.padMode", (p, from) =>
         {
             _pad.Cursor = p.Cursor;                                  // whichever page asked for the pad says whether the cursor is needed
-            var s = S(from);
+            var s = ScreenOf(from);
             if (p.X is { } x && p.Y is { } y) Pad.PointAt(s.Window.Handle, x * s.Window.Scale, y * s.Window.Scale);
             return Task.FromResult<object>(null);
         });
-        _rpc.On<PadEdge>("input.edge", (p, from) => { Cross(S(from), p.Dir); return Task.FromResult<object>(null); });
+        _rpc.On<PadEdge>("input.edge", (p, from) => { Cross(ScreenOf(from), p.Dir); return Task.FromResult<object>(null); });
         // At most sixty clicks and typings a second from pages.
         var typing = new RateLimit(60, 1000);
         _rpc.On<StartScreenShowing>("startscreen.showing", (p, from) =>
@@ -298,7 +298,7 @@ internal sealed partial class App
         // A page can show its own picture over the wallpaper while it is open.
         _rpc.On<WallpaperHero>("wallpaper.hero", (p, from) =>
         {
-            var s = S(from);
+            var s = ScreenOf(from);
             s.Wallpaper.SetHero(p.Path, p.Cover == true, s.Window.Width, s.Window.Height);
             Theme.Learn(ThemeSource(s), AllEnvLater);
             AllEnv();
@@ -306,7 +306,7 @@ internal sealed partial class App
         });
 
         // The file and folder picker, owned by the asking screen's window.
-        _rpc.On<PickAsk>("dialog.pick", async (p, from) => await Picker.Pick(S(from).Window.Handle, p));
+        _rpc.On<PickAsk>("dialog.pick", async (p, from) => await Picker.Pick(ScreenOf(from).Window.Handle, p));
 
         // Removes a picture from Bridge's wallpaper folder after a press: the file goes to the Recycle Bin, and nothing
         // outside that folder is ever removed.
@@ -345,12 +345,12 @@ internal sealed partial class App
         });
         // Pasted through the package that owns the page.
         _rpc.On<FilePath>("files.paste", async (p, from) => _packageHost?.Owns(from) == true ? await _packageHost.Paste(from, p.Path) : new FilesOpResult { Ok = false, Error = "Nothing here takes files." });
-        _rpc.On<FilesPaths>("files.dragOut", (p, from) => Task.FromResult<object>(new FilesDragOut { Effect = S(from).Drop?.DragOut(p.Paths) ?? 0 }));
+        _rpc.On<FilesPaths>("files.dragOut", (p, from) => Task.FromResult<object>(new FilesDragOut { Effect = ScreenOf(from).Drop?.DragOut(p.Paths) ?? 0 }));
 
         // A page marks whether it takes drops; the screen remembers which peer asked.
         _rpc.On<FilesDropZone>("files.dropZone", (z, from) =>
         {
-            var s = S(from);
+            var s = ScreenOf(from);
             s.DropZone = z.Active;
             s.DropPeer = z.Active ? from : s.DropPeer == from ? null : s.DropPeer;
             return Task.FromResult<object>(null);
@@ -364,8 +364,8 @@ internal sealed partial class App
             return new Ack { Ok = true };
         });
 
-        _rpc.On<PageOpen>("page.open", (o, from) => _pages.Open(o, S(from)));
-        _rpc.On<PageLayout>("page.layout", (l, from) => { _pages.Layout(l, S(from)); });
+        _rpc.On<PageOpen>("page.open", (o, from) => _pages.Open(o, ScreenOf(from)));
+        _rpc.On<PageLayout>("page.layout", (l, from) => { _pages.Layout(l, ScreenOf(from)); });
 
         _rpc.On<PageGo>("page.go", (g, _) => _pages.Go(g));
         _rpc.On<PageId>("page.close", (p, _) => _pages.Close(p));
@@ -420,20 +420,20 @@ internal sealed partial class App
         _rpc.On<PowerAction>("power.run", (p, _) => { Power.Run(p.Action, Main.Window); return Task.FromResult<object>(new Ack { Ok = true }); });
         _rpc.On<SurfaceEvent>("surface.event", (e, from) =>
         {
-            S(from).Surfaces.Event(from, e);
+            ScreenOf(from).Surfaces.Event(from, e);
         });
 
         _rpc.On<WindowAreas>("window.areas", (a, from) =>
         {
             // The window areas are the shell's alone.
-            var s = S(from);
+            var s = ScreenOf(from);
             if (from == s.Shell) s.Window.SetAreas(a);
         });
         _rpc.On<WindowCommand>("window.command", (c, from) =>
         {
             // A package's own pages may not command Bridge's window.
             if (_packageHost?.Owns(from) == true) return Task.FromResult<object>(new Ack { Ok = false });
-            S(from).Window.Command(c.Action);
+            ScreenOf(from).Window.Command(c.Action);
             return Task.FromResult<object>(new Ack { Ok = true });
         });
         _rpc.On<DisplayMode>("display.set", (d, _) =>
