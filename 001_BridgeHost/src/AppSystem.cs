@@ -75,10 +75,10 @@ internal sealed partial class App
     void StartLuma(Screen s)
     {
         s.Luma?.Dispose();
-        var luma = new Vector4(14f / 255f, 14f / 255f, 20f / 255f, 0.40f);  // the shell glass's own fill
+        var fill = new Vector4(14f / 255f, 14f / 255f, 20f / 255f, 0.40f);  // the shell glass's own fill
         try
         {
-            s.Luma = new GpuLuma(s.Scene.Content, s.Window.Width, s.Window.Height, s.Window.Scale, GlassLayer.BlurDip, luma,
+            s.Luma = new GpuLuma(s.Scene.Content, s.Window.Width, s.Window.Height, s.Window.Scale, GlassLayer.BlurDip, fill,
                 () => s.Rows, rows => _ui.TryEnqueue(() => s.Shell?.Notify("glass.luminance", new Luminance { Rows = rows.ToDictionary(k => k.Key, v => v.Value.ToList()) })));
         }
         catch (Exception ex) { Log.Error($"GPU brightness model, display {s.Index + 1}", ex); s.Luma = null; }
