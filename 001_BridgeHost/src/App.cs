@@ -157,7 +157,7 @@ internal sealed partial class App
         foreach (var s in _screens) await CreateShell(s);
 
         // A link opened from a page's own window becomes a new tab on the active screen.
-        WebHost.LinkOpened += url => _active.Shell?.Notify("page.new", new PageNew { From = "", Url = url });
+        WebHost.LinkOpened += url => _active.Shell?.Notify(Methods.PageNew, new PageNew { From = "", Url = url });
         // A crashed web view goes to the crash recovery, with the shell's page to load again when it was a shell.
         WebHost.Crashed += (view, kind) => _ui.TryEnqueue(() =>
         {
@@ -175,13 +175,13 @@ internal sealed partial class App
         };
         _pages.Shields = new Web.Shields.ShieldsService(_settings, Main.Window.Handle);
         _pages.Shields.StartAsync();
-        _extensions = new Extensions(_settings, Main.Surfaces, Main.Window.Handle, () => _pages.Shields.Profile) { OpenTab = url => _active.Shell?.Notify("page.new", new PageNew { From = "", Url = url }) };
+        _extensions = new Extensions(_settings, Main.Surfaces, Main.Window.Handle, () => _pages.Shields.Profile) { OpenTab = url => _active.Shell?.Notify(Methods.PageNew, new PageNew { From = "", Url = url }) };
         _pages.Closed += v =>                                   // a page's close clears the screens' record of that view too
         {
             foreach (var s in _screens) s.Input.Forget(v);
         };
         _pages.FocusView = (s, v) => s.Input.Focus((CoreWebView2Controller)(v ?? s.ShellView));
-        _pages.MovedAway += (s, id) => s.Shell?.Notify("page.moved", new PageId { Id = id });
+        _pages.MovedAway += (s, id) => s.Shell?.Notify(Methods.PageMoved, new PageId { Id = id });
 
         _packageHost = new PackageHost(_rpc, _settings, _ui, () => _screens, p => _screens.FirstOrDefault(s => s.Shell == p), s => Env(s), UpdateGlass, _options.PackageFolders ?? [])
         {
@@ -201,7 +201,7 @@ internal sealed partial class App
         }
         foreach (var s in _screens) StartLuma(s);
 
-        _media = new Media(_ui, st => All("media.state", st)) { WebPages = () => _pages?.MediaPages() ?? [], WebAct = (page, action) => _pages?.MediaAct(page, action) ?? Task.CompletedTask };
+        _media = new Media(_ui, st => All(Methods.MediaState, st)) { WebPages = () => _pages?.MediaPages() ?? [], WebAct = (page, action) => _pages?.MediaAct(page, action) ?? Task.CompletedTask };
         _pages.MediaChanged += _media.WebChanged;
 
         // Files dragged in from another app: each window takes them while a page asks for drops, and they go to the peer
@@ -369,7 +369,7 @@ internal sealed partial class App
         var s = _active;
         Foreground.Bring(s.Window.Handle);
         s.Input.Focus(s.ShellView);
-        s.Shell?.Notify("home.search", new HomeSearch { Pad = pad });
+        s.Shell?.Notify(Methods.HomeSearch, new HomeSearch { Pad = pad });
     }
 
     // Links handed in from other apps are opened as new tabs, in the order they arrived.
@@ -378,7 +378,7 @@ internal sealed partial class App
         while (Links.Waiting.TryDequeue(out var url))
         {
             Log.Info("opening a link from another app");
-            (_active.Shell ?? Main.Shell)?.Notify("page.new", new PageNew { From = "outside", Url = url });
+            (_active.Shell ?? Main.Shell)?.Notify(Methods.PageNew, new PageNew { From = "outside", Url = url });
         }
     }
 }

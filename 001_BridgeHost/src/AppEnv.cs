@@ -79,7 +79,7 @@ internal sealed partial class App
             foreach (var s in _screens) s.Wallpaper.Show(WallpaperFor(s), s.Window.Width, s.Window.Height, Looks.Dimming(_settings), true, VideoSpeed(WallpaperFor(s)));
         }
         AllEnv();
-        All("themes.changed", null);
+        All(Methods.ThemesChanged, null);
     }
 
     // Where a drop over a screen goes: the peer that asked for drops, else the shell, and the offset of a package's window.
@@ -160,7 +160,7 @@ internal sealed partial class App
         foreach (var other in _screens.Where(x => x == s || s.Index == 0 && x.Index > 0 && OwnWallpaper(x) is null))
             other.Wallpaper.Show(path, other.Window.Width, other.Window.Height, Looks.Dimming(_settings), fade, VideoSpeed(path));
         Theme.Learn(path, AllEnvLater);
-        All("wallpaper.changed", null);
+        All(Methods.WallpaperChanged, null);
     }
 
     // A video's playback speed as the setting holds it, else normal speed.

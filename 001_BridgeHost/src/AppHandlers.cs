@@ -105,44 +105,44 @@ internal sealed partial class App
         _rpc.On<SettingChange>("settings.set", (c, _) => { _changeSetting(c, true); return Task.FromResult<object>(null); });
 
         // Themes, looks and wallpapers.
-        _rpc.On("themes.info", (_, _) => Task.FromResult<object>(Looks.Info()));
-        _rpc.On<ThemePick>("themes.apply", (p, _) => Task.FromResult<object>(new Ack { Ok = Looks.Apply(p.Id) }));
-        _rpc.On<ThemeAnswer>("themes.answer", (a, _) =>
+        _rpc.On(Methods.ThemesInfo, (_, _) => Task.FromResult<object>(Looks.Info()));
+        _rpc.On<ThemePick>(Methods.ThemesApply, (p, _) => Task.FromResult<object>(new Ack { Ok = Looks.Apply(p.Id) }));
+        _rpc.On<ThemeAnswer>(Methods.ThemesAnswer, (a, _) =>
         {
             var ok = Looks.Answer(a.Keep);
-            if (ok) All("themes.changed", null);
+            if (ok) All(Methods.ThemesChanged, null);
             return Task.FromResult<object>(new Ack { Ok = ok });
         });
-        _rpc.On<ThemeKeepLayout>("themes.keepLayout", (k, _) =>
+        _rpc.On<ThemeKeepLayout>(Methods.ThemesKeepLayout, (k, _) =>
         {
             var ok = Looks.KeepLayout(k.On);
-            if (ok) All("themes.changed", null);
+            if (ok) All(Methods.ThemesChanged, null);
             return Task.FromResult<object>(new Ack { Ok = ok });
         });
-        _rpc.On<ThemeFollowApp>("themes.follow", (f, _) =>    // whether an installed package's pages follow the shared theme, while the themes add-on is there
+        _rpc.On<ThemeFollowApp>(Methods.ThemesFollow, (f, _) =>    // whether an installed package's pages follow the shared theme, while the themes add-on is there
         {
             if (!Looks.ThemesInstalled || PackageList.Find(f.Id) is null) return Task.FromResult<object>(new Ack { Ok = false });
             ThemePages.SetFollow(f.Id, f.Follow);
-            All("themes.changed", null);
+            All(Methods.ThemesChanged, null);
             return Task.FromResult<object>(new Ack { Ok = true });
         });
         _wallpapers = new Wallpapers(() => _settings, (path, fade) => _ui.TryEnqueue(() => UseWallpaper(Main, path, fade)));
-        _wallpapers.Changed += () => _ui.TryEnqueue(() => All("wallpaper.changed", null));
+        _wallpapers.Changed += () => _ui.TryEnqueue(() => All(Methods.WallpaperChanged, null));
         var drawing = new HashSet<string>();                  // the live wallpapers whose picture is being made
         _wallpapers.MissingThumbs += w => _ui.TryEnqueue(async () =>
         {
             if (!drawing.Add(w.Key)) return;                  // one picture at a time per wallpaper
-            try { if (await LiveWallpapers.MakeThumb(w) is not null) All("wallpaper.changed", null); }
+            try { if (await LiveWallpapers.MakeThumb(w) is not null) All(Methods.WallpaperChanged, null); }
             catch (Exception ex) { Log.Warn("live wallpapers: picture of " + w.Key + ": " + ex.Message); }
             finally { drawing.Remove(w.Key); }
         });
-        _rpc.On("wallpaper.list", async (_, from) => await _wallpapers.List(ScreenOf(from).Wallpaper.Source));
-        _rpc.On<FilePath>("wallpaper.set", (p, from) => { UseWallpaper(ScreenOf(from), p.Path, true); return Task.FromResult<object>(null); });
+        _rpc.On(Methods.WallpaperList, async (_, from) => await _wallpapers.List(ScreenOf(from).Wallpaper.Source));
+        _rpc.On<FilePath>(Methods.WallpaperSet, (p, from) => { UseWallpaper(ScreenOf(from), p.Path, true); return Task.FromResult<object>(null); });
 
         // One display's own wallpaper: the list it chooses from is the one it is showing, and the choice is put up on that
         // display alone and remembered there.
-        _rpc.On<DisplayWallpaper>("wallpaper.listFor", async (p, _) => await _wallpapers.List(Covering(p.Monitor)?.Wallpaper.Source ?? StoredWallpaper(p.Monitor)));
-        _rpc.On<DisplayWallpaper>("wallpaper.setFor", (p, _) =>
+        _rpc.On<DisplayWallpaper>(Methods.WallpaperListFor, async (p, _) => await _wallpapers.List(Covering(p.Monitor)?.Wallpaper.Source ?? StoredWallpaper(p.Monitor)));
+        _rpc.On<DisplayWallpaper>(Methods.WallpaperSetFor, (p, _) =>
         {
             if (p.Path is null) return Task.FromResult<object>(null);
             var s = Covering(p.Monitor);
@@ -151,26 +151,26 @@ internal sealed partial class App
             {
                 SetOwnWallpaper(p.Monitor, p.Path);
                 _settings.Save();
-                All("wallpaper.changed", null);
+                All(Methods.WallpaperChanged, null);
             }
             return Task.FromResult<object>(null);
         });
 
-        _rpc.On("wallpaper.openFolder", (_, _) =>
+        _rpc.On(Methods.WallpaperOpenFolder, (_, _) =>
         {
             Directory.CreateDirectory(Paths.WallpaperFolder);
             Process.Start(new ProcessStartInfo(Paths.WallpaperFolder) { UseShellExecute = true });
             return Task.FromResult<object>(null);
         });
-        _rpc.On<WallpaperDrift>("wallpaper.drift", (p, from) => { var s = ScreenOf(from); s.Wallpaper.Drift(p.On, s.Window.Width, s.Window.Height); return Task.FromResult<object>(null); });
-        _idle = new Idle(Main.Window.Handle, () => ScreensaverMinutes(_packageHost?.Showing(Screensaver) ?? false, PackageStore.For(Screensaver).Setting("after")), () => _packageHost?.PresenceActive ?? false, () => _ui.TryEnqueue(() => All("screensaver.start", null)));
+        _rpc.On<WallpaperDrift>(Methods.WallpaperDrift, (p, from) => { var s = ScreenOf(from); s.Wallpaper.Drift(p.On, s.Window.Width, s.Window.Height); return Task.FromResult<object>(null); });
+        _idle = new Idle(Main.Window.Handle, () => ScreensaverMinutes(_packageHost?.Showing(Screensaver) ?? false, PackageStore.For(Screensaver).Setting("after")), () => _packageHost?.PresenceActive ?? false, () => _ui.TryEnqueue(() => All(Methods.ScreensaverStart, null)));
 
-        _rpc.On("displays.get", (_, from) => Task.FromResult<object>(DisplayList(Monitors.Find(ScreenOf(from).Monitor).Name, Monitors.Find(_screens.Count > 1 ? Main.Monitor : Chosen).Name)));
+        _rpc.On(Methods.DisplaysGet, (_, from) => Task.FromResult<object>(DisplayList(Monitors.Find(ScreenOf(from).Monitor).Name, Monitors.Find(_screens.Count > 1 ? Main.Monitor : Chosen).Name)));
         _rpc.On("input.idle", (_, _) => Task.FromResult<object>(new IdleTime { Ms = Idle.SinceInput() }));    // how long since the last input
 
         // The outputs as the multi-displays add-on sees them; empty without it.
-        _rpc.On("displays.outputs", async (_, _) => (!_multi || _packageHost is null ? null : await _packageHost.AskAddOn<DisplayOutputs>(MultiDisplays, "displays.outputs", new { }, TimeSpan.FromSeconds(10))) ?? new DisplayOutputs());
-        _rpc.On<DisplayOnly>("displays.only", async (p, from) =>
+        _rpc.On(Methods.DisplaysOutputs, async (_, _) => (!_multi || _packageHost is null ? null : await _packageHost.AskAddOn<DisplayOutputs>(MultiDisplays, "displays.outputs", new { }, TimeSpan.FromSeconds(10))) ?? new DisplayOutputs());
+        _rpc.On<DisplayOnly>(Methods.DisplaysOnly, async (p, from) =>
         {
             if (!_multi || _packageHost is null) return new Outcome { Ok = false, Error = "That needs Bridge Multi-displays." };
             // While the add-on changes the displays, a display change only redraws; the layout is asked about once it is done.
@@ -178,8 +178,8 @@ internal sealed partial class App
             try { var o = await _packageHost.AskAddOn<Outcome>(MultiDisplays, "displays.only", new { p.Key }, TimeSpan.FromSeconds(60)) ?? new Outcome { Ok = false, Error = "Bridge Multi-displays didn't answer. Try again." }; if (o.Ok) _displaysWaiting = p.Key is not null; _ui.TryEnqueue(() => { if (!CoverageChanged()) { RecoverVisuals(); if (o.Ok) AskKeep(ScreenOf(from)); } }); return o; }
             finally { _displaysBusy = false; }
         });
-        _rpc.On<DisplayKeep>("displays.keep", async (p, _) => await KeepDisplays(p.Keep));
-        _rpc.On<DisplayName>("displays.set", (p, _) =>
+        _rpc.On<DisplayKeep>(Methods.DisplaysKeep, async (p, _) => await KeepDisplays(p.Keep));
+        _rpc.On<DisplayName>(Methods.DisplaysSet, (p, _) =>
         {
             if (!_multi) return Task.FromResult<object>(null);
             _settings.Monitor = p.Name;
@@ -189,9 +189,9 @@ internal sealed partial class App
             else CoverageChanged();
             return Task.FromResult<object>(null);
         });
-        _rpc.On("backup.export", (_, _) => Task.Run<object>(() => Backup.Export(withWallpapers: true)));
-        _rpc.On<FilePath>("backup.preview", (p, _) => Task.Run<object>(() => Backup.Preview(p.Path)));
-        _rpc.On<BackupImport>("backup.import", async (p, _) =>
+        _rpc.On(Methods.BackupExport, (_, _) => Task.Run<object>(() => Backup.Export(withWallpapers: true)));
+        _rpc.On<FilePath>(Methods.BackupPreview, (p, _) => Task.Run<object>(() => Backup.Preview(p.Path)));
+        _rpc.On<BackupImport>(Methods.BackupImport, async (p, _) =>
         {
             // The named packages come across with the backup when asked to, fetched before anything is read in.
             var skipped = new List<string>();
@@ -206,8 +206,8 @@ internal sealed partial class App
             if (result.Ok) { _restored = true; Power.Run("restart-bridge", Main.Window); }   // Bridge starts again on the restored files
             return result;
         });
-        _rpc.On("backup.pending", (_, _) => Task.Run<object>(Backup.Pending));
-        _rpc.On<ResetOptions>("backup.reset", async (o, _) =>
+        _rpc.On(Methods.BackupPending, (_, _) => Task.Run<object>(Backup.Pending));
+        _rpc.On<ResetOptions>(Methods.BackupReset, async (o, _) =>
         {
             if (o.Apps) { _packageHost?.StopAll(); await Task.Run(Backup.ResetPackages); }
             Backup.Reset();                  // erased before exit
@@ -215,10 +215,10 @@ internal sealed partial class App
             return null;
         });
         _rpc.On("app.restart", (_, _) => { Power.Run("restart-bridge", Main.Window); return Task.FromResult<object>(null); });
-        _rpc.On("updates.check", async (_, _) => await Backup.Check());
-        _rpc.On("updates.install", async (_, _) => { var r = await Backup.Install(); if (r.Ok) Main.Window.Command("close"); return r; });
-        _rpc.On("logs.tail", (_, _) => Task.FromResult<object>(new LogLines { Lines = Log.RecentLines().ToList() }));
-        _rpc.On("logs.show", (_, _) => { Process.Start(new ProcessStartInfo(Paths.Logs) { UseShellExecute = true }); return Task.FromResult<object>(null); });
+        _rpc.On(Methods.UpdatesCheck, async (_, _) => await Backup.Check());
+        _rpc.On(Methods.UpdatesInstall, async (_, _) => { var r = await Backup.Install(); if (r.Ok) Main.Window.Command("close"); return r; });
+        _rpc.On(Methods.LogsTail, (_, _) => Task.FromResult<object>(new LogLines { Lines = Log.RecentLines().ToList() }));
+        _rpc.On(Methods.LogsShow, (_, _) => { Process.Start(new ProcessStartInfo(Paths.Logs) { UseShellExecute = true }); return Task.FromResult<object>(null); });
         _rpc.On("settings.get", (_, _) => Task.FromResult<object>(new SettingsView { Mode = _settings.Mode, WallpaperDimming = _settings.WallpaperDimming, TopBarSystem = _settings.TopBarSystem, SearchEngine = _settings.SearchEngine }));
 
         _rpc.On<StateKey>("state.get", (k, _) => Task.FromResult<object>(new StateValue { Area = k.Area, Value = _state.Areas.TryGetValue(k.Area, out var v) ? v : (JsonElement?)null }));
@@ -229,8 +229,8 @@ internal sealed partial class App
             // The other screens' shells hear of the change, except for the browser's area.
             if (v.Area != "browser") foreach (var s in _screens) if (s.Shell is not null && s.Shell != from) s.Shell.Notify("state.changed", v);
         });
-        _rpc.On<Shared>("tabs.share", (t, from) => { foreach (var s in _screens) if (s.Shell is not null && s.Shell != from) s.Shell.Notify("tabs.shared", t); });   // told to every other screen's shell
-        _rpc.On<Shared>("pages.claim", (t, from) => { foreach (var s in _screens) if (s.Shell is not null && s.Shell != from) s.Shell.Notify("pages.claimed", t); });
+        _rpc.On<Shared>(Methods.TabsShare, (t, from) => { foreach (var s in _screens) if (s.Shell is not null && s.Shell != from) s.Shell.Notify(Methods.TabsShared, t); });   // told to every other screen's shell
+        _rpc.On<Shared>(Methods.PagesClaim, (t, from) => { foreach (var s in _screens) if (s.Shell is not null && s.Shell != from) s.Shell.Notify(Methods.PagesClaimed, t); });
 
         _rpc.On<LogLine>("log.write", (l, from) =>
         {
@@ -241,7 +241,7 @@ internal sealed partial class App
         });
 
         // What this Bridge is built from, with the browser runtime's version.
-        _rpc.On("bridge.info", (_, _) => { var wv = WebHost.Env?.BrowserVersionString; return Task.Run<object>(() => BridgeInfo.Get(wv)); });
+        _rpc.On(Methods.BridgeInfo, (_, _) => { var wv = WebHost.Env?.BrowserVersionString; return Task.Run<object>(() => BridgeInfo.Get(wv)); });
 
         _rpc.On("perf.get", (_, _) => Task.FromResult<object>(_frames.Last));
 
@@ -249,7 +249,7 @@ internal sealed partial class App
         _rpc.On<FilesGrantAsk>("files.grant", (p, _) => Task.FromResult<object>(new FilesGrant { Urls = FilePasses.Grant(p.Paths, Gesture.Recent()) }));
 
         // Shows the dock through the Windows key's signal.
-        _rpc.On("dock.show", (_, _) => Task.FromResult<object>(new Result { Ok = WinKeySignals.TellDock() }));
+        _rpc.On(Methods.DockShow, (_, _) => Task.FromResult<object>(new Result { Ok = WinKeySignals.TellDock() }));
 
         _winKeyHeld = WinKeySignals.Bridge();
         _winKey = new WinKey(WinKeySignals.TellDock, () => _ui.TryEnqueue(() => HomeSearch(false)));
@@ -274,11 +274,11 @@ internal sealed partial class App
         _rpc.On<PadEdge>("input.edge", (p, from) => { Cross(ScreenOf(from), p.Dir); return Task.FromResult<object>(null); });
         // At most sixty clicks and typings a second from pages.
         var typing = new RateLimit(60, 1000);
-        _rpc.On<StartScreenShowing>("startscreen.showing", (p, from) =>
+        _rpc.On<StartScreenShowing>(Methods.StartscreenShowing, (p, from) =>
         {
             Mode.BridgeMode.StartScreenShowing(p.On);
             // When one start screen closes, the other screens' shells are told to leave theirs too.
-            if (!p.On) foreach (var s in _screens) if (s.Shell is not null && s.Shell != from) s.Shell.Notify("startscreen.leave");
+            if (!p.On) foreach (var s in _screens) if (s.Shell is not null && s.Shell != from) s.Shell.Notify(Methods.StartscreenLeave);
             return Task.FromResult<object>(null);
         });
         _rpc.On<PadClick>("input.padClick", (p, _) =>
@@ -310,7 +310,7 @@ internal sealed partial class App
 
         // Removes a picture from Bridge's wallpaper folder after a press: the file goes to the Recycle Bin, and nothing
         // outside that folder is ever removed.
-        _rpc.On<WallpaperPath>("wallpaper.remove", (p, _) => Task.Run<object>(() =>
+        _rpc.On<WallpaperPath>(Methods.WallpaperRemove, (p, _) => Task.Run<object>(() =>
         {
             if (!Gesture.Recent()) return new Result { Ok = false, Error = "Press Delete again." };        // a synthesised request does not delete
             string full;
@@ -322,7 +322,7 @@ internal sealed partial class App
         }));
 
         // Opens Windows' Settings, or its default apps page.
-        _rpc.On<WindowsPage>("os.settings", (p, _) =>
+        _rpc.On<WindowsPage>(Methods.OsSettings, (p, _) =>
         {
             var uri = p.Page switch { "settings" => "ms-settings:", "default-apps" => "ms-settings:defaultapps?registeredAppUser=Bridge", _ => null };
             if (uri is null) return Task.FromResult<object>(new Result { Ok = false });
@@ -356,26 +356,26 @@ internal sealed partial class App
             return Task.FromResult<object>(null);
         });
 
-        _rpc.On("tabs.sound", (_, _) => Task.FromResult<object>(new TabSounds { Apps = _pages.SoundRows().ToList() }));
-        _rpc.On<SoundSet>("tabs.setSound", async (s, _) =>
+        _rpc.On(Methods.TabsSound, (_, _) => Task.FromResult<object>(new TabSounds { Apps = _pages.SoundRows().ToList() }));
+        _rpc.On<SoundSet>(Methods.TabsSetSound, async (s, _) =>
         {
             if (s.Target != "app" || !(s.Id?.StartsWith("page:") ?? false)) return new Ack { Ok = false };   // a system row is the system's own, set elsewhere
             await _pages.SetSound(s.Id[5..], s.Volume, s.Muted);
             return new Ack { Ok = true };
         });
 
-        _rpc.On<PageOpen>("page.open", (o, from) => _pages.Open(o, ScreenOf(from)));
-        _rpc.On<PageLayout>("page.layout", (l, from) => { _pages.Layout(l, ScreenOf(from)); });
+        _rpc.On<PageOpen>(Methods.PageOpen, (o, from) => _pages.Open(o, ScreenOf(from)));
+        _rpc.On<PageLayout>(Methods.PageLayout, (l, from) => { _pages.Layout(l, ScreenOf(from)); });
 
-        _rpc.On<PageGo>("page.go", (g, _) => _pages.Go(g));
-        _rpc.On<PageId>("page.close", (p, _) => _pages.Close(p));
-        _rpc.On<PageId>("page.focus", (p, _) => { _pages.Focus(p); });
-        _rpc.On<SuggestAsk>("search.suggest", async (a, _) => await SearchSuggest.Get(a));
-        _rpc.On<HistoryQuery>("history.get", (q, _) => Task.FromResult<object>(_pages.History.Get(q)));
-        _rpc.On<PageMenuChoice>("page.menuChoose", (c, _) => _pages.MenuChoose(c));
-        _rpc.On("downloads.get", (_, _) => Task.FromResult<object>(_pages.Downloads.Get()));
-        _rpc.On<DownloadAct>("downloads.act", (a, _) => _pages.Downloads.Act(a));
-        _rpc.On<PageAnswer>("page.answer", (a, _) => _pages.Answer(a));
+        _rpc.On<PageGo>(Methods.PageGo, (g, _) => _pages.Go(g));
+        _rpc.On<PageId>(Methods.PageClose, (p, _) => _pages.Close(p));
+        _rpc.On<PageId>(Methods.PageFocus, (p, _) => { _pages.Focus(p); });
+        _rpc.On<SuggestAsk>(Methods.SearchSuggest, async (a, _) => await SearchSuggest.Get(a));
+        _rpc.On<HistoryQuery>(Methods.HistoryGet, (q, _) => Task.FromResult<object>(_pages.History.Get(q)));
+        _rpc.On<PageMenuChoice>(Methods.PageMenuChoose, (c, _) => _pages.MenuChoose(c));
+        _rpc.On(Methods.DownloadsGet, (_, _) => Task.FromResult<object>(_pages.Downloads.Get()));
+        _rpc.On<DownloadAct>(Methods.DownloadsAct, (a, _) => _pages.Downloads.Act(a));
+        _rpc.On<PageAnswer>(Methods.PageAnswer, (a, _) => _pages.Answer(a));
         var clipboardReads = new RateLimit(5, 1000);   // at most five reads a second
         _rpc.On("clipboard.read", (_, _) =>
         {
@@ -390,34 +390,34 @@ internal sealed partial class App
             else Log.Warn("clipboard: a write without a recent press was refused");
             return Task.FromResult<object>(new Ack { Ok = ok });
         });
-        _rpc.On("ext.list", async (_, _) => await _extensions.List());
-        _rpc.On<ExtAdd>("ext.add", async (a, _) => await _extensions.Add(a));
-        _rpc.On<ExtSet>("ext.set", async (s, _) => await _extensions.Set(s));
-        _rpc.On<ExtPopup>("ext.popup", (p, _) => _extensions.Popup(p));
-        _rpc.On<PageId>("shields.get", (i, _) => Task.FromResult<object>(_pages.ShieldsGet(i)));
-        _rpc.On<ShieldsSet>("shields.set", (s, _) => _pages.ShieldsSet(s));
-        _rpc.On<PageMute>("page.mute", (m, _) => _pages.Mute(m));
-        _rpc.On<PageId>("page.allowPopups", (i, _) => _pages.AllowPopups(i));
-        _rpc.On<PageFind>("page.find", (f, _) => _pages.Find(f));
-        _rpc.On<PageEntriesQuery>("page.entries", (q, _) => _pages.Entries(q));
-        _rpc.On("bookmarks.get", (_, _) => Task.FromResult<object>(_pages.Bookmarks.Get()));
-        _rpc.On<BookmarkList>("bookmarks.set", (l, _) => { _pages.Bookmarks.Set(l); return Task.FromResult<object>(new Ack { Ok = true }); });
-        _rpc.On<BrowserClear>("browser.clear", async (c, _) =>
+        _rpc.On(Methods.ExtList, async (_, _) => await _extensions.List());
+        _rpc.On<ExtAdd>(Methods.ExtAdd, async (a, _) => await _extensions.Add(a));
+        _rpc.On<ExtSet>(Methods.ExtSet, async (s, _) => await _extensions.Set(s));
+        _rpc.On<ExtPopup>(Methods.ExtPopup, (p, _) => _extensions.Popup(p));
+        _rpc.On<PageId>(Methods.ShieldsGet, (i, _) => Task.FromResult<object>(_pages.ShieldsGet(i)));
+        _rpc.On<ShieldsSet>(Methods.ShieldsSet, (s, _) => _pages.ShieldsSet(s));
+        _rpc.On<PageMute>(Methods.PageMute, (m, _) => _pages.Mute(m));
+        _rpc.On<PageId>(Methods.PageAllowPopups, (i, _) => _pages.AllowPopups(i));
+        _rpc.On<PageFind>(Methods.PageFind, (f, _) => _pages.Find(f));
+        _rpc.On<PageEntriesQuery>(Methods.PageEntries, (q, _) => _pages.Entries(q));
+        _rpc.On(Methods.BookmarksGet, (_, _) => Task.FromResult<object>(_pages.Bookmarks.Get()));
+        _rpc.On<BookmarkList>(Methods.BookmarksSet, (l, _) => { _pages.Bookmarks.Set(l); return Task.FromResult<object>(new Ack { Ok = true }); });
+        _rpc.On<BrowserClear>(Methods.BrowserClear, async (c, _) =>
         {
             if (c.History == true) _pages.History.Delete(new HistoryDelete { All = true });
             var done = await _pages.ClearData(c.Cookies == true, c.Cache == true);
             return new Result { Ok = done || (c.Cookies != true && c.Cache != true), Error = done ? null : "Open a page first, then try again." };
         });
-        _rpc.On<HistoryDelete>("history.delete", (d, _) => { _pages.History.Delete(d); return Task.FromResult<object>(new Ack { Ok = true }); });
-        _rpc.On<PageId>("page.info", (p, _) => _pages.Info(p));
-        _rpc.On<SiteSet>("page.site", (s, _) => _pages.Site(s));
+        _rpc.On<HistoryDelete>(Methods.HistoryDelete, (d, _) => { _pages.History.Delete(d); return Task.FromResult<object>(new Ack { Ok = true }); });
+        _rpc.On<PageId>(Methods.PageInfo, (p, _) => _pages.Info(p));
+        _rpc.On<SiteSet>(Methods.PageSite, (s, _) => _pages.Site(s));
 
         // Media playing on the system and in the pages.
-        _rpc.On("media.get", (_, _) => Task.FromResult<object>(_media?.Current ?? new MediaState()));
-        _rpc.On<MediaControl>("media.control", async (m, _) => { await _media.Control(m.Action); return new Ack { Ok = true }; });
+        _rpc.On(Methods.MediaGet, (_, _) => Task.FromResult<object>(_media?.Current ?? new MediaState()));
+        _rpc.On<MediaControl>(Methods.MediaControl, async (m, _) => { await _media.Control(m.Action); return new Ack { Ok = true }; });
 
         // Windows' own power actions go through the host.
-        _rpc.On<PowerAction>("power.run", (p, _) => { Power.Run(p.Action, Main.Window); return Task.FromResult<object>(new Ack { Ok = true }); });
+        _rpc.On<PowerAction>(Methods.PowerRun, (p, _) => { Power.Run(p.Action, Main.Window); return Task.FromResult<object>(new Ack { Ok = true }); });
         _rpc.On<SurfaceEvent>("surface.event", (e, from) =>
         {
             ScreenOf(from).Surfaces.Event(from, e);
@@ -436,7 +436,7 @@ internal sealed partial class App
             ScreenOf(from).Window.Command(c.Action);
             return Task.FromResult<object>(new Ack { Ok = true });
         });
-        _rpc.On<DisplayMode>("display.set", (d, _) =>
+        _rpc.On<DisplayMode>(Methods.DisplaySet, (d, _) =>
         {
             // Windowed and fullscreen are refused while Bridge is the desktop, and any other mode is refused with where
             // Bridge Mode is switched on.

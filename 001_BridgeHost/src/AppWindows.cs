@@ -106,7 +106,7 @@ internal sealed partial class App
         var s = _askOn;
         if (s is null || _restarting || !_displaysWaiting) return;
         _askOn = null;
-        s.Shell?.Notify("displays.ask");
+        s.Shell?.Notify(Methods.DisplaysAsk);
         _keepLater?.Dispose();
         _keepLater = new Timer(_ => _ui.TryEnqueue(() => _ = KeepDisplays(false)), null, 20_000, Timeout.Infinite);
     }
