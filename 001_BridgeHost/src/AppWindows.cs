@@ -146,11 +146,11 @@ internal sealed partial class App
     /// </summary>
     void UpdateGlass(Screen s)
     {
-        var strip = s.Glass;
+        var glass = s.Glass;
         var layout = new List<GlassPanel>();
         layout.AddRange(s.ShellPanels);
         layout.AddRange(_packageHost?.PanelsFor(s) ?? []);
-        strip.Update(layout);
+        glass.Update(layout);
     }
 
     /// <summary>
