@@ -52,9 +52,9 @@ internal sealed partial class App
     bool _placementDirty;
     bool _restored;         // a backup was read in: Bridge starts again on its files and saves nothing over them
 
-    SystemInfo.Media _media;
-    Web.Pages _pages;
-    Web.Extensions _extensions;
+    Media _media;
+    Pages _pages;
+    Extensions _extensions;
     WinKey _winKey;
     EventWaitHandle _winKeyHeld;
     Pad _pad;
@@ -76,26 +76,26 @@ internal sealed partial class App
 
     // The keep-the-layout question after the add-on changed the displays: asked after a pause, and the change is put
     // back when no answer comes in time.
-    System.Threading.Timer _keepLater;
+    Timer _keepLater;
     bool _displaysWaiting;
     bool _displaysBusy;
     Screen _askOn;
-    System.Threading.Timer _askLater;
+    Timer _askLater;
     bool _restarting;
     bool _askedKeep;
 
     // Polls for a lost device or a video wallpaper that stopped drawing.
-    System.Threading.Timer _gpuWatch;
+    Timer _gpuWatch;
 
     // When the visuals were last redrawn, so a burst of changes redraws once.
     long _recoveredAt;
 
     // A redraw asked for later, and the video whose failed redraws are counted.
-    System.Threading.Timer _redrawLater;
+    Timer _redrawLater;
     string _lostVideo;
 
     // The glass is applied on a short timer, so a run of changes applies it once.
-    System.Threading.Timer _glassLater;
+    Timer _glassLater;
 
     public async Task StartAsync()
     {
@@ -157,7 +157,7 @@ internal sealed partial class App
         foreach (var s in _screens) await CreateShell(s);
 
         // A link opened from a page's own window becomes a new tab on the active screen.
-        WebHost.LinkOpened += url => _active.Shell?.Notify("page.new", new PageNew { From = "", Url = url });
+        WebHost.LinkOpened += url => _active.Shell?.Notify(Methods.PageNew, new PageNew { From = "", Url = url });
         // A crashed web view goes to the crash recovery, with the shell's page to load again when it was a shell.
         WebHost.Crashed += (view, kind) => _ui.TryEnqueue(() =>
         {
@@ -175,13 +175,13 @@ internal sealed partial class App
         };
         _pages.Shields = new Web.Shields.ShieldsService(_settings, Main.Window.Handle);
         _pages.Shields.StartAsync();
-        _extensions = new Extensions(_settings, Main.Surfaces, Main.Window.Handle, () => _pages.Shields.Profile) { OpenTab = url => _active.Shell?.Notify("page.new", new PageNew { From = "", Url = url }) };
+        _extensions = new Extensions(_settings, Main.Surfaces, Main.Window.Handle, () => _pages.Shields.Profile) { OpenTab = url => _active.Shell?.Notify(Methods.PageNew, new PageNew { From = "", Url = url }) };
         _pages.Closed += v =>                                   // a page's close clears the screens' record of that view too
         {
             foreach (var s in _screens) s.Input.Forget(v);
         };
-        _pages.FocusView = (s, v) => s.Input.Focus((CoreWebView2Controller)(v ?? (object)s.ShellView));
-        _pages.MovedAway += (s, id) => s.Shell?.Notify("page.moved", new PageId { Id = id });
+        _pages.FocusView = (s, v) => s.Input.Focus((CoreWebView2Controller)(v ?? s.ShellView));
+        _pages.MovedAway += (s, id) => s.Shell?.Notify(Methods.PageMoved, new PageId { Id = id });
 
         _packageHost = new PackageHost(_rpc, _settings, _ui, () => _screens, p => _screens.FirstOrDefault(s => s.Shell == p), s => Env(s), UpdateGlass, _options.PackageFolders ?? [])
         {
@@ -201,7 +201,7 @@ internal sealed partial class App
         }
         foreach (var s in _screens) StartLuma(s);
 
-        _media = new Media(_ui, st => All("media.state", st)) { WebPages = () => _pages?.MediaPages() ?? [], WebAct = (page, action) => _pages?.MediaAct(page, action) ?? Task.CompletedTask };
+        _media = new Media(_ui, st => All(Methods.MediaState, st)) { WebPages = () => _pages?.MediaPages() ?? [], WebAct = (page, action) => _pages?.MediaAct(page, action) ?? Task.CompletedTask };
         _pages.MediaChanged += _media.WebChanged;
 
         // Files dragged in from another app: each window takes them while a page asks for drops, and they go to the peer
@@ -230,7 +230,7 @@ internal sealed partial class App
             s.Window.DisplaysChanged += DisplaysChanged;
 
             // A link handed in from another app waits until the main shell is ready.
-            s.Window.LinkSent += url => { Desktop.Links.Waiting.Enqueue(url); if (Main.Ready) OpenWaitingLinks(); };
+            s.Window.LinkSent += url => { Links.Waiting.Enqueue(url); if (Main.Ready) OpenWaitingLinks(); };
             s.Window.Activated += () => { _active = screen; screen.Input.Refocus(); };
         }
         _gpuWatch = new Timer(_ =>
@@ -255,7 +255,7 @@ internal sealed partial class App
         Log.Info($"creating the shell WebView2 for display {s.Index + 1}");
         var demo = s.Index == 0 ? _options.Demo : null;
         s.ShellView = await WebHost.CreateBridgePageAsync(s.Window.Handle, s.Scene.Shell, demo is null ? "index.html" : $"index.html?demo={Uri.EscapeDataString(demo)}", s.Window.Scale);
-        ((CoreWebView2Controller)s.ShellView).Bounds = new Rectangle(0, 0, s.Window.Width, s.Window.Height);
+        s.ShellView.Bounds = new Rectangle(0, 0, s.Window.Width, s.Window.Height);
         s.Shell = _rpc.Attach(s.ShellView.CoreWebView2, s.Index == 0 ? "shell" : $"shell-{s.Index + 1}");
         s.Surfaces = new Surfaces(s.Scene, s.Window, _rpc, (id, page) => Env(s, id, page));
         s.Input = new InputRouter(s.Window, s.ShellView, p =>
@@ -369,16 +369,16 @@ internal sealed partial class App
         var s = _active;
         Foreground.Bring(s.Window.Handle);
         s.Input.Focus(s.ShellView);
-        s.Shell?.Notify("home.search", new HomeSearch { Pad = pad });
+        s.Shell?.Notify(Methods.HomeSearch, new HomeSearch { Pad = pad });
     }
 
     // Links handed in from other apps are opened as new tabs, in the order they arrived.
     void OpenWaitingLinks()
     {
-        while (Desktop.Links.Waiting.TryDequeue(out var url))
+        while (Links.Waiting.TryDequeue(out var url))
         {
             Log.Info("opening a link from another app");
-            (_active.Shell ?? Main.Shell)?.Notify("page.new", new PageNew { From = "outside", Url = url });
+            (_active.Shell ?? Main.Shell)?.Notify(Methods.PageNew, new PageNew { From = "outside", Url = url });
         }
     }
 }
