@@ -226,7 +226,7 @@ sealed class PackageHost : IDisposable
         // The keys are sorted so the saved settings stay stable between writes.
         _settings.Extra["packagesPlace"] = JsonSerializer.SerializeToElement(places.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value));
         _settings.Save();
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
     }
 
     static PkgBarItem? Bar(BarItem? b) =>
@@ -319,7 +319,7 @@ sealed class PackageHost : IDisposable
         // Load must run before Shown is checked below, because Shown reads _fresh and Load
         // rebuilds it.
         Load();
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
         TellMobile();
         if (add && Shown(id) is { } shown && shown.Manifest.Contributes?.Background == true && shown.Manifest.Exe != null)
             _ = EnsureLinked(id);
@@ -376,7 +376,7 @@ sealed class PackageHost : IDisposable
             if (state != null && state.Available && state.Version != null)
                 _ready[asked[i].Id] = state.Version;
         }
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
         return new PackagesChecked
         {
             Checked = asked.Count,
@@ -399,7 +399,7 @@ sealed class PackageHost : IDisposable
         // Unloading first closes the add-on's pages and back end, so the uninstaller isn't blocked
         // by a running program.
         Drop(id);
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
         try
         {
             using var process = Process.Start(new ProcessStartInfo(uninstaller, "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART") { UseShellExecute = false })
@@ -428,51 +428,51 @@ sealed class PackageHost : IDisposable
     {
         // The list must be loaded before the handlers and HandOver below can look up add-ons.
         Load();
-        _rpc.On("packages.list", (_, _) => Task.FromResult<object?>(new PackagesList
+        _rpc.On(Methods.PackagesList, (_, _) => Task.FromResult<object?>(new PackagesList
         {
             On = true,
             Packages = [.. _packages.Select(Info)]
         }));
-        _rpc.On<PackageLayout>("packages.layout", (l, from) =>
+        _rpc.On<PackageLayout>(Methods.PackagesLayout, (l, from) =>
         {
             if (_shellScreen(from) is { } screen) Layout(l, screen);
         });
-        _rpc.On<PackageId>("packages.retry", async (p, _) =>
+        _rpc.On<PackageId>(Methods.PackagesRetry, async (p, _) =>
         {
             if (Shown(p.Id) != null && _links.TryGetValue(p.Id, out var link))
                 await Linking(p.Id, link.TryAgain());
             return (object?)new Ack { Ok = true };
         });
-        _rpc.On("packages.ready", async (_, from) => await MakeReady(_shellScreen(from)));
-        _rpc.On<PackagePlace>("packages.place", (p, _) =>
+        _rpc.On(Methods.PackagesReady, async (_, from) => await MakeReady(_shellScreen(from)));
+        _rpc.On<PackagePlace>(Methods.PackagesPlace, (p, _) =>
         {
             SetPlace(p);
             return Task.FromResult<object?>(new Ack { Ok = true });
         });
-        _rpc.On<PackageShown>("packages.show", (p, _) =>
+        _rpc.On<PackageShown>(Methods.PackagesShow, (p, _) =>
         {
             Show(p.Id, p.Shown);
             return Task.FromResult<object?>(new Ack { Ok = true });
         });
-        _rpc.On<PackageAccept>("packages.accept", (a, _) =>
+        _rpc.On<PackageAccept>(Methods.PackagesAccept, (a, _) =>
         {
             Accept(a.Id, a.Add);
             return Task.FromResult<object?>(new Ack { Ok = true });
         });
-        _rpc.On("packages.checkUpdates", async (_, _) => await CheckAll());
+        _rpc.On(Methods.PackagesCheckUpdates, async (_, _) => await CheckAll());
         // Updates, removals and power actions need a recent user gesture; otherwise the caller is
         // asked to press again rather than having it done silently.
-        _rpc.On<PackageId>("packages.update", async (p, _) => Gesture.Recent()
+        _rpc.On<PackageId>(Methods.PackagesUpdate, async (p, _) => Gesture.Recent()
             ? await Update(_packages.FirstOrDefault(x => x.Id == p.Id && x.Usable && IsInstalled(x)))
             : new UpdateResult { Ok = false, Error = "Press Update again." });
-        _rpc.On<PackageId>("packages.remove", (p, _) => Task.FromResult<object?>(
+        _rpc.On<PackageId>(Methods.PackagesRemove, (p, _) => Task.FromResult<object?>(
             Gesture.Recent() ? RemovePackage(p.Id) : new UpdateResult { Ok = false, Error = "Press Remove again." }));
         _rpc.On<PageTools>("tools.set", (t, from) =>
         {
             // Which of the add-on's pages offers these tools.
             if (ViewOf(from) is { } v) { v.Tools = t; TellTools(v); }
         });
-        _rpc.On<PackageToolUse>("packages.tool", (t, from) =>
+        _rpc.On<PackageToolUse>(Methods.PackagesTool, (t, from) =>
         {
             // The user's click on a tool in an add-on's bar: back to its page.
             if (_shellScreen(from) is { } screen
@@ -485,7 +485,7 @@ sealed class PackageHost : IDisposable
             if (p.Active ? _presence.Add(v.Id) : _presence.Remove(v.Id))
                 PresenceChanged?.Invoke();
         });
-        _rpc.On<PackageEmbed>("packages.embed", async (e, from) => new Ack
+        _rpc.On<PackageEmbed>(Methods.PackagesEmbed, async (e, from) => new Ack
         {
             Ok = _screens().FirstOrDefault(s => s.Owns(from)) is { } screen && await Embed(e, screen, from)
         });
@@ -497,7 +497,7 @@ sealed class PackageHost : IDisposable
             // Only heights between 1 and 9999 are passed on; zero, negative or huge values are
             // dropped.
             if (h is > 0 and < 10000)
-                f.Owner?.Notify("packages.sized", new PackageSized { Id = f.Id, Height = s.Height });
+                f.Owner?.Notify(Methods.PackagesSized, new PackageSized { Id = f.Id, Height = s.Height });
         });
         _rpc.On<JsonElement?>("updater.check", async (_, from) =>
             InstalledOf(from) is { } p ? (object?)await Kit.AppHost.UpdateStateOf(p)
@@ -510,17 +510,17 @@ sealed class PackageHost : IDisposable
             ? await Update(InstalledOf(from))
             : new UpdateResult { Ok = false, Error = "Press Update again." });
         // The user's search query, to every add-on that contributes search groups.
-        _rpc.On<PackageSearch>("packages.search", (q, from) => { Search(q, from); });
-        _rpc.On<PackageResultOpen>("packages.searchOpen", async (o, _) => new Ack { Ok = await Ask(o.Package, "search.open", new { group = o.Group, id = o.Id }) != null });
-        _rpc.On<PackageId>("packages.settings", async (p, _) => await SettingsOf(p.Id));
-        _rpc.On<PackageSettingSet>("packages.setSetting", async (s, _) => new Ack { Ok = await SetSetting(s) });
+        _rpc.On<PackageSearch>(Methods.PackagesSearch, (q, from) => { Search(q, from); });
+        _rpc.On<PackageResultOpen>(Methods.PackagesSearchOpen, async (o, _) => new Ack { Ok = await Ask(o.Package, "search.open", new { group = o.Group, id = o.Id }) != null });
+        _rpc.On<PackageId>(Methods.PackagesSettings, async (p, _) => await SettingsOf(p.Id));
+        _rpc.On<PackageSettingSet>(Methods.PackagesSetSetting, async (s, _) => new Ack { Ok = await SetSetting(s) });
         // A settings row's action button.
-        _rpc.On<PackageAction>("packages.action", async (a, _) => new Ack
+        _rpc.On<PackageAction>(Methods.PackagesAction, async (a, _) => new Ack
         {
             Ok = await Ask(a.Id, "settings.action", new { action = a.Action }) != null
         });
         // A power action, only one the add-on's manifest lists.
-        _rpc.On<PackageAction>("packages.power", async (a, _) => Gesture.Recent()
+        _rpc.On<PackageAction>(Methods.PackagesPower, async (a, _) => Gesture.Recent()
             && Shown(a.Id)?.Manifest?.Contributes?.Power?.Contains(a.Action) == true
             ? new Ack { Ok = await Ask(a.Id, "power.run", new { action = a.Action }) != null }
             : new Ack { Ok = false });
@@ -560,7 +560,7 @@ sealed class PackageHost : IDisposable
         // Hiding unloads the add-on before the reload; showing starts nothing here.
         if (!shown) Drop(id);
         Load();
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
     }
 
     static bool IsMobileHost(InstalledPackage p) =>
@@ -656,7 +656,7 @@ sealed class PackageHost : IDisposable
             if (now == null || now.Folder != was.Folder || now.Version != was.Version)
                 Drop(id);
         }
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
         TellMobile();
     }
 
@@ -702,7 +702,7 @@ sealed class PackageHost : IDisposable
         // The add-on is unloaded before its installer runs, so its files aren't in use. It stays
         // hidden until the installer ends and the list is reloaded.
         Drop(p.Id);                                           // unload first
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
         Updater.Run(installer, false).ContinueWith(done => _ui.TryEnqueue(() =>
         {
             _updating.Remove(p.Id);
@@ -742,7 +742,7 @@ sealed class PackageHost : IDisposable
     void State(string id, string state)
     {
         _state[id] = state;
-        All("packages.state", new PackageState { Id = id, State = state });
+        All(Methods.PackagesState, new PackageState { Id = id, State = state });
     }
 
     // An add-on's back-end link, created once with its notifications and calls wired.
@@ -771,7 +771,7 @@ sealed class PackageHost : IDisposable
             if (method == "overlay.show")
             {
                 if (Shown(p.Id)?.Manifest.Contributes?.Overlay != null)
-                    All("packages.overlay", new PackageOverlay
+                    All(Methods.PackagesOverlay, new PackageOverlay
                         { Id = p.Id, Show = param is { ValueKind: JsonValueKind.Object } v && v.TryGetProperty("show", out var s) && s.ValueKind == JsonValueKind.True });
                 return;
             }
@@ -887,7 +887,7 @@ sealed class PackageHost : IDisposable
                 // A start with --link only asks to attach, so it is not reported as an open.
                 if (!r.Args.Contains("--link"))
                 {
-                    All("packages.opened", new PackageOpened { Id = r.Id, Args = r.Args.ToList() });
+                    All(Methods.PackagesOpened, new PackageOpened { Id = r.Id, Args = r.Args.ToList() });
                     if (Intents.FromArgs(r.Args) is { } found)
                     {
                         var opened = new AppOpened { Intent = found.Item1, What = found.Item2.Value, Kind = found.Item2.Kind };
@@ -1079,7 +1079,7 @@ sealed class PackageHost : IDisposable
             // the page gives the focus back to the shell
             screen.Input.Focus(screen.ShellView);
             if (v.Layer == "page")
-                screen.Shell?.Notify("packages.tools", new PackageTools { Id = v.Id });   // clear
+                screen.Shell?.Notify(Methods.PackagesTools, new PackageTools { Id = v.Id });   // clear
         }
         _glassChanged(screen);
     }
@@ -1279,7 +1279,7 @@ sealed class PackageHost : IDisposable
     {
         if (!v.Visible || v.Layer != "page" || v.Host.Shell is not { } shell) return;   // only a tab
         var t = v.Tools;
-        shell.Notify("packages.tools", new PackageTools
+        shell.Notify(Methods.PackagesTools, new PackageTools
         {
             Id = v.Id,
             Back = t?.Back, Forward = t?.Forward, Reload = t?.Reload,
@@ -1302,7 +1302,7 @@ sealed class PackageHost : IDisposable
                     var answer = await OnUi(() => Ask(p.Id, "search.query", new { group = g.Id, query = q.Query }));
                     var results = Results(answer);
                     if (results != null) _ui.TryEnqueue(() => shell.Notify(
-                        "packages.results", new PackageResults
+                        Methods.PackagesResults, new PackageResults
                         {
                             Ask = q.Ask, Package = p.Id, Group = g.Id, Label = g.Group, Order = g.Order, Results = results
                         }));
