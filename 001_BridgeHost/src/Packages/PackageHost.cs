@@ -154,7 +154,7 @@ sealed class PackageHost : IDisposable
         string storeManifest = Path.Combine(StoreFolder, "bridge-package.json");
         if (File.Exists(storeManifest))
         {
-            var sm = Manifests.Read(storeManifest).Item1;
+            var sm = Manifests.Read(storeManifest).Manifest;
             if (sm != null && sm.Id == Store)
             {
                 // The bundled store replaces any store found installed or in a development folder,
@@ -890,7 +890,7 @@ sealed class PackageHost : IDisposable
                     All(Methods.PackagesOpened, new PackageOpened { Id = r.Id, Args = r.Args.ToList() });
                     if (Intents.FromArgs(r.Args) is { } found)
                     {
-                        var opened = new AppOpened { Intent = found.Item1, What = found.Item2.Value, Kind = found.Item2.Kind };
+                        var opened = new AppOpened { Intent = found.Intent, What = found.What.Value, Kind = found.What.Kind };
                         var pages = _views.Where(v => v.Id == r.Id && v.Layer == "page" && v.IsReady && v.Peer != null).ToList();
                         // The open request goes to the first ready page; with none ready it waits
                         // in _toOpen, and a later request replaces it.
@@ -942,7 +942,7 @@ sealed class PackageHost : IDisposable
     // Whether an add-on is usable here, installed or in a development folder.
     internal static bool Here(string id, IEnumerable<string> devFolders) =>
         PackageList.Find(id) is { Usable: true }
-        || devFolders.Any(f => Manifests.Read(Path.Combine(f, "bridge-package.json")).Item1 is { } m
+        || devFolders.Any(f => Manifests.Read(Path.Combine(f, "bridge-package.json")).Manifest is { } m
                                && m.Id == id && Manifests.KitProblem(m) == null);
 
     public async Task<T?> AskAddOn<T>(string id, string method, object param, TimeSpan wait) where T : class
