@@ -987,17 +987,17 @@ sealed class PackageHost : IDisposable
     // What an add-on must bring up to be ready at start: its back end (when it has a
     // program and something that uses it) and its bar page (a tab or an icon), unless
     // its window is the bar's own.
-    internal static (bool Sleeping, bool Doing) ReadyParts(PackageManifest m)
+    internal static (bool BackEnd, bool BarPage) ReadyParts(PackageManifest m)
     {
         var c = m.Contributes;
-        bool b = c != null && (c.Tab != null || c.Icon != null || c.Flyout != null || c.Overlay != null)
-                 || c?.Flyouts?.Count > 0 || c?.Settings?.Count > 0 || c?.Search?.Count > 0
-                 || c?.Background == true || c?.Power?.Count > 0;
+        bool usesBackEnd = c != null && (c.Tab != null || c.Icon != null || c.Flyout != null || c.Overlay != null)
+                           || c?.Flyouts?.Count > 0 || c?.Settings?.Count > 0 || c?.Search?.Count > 0
+                           || c?.Background == true || c?.Power?.Count > 0;
         // An add-on whose window is the bar itself brings up neither part here.
-        bool window = m.Window?.Kind == "bar";
-        bool sleeping = m.Exe != null && b && !window;
-        bool doing = m.Ui != null && (c?.Tab ?? c?.Icon) != null && !window;
-        return (sleeping, doing);
+        bool barWindow = m.Window?.Kind == "bar";
+        bool backEnd = m.Exe != null && usesBackEnd && !barWindow;
+        bool barPage = m.Ui != null && (c?.Tab ?? c?.Icon) != null && !barWindow;
+        return (backEnd, barPage);
     }
 
     async Task<PackagesReady> MakeReady(Screen? screen)
@@ -1005,11 +1005,11 @@ sealed class PackageHost : IDisposable
         var results = await Task.WhenAll(_packages.Where(p => Shown(p.Id) != null).ToList().Select(async p =>
         {
             var m = p.Manifest;
-            var (sleeping, doing) = ReadyParts(m);
+            var (backEnd, barPage) = ReadyParts(m);
             string? why = null;
             try
             {
-                if (sleeping)
+                if (backEnd)
                 {
                     var linking = EnsureLinked(p.Id);
                     // Each back end gets ReadyTime ms, twelve seconds, to start; the add-ons are
@@ -1017,7 +1017,7 @@ sealed class PackageHost : IDisposable
                     var done = await Task.WhenAny(linking, Task.Delay(ReadyTime));
                     if (done != linking || !linking.Result) why = "its program didn't start";
                 }
-                if (why == null && doing && screen != null)
+                if (why == null && barPage && screen != null)
                 {
                     string name = (m.Contributes?.Tab ?? m.Contributes?.Icon)?.Page ?? "";
                     var reused = _views.FirstOrDefault(v => v.Host == screen && v.Id == p.Id && v.Page == name && v.Layer == "page");
