@@ -1020,17 +1020,17 @@ sealed class PackageHost : IDisposable
                 if (why == null && barPage && screen != null)
                 {
                     string name = (m.Contributes?.Tab ?? m.Contributes?.Icon)?.Page ?? "";
-                    var reused = _views.FirstOrDefault(v => v.Host == screen && v.Id == p.Id && v.Page == name && v.Layer == "page");
-                    if (reused == null)
+                    var view = _views.FirstOrDefault(v => v.Host == screen && v.Id == p.Id && v.Page == name && v.Layer == "page");
+                    if (view == null)
                     {
-                        reused = new View { Host = screen, Id = p.Id, Page = name, Layer = "page" };
-                        _views.Add(reused);
-                        _ = Create(reused, p);
+                        view = new View { Host = screen, Id = p.Id, Page = name, Layer = "page" };
+                        _views.Add(view);
+                        _ = Create(view, p);
                     }
                     // Give the page a few seconds to report it's up.
-                    for (int i = 0; i < 120 && !reused.IsReady && _views.Contains(reused); i++)
+                    for (int i = 0; i < 120 && !view.IsReady && _views.Contains(view); i++)
                         await Task.Delay(100);
-                    if (!reused.IsReady) why = "its page didn't load";
+                    if (!view.IsReady) why = "its page didn't load";
                 }
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException or TimeoutException)
