@@ -493,10 +493,9 @@ sealed class PackageHost : IDisposable
         _rpc.On<PageSize>("app.size", (s, from) =>
         {
             if (FlyOf(from) is not { } f) return;
-            var h = s.Height;
             // Only heights between 1 and 9999 are passed on; zero, negative or huge values are
             // dropped.
-            if (h is > 0 and < 10000)
+            if (s.Height is > 0 and < 10000)
                 f.Owner?.Notify(Methods.PackagesSized, new PackageSized { Id = f.Id, Height = s.Height });
         });
         _rpc.On<JsonElement?>("updater.check", async (_, from) =>
@@ -1371,8 +1370,7 @@ sealed class PackageHost : IDisposable
             try { PackageStore.For(s.Id).SetSetting(s.Key, s.Json); return true; }
             catch (Plain) { return false; }    // a value that can't keep
         }
-        var a = await Ask(s.Id, "settings.set", new { key = s.Key, json = s.Json });
-        return a != null;
+        return await Ask(s.Id, "settings.set", new { key = s.Key, json = s.Json }) != null;
     }
 
     // Asks the page to choose among the add-ons that can take an intent; no answer
