@@ -441,7 +441,7 @@ sealed class PackageHost : IDisposable
         {
             if (Shown(p.Id) != null && _links.TryGetValue(p.Id, out var link))
                 await Linking(p.Id, link.TryAgain());
-            return (object?)new Ack { Ok = true };
+            return new Ack { Ok = true };
         });
         _rpc.On(Methods.PackagesReady, async (_, from) => await MakeReady(_shellScreen(from)));
         _rpc.On<PackagePlace>(Methods.PackagesPlace, (p, _) =>
@@ -499,7 +499,7 @@ sealed class PackageHost : IDisposable
                 f.Owner?.Notify(Methods.PackagesSized, new PackageSized { Id = f.Id, Height = s.Height });
         });
         _rpc.On<JsonElement?>("updater.check", async (_, from) =>
-            InstalledOf(from) is { } p ? (object?)await Kit.AppHost.UpdateStateOf(p)
+            InstalledOf(from) is { } p ? await Kit.AppHost.UpdateStateOf(p)
                 : new UpdateState
                 {
                     Available = false, Current = PackageOf(from)?.Version ?? "",
