@@ -154,7 +154,7 @@ sealed class PackageHost : IDisposable
         string storeManifest = Path.Combine(StoreFolder, "bridge-package.json");
         if (File.Exists(storeManifest))
         {
-            var sm = Manifests.Read(storeManifest).Item1;
+            var sm = Manifests.Read(storeManifest).Manifest;
             if (sm != null && sm.Id == Store)
             {
                 // The bundled store replaces any store found installed or in a development folder,
@@ -226,7 +226,7 @@ sealed class PackageHost : IDisposable
         // The keys are sorted so the saved settings stay stable between writes.
         _settings.Extra["packagesPlace"] = JsonSerializer.SerializeToElement(places.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value));
         _settings.Save();
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
     }
 
     static PkgBarItem? Bar(BarItem? b) =>
@@ -319,7 +319,7 @@ sealed class PackageHost : IDisposable
         // Load must run before Shown is checked below, because Shown reads _fresh and Load
         // rebuilds it.
         Load();
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
         TellMobile();
         if (add && Shown(id) is { } shown && shown.Manifest.Contributes?.Background == true && shown.Manifest.Exe != null)
             _ = EnsureLinked(id);
@@ -376,7 +376,7 @@ sealed class PackageHost : IDisposable
             if (state != null && state.Available && state.Version != null)
                 _ready[asked[i].Id] = state.Version;
         }
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
         return new PackagesChecked
         {
             Checked = asked.Count,
@@ -399,7 +399,7 @@ sealed class PackageHost : IDisposable
         // Unloading first closes the add-on's pages and back end, so the uninstaller isn't blocked
         // by a running program.
         Drop(id);
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
         try
         {
             using var process = Process.Start(new ProcessStartInfo(uninstaller, "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART") { UseShellExecute = false })
@@ -428,51 +428,51 @@ sealed class PackageHost : IDisposable
     {
         // The list must be loaded before the handlers and HandOver below can look up add-ons.
         Load();
-        _rpc.On("packages.list", (_, _) => Task.FromResult<object?>(new PackagesList
+        _rpc.On(Methods.PackagesList, (_, _) => Task.FromResult<object?>(new PackagesList
         {
             On = true,
             Packages = [.. _packages.Select(Info)]
         }));
-        _rpc.On<PackageLayout>("packages.layout", (l, from) =>
+        _rpc.On<PackageLayout>(Methods.PackagesLayout, (l, from) =>
         {
             if (_shellScreen(from) is { } screen) Layout(l, screen);
         });
-        _rpc.On<PackageId>("packages.retry", async (p, _) =>
+        _rpc.On<PackageId>(Methods.PackagesRetry, async (p, _) =>
         {
             if (Shown(p.Id) != null && _links.TryGetValue(p.Id, out var link))
                 await Linking(p.Id, link.TryAgain());
-            return (object?)new Ack { Ok = true };
+            return new Ack { Ok = true };
         });
-        _rpc.On("packages.ready", async (_, from) => await MakeReady(_shellScreen(from)));
-        _rpc.On<PackagePlace>("packages.place", (p, _) =>
+        _rpc.On(Methods.PackagesReady, async (_, from) => await MakeReady(_shellScreen(from)));
+        _rpc.On<PackagePlace>(Methods.PackagesPlace, (p, _) =>
         {
             SetPlace(p);
             return Task.FromResult<object?>(new Ack { Ok = true });
         });
-        _rpc.On<PackageShown>("packages.show", (p, _) =>
+        _rpc.On<PackageShown>(Methods.PackagesShow, (p, _) =>
         {
             Show(p.Id, p.Shown);
             return Task.FromResult<object?>(new Ack { Ok = true });
         });
-        _rpc.On<PackageAccept>("packages.accept", (a, _) =>
+        _rpc.On<PackageAccept>(Methods.PackagesAccept, (a, _) =>
         {
             Accept(a.Id, a.Add);
             return Task.FromResult<object?>(new Ack { Ok = true });
         });
-        _rpc.On("packages.checkUpdates", async (_, _) => await CheckAll());
+        _rpc.On(Methods.PackagesCheckUpdates, async (_, _) => await CheckAll());
         // Updates, removals and power actions need a recent user gesture; otherwise the caller is
         // asked to press again rather than having it done silently.
-        _rpc.On<PackageId>("packages.update", async (p, _) => Gesture.Recent()
+        _rpc.On<PackageId>(Methods.PackagesUpdate, async (p, _) => Gesture.Recent()
             ? await Update(_packages.FirstOrDefault(x => x.Id == p.Id && x.Usable && IsInstalled(x)))
             : new UpdateResult { Ok = false, Error = "Press Update again." });
-        _rpc.On<PackageId>("packages.remove", (p, _) => Task.FromResult<object?>(
+        _rpc.On<PackageId>(Methods.PackagesRemove, (p, _) => Task.FromResult<object?>(
             Gesture.Recent() ? RemovePackage(p.Id) : new UpdateResult { Ok = false, Error = "Press Remove again." }));
         _rpc.On<PageTools>("tools.set", (t, from) =>
         {
             // Which of the add-on's pages offers these tools.
             if (ViewOf(from) is { } v) { v.Tools = t; TellTools(v); }
         });
-        _rpc.On<PackageToolUse>("packages.tool", (t, from) =>
+        _rpc.On<PackageToolUse>(Methods.PackagesTool, (t, from) =>
         {
             // The user's click on a tool in an add-on's bar: back to its page.
             if (_shellScreen(from) is { } screen
@@ -485,7 +485,7 @@ sealed class PackageHost : IDisposable
             if (p.Active ? _presence.Add(v.Id) : _presence.Remove(v.Id))
                 PresenceChanged?.Invoke();
         });
-        _rpc.On<PackageEmbed>("packages.embed", async (e, from) => new Ack
+        _rpc.On<PackageEmbed>(Methods.PackagesEmbed, async (e, from) => new Ack
         {
             Ok = _screens().FirstOrDefault(s => s.Owns(from)) is { } screen && await Embed(e, screen, from)
         });
@@ -493,14 +493,13 @@ sealed class PackageHost : IDisposable
         _rpc.On<PageSize>("app.size", (s, from) =>
         {
             if (FlyOf(from) is not { } f) return;
-            var h = s.Height;
             // Only heights between 1 and 9999 are passed on; zero, negative or huge values are
             // dropped.
-            if (h is > 0 and < 10000)
-                f.Owner?.Notify("packages.sized", new PackageSized { Id = f.Id, Height = s.Height });
+            if (s.Height is > 0 and < 10000)
+                f.Owner?.Notify(Methods.PackagesSized, new PackageSized { Id = f.Id, Height = s.Height });
         });
         _rpc.On<JsonElement?>("updater.check", async (_, from) =>
-            InstalledOf(from) is { } p ? (object?)await Kit.AppHost.UpdateStateOf(p)
+            InstalledOf(from) is { } p ? await Kit.AppHost.UpdateStateOf(p)
                 : new UpdateState
                 {
                     Available = false, Current = PackageOf(from)?.Version ?? "",
@@ -510,17 +509,17 @@ sealed class PackageHost : IDisposable
             ? await Update(InstalledOf(from))
             : new UpdateResult { Ok = false, Error = "Press Update again." });
         // The user's search query, to every add-on that contributes search groups.
-        _rpc.On<PackageSearch>("packages.search", (q, from) => { Search(q, from); });
-        _rpc.On<PackageResultOpen>("packages.searchOpen", async (o, _) => new Ack { Ok = await Ask(o.Package, "search.open", new { group = o.Group, id = o.Id }) != null });
-        _rpc.On<PackageId>("packages.settings", async (p, _) => await SettingsOf(p.Id));
-        _rpc.On<PackageSettingSet>("packages.setSetting", async (s, _) => new Ack { Ok = await SetSetting(s) });
+        _rpc.On<PackageSearch>(Methods.PackagesSearch, (q, from) => { Search(q, from); });
+        _rpc.On<PackageResultOpen>(Methods.PackagesSearchOpen, async (o, _) => new Ack { Ok = await Ask(o.Package, "search.open", new { group = o.Group, id = o.Id }) != null });
+        _rpc.On<PackageId>(Methods.PackagesSettings, async (p, _) => await SettingsOf(p.Id));
+        _rpc.On<PackageSettingSet>(Methods.PackagesSetSetting, async (s, _) => new Ack { Ok = await SetSetting(s) });
         // A settings row's action button.
-        _rpc.On<PackageAction>("packages.action", async (a, _) => new Ack
+        _rpc.On<PackageAction>(Methods.PackagesAction, async (a, _) => new Ack
         {
             Ok = await Ask(a.Id, "settings.action", new { action = a.Action }) != null
         });
         // A power action, only one the add-on's manifest lists.
-        _rpc.On<PackageAction>("packages.power", async (a, _) => Gesture.Recent()
+        _rpc.On<PackageAction>(Methods.PackagesPower, async (a, _) => Gesture.Recent()
             && Shown(a.Id)?.Manifest?.Contributes?.Power?.Contains(a.Action) == true
             ? new Ack { Ok = await Ask(a.Id, "power.run", new { action = a.Action }) != null }
             : new Ack { Ok = false });
@@ -560,7 +559,7 @@ sealed class PackageHost : IDisposable
         // Hiding unloads the add-on before the reload; showing starts nothing here.
         if (!shown) Drop(id);
         Load();
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
     }
 
     static bool IsMobileHost(InstalledPackage p) =>
@@ -656,7 +655,7 @@ sealed class PackageHost : IDisposable
             if (now == null || now.Folder != was.Folder || now.Version != was.Version)
                 Drop(id);
         }
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
         TellMobile();
     }
 
@@ -702,7 +701,7 @@ sealed class PackageHost : IDisposable
         // The add-on is unloaded before its installer runs, so its files aren't in use. It stays
         // hidden until the installer ends and the list is reloaded.
         Drop(p.Id);                                           // unload first
-        All("packages.changed", null);
+        All(Methods.PackagesChanged, null);
         Updater.Run(installer, false).ContinueWith(done => _ui.TryEnqueue(() =>
         {
             _updating.Remove(p.Id);
@@ -742,7 +741,7 @@ sealed class PackageHost : IDisposable
     void State(string id, string state)
     {
         _state[id] = state;
-        All("packages.state", new PackageState { Id = id, State = state });
+        All(Methods.PackagesState, new PackageState { Id = id, State = state });
     }
 
     // An add-on's back-end link, created once with its notifications and calls wired.
@@ -771,7 +770,7 @@ sealed class PackageHost : IDisposable
             if (method == "overlay.show")
             {
                 if (Shown(p.Id)?.Manifest.Contributes?.Overlay != null)
-                    All("packages.overlay", new PackageOverlay
+                    All(Methods.PackagesOverlay, new PackageOverlay
                         { Id = p.Id, Show = param is { ValueKind: JsonValueKind.Object } v && v.TryGetProperty("show", out var s) && s.ValueKind == JsonValueKind.True });
                 return;
             }
@@ -887,10 +886,10 @@ sealed class PackageHost : IDisposable
                 // A start with --link only asks to attach, so it is not reported as an open.
                 if (!r.Args.Contains("--link"))
                 {
-                    All("packages.opened", new PackageOpened { Id = r.Id, Args = r.Args.ToList() });
+                    All(Methods.PackagesOpened, new PackageOpened { Id = r.Id, Args = r.Args.ToList() });
                     if (Intents.FromArgs(r.Args) is { } found)
                     {
-                        var opened = new AppOpened { Intent = found.Item1, What = found.Item2.Value, Kind = found.Item2.Kind };
+                        var opened = new AppOpened { Intent = found.Intent, What = found.What.Value, Kind = found.What.Kind };
                         var pages = _views.Where(v => v.Id == r.Id && v.Layer == "page" && v.IsReady && v.Peer != null).ToList();
                         // The open request goes to the first ready page; with none ready it waits
                         // in _toOpen, and a later request replaces it.
@@ -942,7 +941,7 @@ sealed class PackageHost : IDisposable
     // Whether an add-on is usable here, installed or in a development folder.
     internal static bool Here(string id, IEnumerable<string> devFolders) =>
         PackageList.Find(id) is { Usable: true }
-        || devFolders.Any(f => Manifests.Read(Path.Combine(f, "bridge-package.json")).Item1 is { } m
+        || devFolders.Any(f => Manifests.Read(Path.Combine(f, "bridge-package.json")).Manifest is { } m
                                && m.Id == id && Manifests.KitProblem(m) == null);
 
     public async Task<T?> AskAddOn<T>(string id, string method, object param, TimeSpan wait) where T : class
@@ -987,17 +986,17 @@ sealed class PackageHost : IDisposable
     // What an add-on must bring up to be ready at start: its back end (when it has a
     // program and something that uses it) and its bar page (a tab or an icon), unless
     // its window is the bar's own.
-    internal static (bool Sleeping, bool Doing) ReadyParts(PackageManifest m)
+    internal static (bool BackEnd, bool BarPage) ReadyParts(PackageManifest m)
     {
         var c = m.Contributes;
-        bool b = c != null && (c.Tab != null || c.Icon != null || c.Flyout != null || c.Overlay != null)
-                 || c?.Flyouts?.Count > 0 || c?.Settings?.Count > 0 || c?.Search?.Count > 0
-                 || c?.Background == true || c?.Power?.Count > 0;
+        bool usesBackEnd = c != null && (c.Tab != null || c.Icon != null || c.Flyout != null || c.Overlay != null)
+                           || c?.Flyouts?.Count > 0 || c?.Settings?.Count > 0 || c?.Search?.Count > 0
+                           || c?.Background == true || c?.Power?.Count > 0;
         // An add-on whose window is the bar itself brings up neither part here.
-        bool window = m.Window?.Kind == "bar";
-        bool sleeping = m.Exe != null && b && !window;
-        bool doing = m.Ui != null && (c?.Tab ?? c?.Icon) != null && !window;
-        return (sleeping, doing);
+        bool barWindow = m.Window?.Kind == "bar";
+        bool backEnd = m.Exe != null && usesBackEnd && !barWindow;
+        bool barPage = m.Ui != null && (c?.Tab ?? c?.Icon) != null && !barWindow;
+        return (backEnd, barPage);
     }
 
     async Task<PackagesReady> MakeReady(Screen? screen)
@@ -1005,11 +1004,11 @@ sealed class PackageHost : IDisposable
         var results = await Task.WhenAll(_packages.Where(p => Shown(p.Id) != null).ToList().Select(async p =>
         {
             var m = p.Manifest;
-            var (sleeping, doing) = ReadyParts(m);
+            var (backEnd, barPage) = ReadyParts(m);
             string? why = null;
             try
             {
-                if (sleeping)
+                if (backEnd)
                 {
                     var linking = EnsureLinked(p.Id);
                     // Each back end gets ReadyTime ms, twelve seconds, to start; the add-ons are
@@ -1017,20 +1016,20 @@ sealed class PackageHost : IDisposable
                     var done = await Task.WhenAny(linking, Task.Delay(ReadyTime));
                     if (done != linking || !linking.Result) why = "its program didn't start";
                 }
-                if (why == null && doing && screen != null)
+                if (why == null && barPage && screen != null)
                 {
                     string name = (m.Contributes?.Tab ?? m.Contributes?.Icon)?.Page ?? "";
-                    var reused = _views.FirstOrDefault(v => v.Host == screen && v.Id == p.Id && v.Page == name && v.Layer == "page");
-                    if (reused == null)
+                    var view = _views.FirstOrDefault(v => v.Host == screen && v.Id == p.Id && v.Page == name && v.Layer == "page");
+                    if (view == null)
                     {
-                        reused = new View { Host = screen, Id = p.Id, Page = name, Layer = "page" };
-                        _views.Add(reused);
-                        _ = Create(reused, p);
+                        view = new View { Host = screen, Id = p.Id, Page = name, Layer = "page" };
+                        _views.Add(view);
+                        _ = Create(view, p);
                     }
                     // Give the page a few seconds to report it's up.
-                    for (int i = 0; i < 120 && !reused.IsReady && _views.Contains(reused); i++)
+                    for (int i = 0; i < 120 && !view.IsReady && _views.Contains(view); i++)
                         await Task.Delay(100);
-                    if (!reused.IsReady) why = "its page didn't load";
+                    if (!view.IsReady) why = "its page didn't load";
                 }
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException or TimeoutException)
@@ -1079,7 +1078,7 @@ sealed class PackageHost : IDisposable
             // the page gives the focus back to the shell
             screen.Input.Focus(screen.ShellView);
             if (v.Layer == "page")
-                screen.Shell?.Notify("packages.tools", new PackageTools { Id = v.Id });   // clear
+                screen.Shell?.Notify(Methods.PackagesTools, new PackageTools { Id = v.Id });   // clear
         }
         _glassChanged(screen);
     }
@@ -1279,7 +1278,7 @@ sealed class PackageHost : IDisposable
     {
         if (!v.Visible || v.Layer != "page" || v.Host.Shell is not { } shell) return;   // only a tab
         var t = v.Tools;
-        shell.Notify("packages.tools", new PackageTools
+        shell.Notify(Methods.PackagesTools, new PackageTools
         {
             Id = v.Id,
             Back = t?.Back, Forward = t?.Forward, Reload = t?.Reload,
@@ -1302,7 +1301,7 @@ sealed class PackageHost : IDisposable
                     var answer = await OnUi(() => Ask(p.Id, "search.query", new { group = g.Id, query = q.Query }));
                     var results = Results(answer);
                     if (results != null) _ui.TryEnqueue(() => shell.Notify(
-                        "packages.results", new PackageResults
+                        Methods.PackagesResults, new PackageResults
                         {
                             Ask = q.Ask, Package = p.Id, Group = g.Id, Label = g.Group, Order = g.Order, Results = results
                         }));
@@ -1371,8 +1370,7 @@ sealed class PackageHost : IDisposable
             try { PackageStore.For(s.Id).SetSetting(s.Key, s.Json); return true; }
             catch (Plain) { return false; }    // a value that can't keep
         }
-        var a = await Ask(s.Id, "settings.set", new { key = s.Key, json = s.Json });
-        return a != null;
+        return await Ask(s.Id, "settings.set", new { key = s.Key, json = s.Json }) != null;
     }
 
     // Asks the page to choose among the add-ons that can take an intent; no answer
