@@ -131,7 +131,7 @@ internal static class Backup
     }
 
     // a name in the folder that nothing has yet: name.zip, then name (2).zip and so on
-    private static class Files_
+    private static class FileNames
     {
         public static string Free(string dir, string name)
         {
@@ -155,7 +155,7 @@ internal static class Backup
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
             // A date-stamped name gets a " (2)", " (3)" and so on suffix from Free, so an earlier
             // backup from the same day is never overwritten.
-            var path = Files_.Free(folder, $"Bridge-backup-{DateTime.Now:yyyy-MM-dd}.zip");
+            var path = FileNames.Free(folder, $"Bridge-backup-{DateTime.Now:yyyy-MM-dd}.zip");
 
             using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
             {
@@ -190,9 +190,9 @@ internal static class Backup
 
                 // the images themselves. Stored, not compressed: a JPEG gains nothing from Deflate
                 if (withWallpapers)
-                    foreach (var path2 in Directory.Exists(Paths.WallpaperFolder) ? Directory.GetFiles(Paths.WallpaperFolder) : Array.Empty<string>())
-                        if (Wallpapers.Kinds.Contains(Path.GetExtension(path2).ToLowerInvariant()))
-                            zip.CreateEntryFromFile(path2, "wallpapers/" + Path.GetFileName(path2), CompressionLevel.NoCompression);
+                    foreach (var wallpaper in Directory.Exists(Paths.WallpaperFolder) ? Directory.GetFiles(Paths.WallpaperFolder) : Array.Empty<string>())
+                        if (Wallpapers.Kinds.Contains(Path.GetExtension(wallpaper).ToLowerInvariant()))
+                            zip.CreateEntryFromFile(wallpaper, "wallpapers/" + Path.GetFileName(wallpaper), CompressionLevel.NoCompression);
             }
             Log.Info("backup: exported " + path);
             return new BackupResult { Ok = true, Path = path };
