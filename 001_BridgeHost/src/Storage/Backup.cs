@@ -216,7 +216,7 @@ internal static class Backup
                     && !n.Name.Any(char.IsControl))
                 .GroupBy(n => n.Id).Select(g => g.First()).Take(200).ToList();
         }
-        catch (Exception ex) when (ex is System.Text.Json.JsonException || ex is InvalidDataException) { return new(); }
+        catch (Exception ex) when (ex is JsonException || ex is InvalidDataException) { return new(); }
     }
 
     // those of a backup's apps that aren't installed here now
