@@ -17,14 +17,14 @@ internal static class BridgeInfo
     /// <summary>webView2: the UI's version, from the page itself — it knows which runtime it's running on.</summary>
     public static InfoView Get(string? webView2)
     {
-        var groups = Processes();
-        var memory = groups.Sum(p =>
+        var processes = Processes();
+        var memory = processes.Sum(p =>
         {
             // A process can exit between being listed and being read; it then adds nothing rather
             // than failing the whole tooltip.
             try { return p.WorkingSet64; } catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception) { return 0; }
         });
-        var cpu = groups.Aggregate(TimeSpan.Zero, (t, p) =>
+        var cpu = processes.Aggregate(TimeSpan.Zero, (t, p) =>
         {
             try { return t + p.TotalProcessorTime; } catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception) { return t; }
         });
@@ -34,7 +34,7 @@ internal static class BridgeInfo
         _cpuWas = cpu;
         _at = DateTime.UtcNow;
         // Every Process in the list is disposed here, including the current process.
-        foreach (var p in groups)
+        foreach (var p in processes)
             p.Dispose();
         return new InfoView
         {
