@@ -119,10 +119,10 @@ internal sealed class Media
         var fit = Math.Min(1.0, 512.0 / Math.Max(natW, natH));
         // Each side is floored at 1 so a very thin image still scales to a non-empty bitmap, e.g.
         // 2000x3 becomes 512x1 rather than 512x0.
-        uint w2 = Math.Max(1, (uint)(natW * fit)), h2 = Math.Max(1, (uint)(natH * fit));
+        uint scaledW = Math.Max(1, (uint)(natW * fit)), scaledH = Math.Max(1, (uint)(natH * fit));
         var px = (await decoder.GetPixelDataAsync(
             BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore,
-            new BitmapTransform { ScaledWidth = w2, ScaledHeight = h2, InterpolationMode = BitmapInterpolationMode.Fant },
+            new BitmapTransform { ScaledWidth = scaledW, ScaledHeight = scaledH, InterpolationMode = BitmapInterpolationMode.Fant },
             ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage)).DetachPixelData();
         // Video thumbnails carry a black letterbox; this cuts rows and columns that are mostly
         // black off each side until one stops being so.
@@ -130,25 +130,25 @@ internal sealed class Media
         {
             // Bgra8 puts blue, green and red in the first three bytes of each pixel, and alpha is
             // ignored.
-            var at = (y * (int)w2 + x) * 4;
+            var at = (y * (int)scaledW + x) * 4;
             return px[at] + px[at + 1] + px[at + 2] < 72;
         }
         bool Empty(int y)
         {
-            var live = 0;
-            for (var x = 0; x < w2; x++) if (Dark(x, y)) live++;
+            var dark = 0;
+            for (var x = 0; x < scaledW; x++) if (Dark(x, y)) dark++;
             // A row counts as empty when more than 97 percent of its pixels are dark.
-            return live > w2 * 0.97;
+            return dark > scaledW * 0.97;
         }
         bool EmptyCol(int x)
         {
-            var live = 0;
-            for (var y = 0; y < h2; y++) if (Dark(x, y)) live++;
-            return live > h2 * 0.97;
+            var dark = 0;
+            for (var y = 0; y < scaledH; y++) if (Dark(x, y)) dark++;
+            return dark > scaledH * 0.97;
         }
         // Every trim loop stops at the opposite edge, so an all-black image still keeps a row and
         // a column instead of inverting its bounds.
-        int left = 0, right = (int)w2 - 1, top = 0, bottom = (int)h2 - 1;
+        int left = 0, right = (int)scaledW - 1, top = 0, bottom = (int)scaledH - 1;
         while (top < bottom && Empty(top)) top++;
         while (bottom > top && Empty(bottom)) bottom--;
         while (left < right && EmptyCol(left)) left++;
@@ -157,13 +157,13 @@ internal sealed class Media
         var ch = bottom - top + 1;
         // A box under 16 pixels on either side means the trim ate the picture, so the whole scaled
         // frame is used instead.
-        if (cw < 16 || ch < 16) { left = 0; top = 0; cw = (int)w2; ch = (int)h2; }
+        if (cw < 16 || ch < 16) { left = 0; top = 0; cw = (int)scaledW; ch = (int)scaledH; }
 
         // Crop the inner square and shrink it.
         int size = Math.Min(cw, ch), x0 = left + (cw - size) / 2, y0 = top + (ch - size) / 2;
         var sq = new byte[size * size * 4];
         for (var y = 0; y < size; y++)
-            Buffer.BlockCopy(px, ((y0 + y) * (int)w2 + x0) * 4, sq, y * size * 4, size * 4);
+            Buffer.BlockCopy(px, ((y0 + y) * (int)scaledW + x0) * 4, sq, y * size * 4, size * 4);
 
         using var outStream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
         var enc = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, outStream);
