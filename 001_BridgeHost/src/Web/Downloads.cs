@@ -144,14 +144,14 @@ internal sealed class Downloads
         catch (Exception ex) { Log.Warn("download scan couldn't run: " + ex.Message); }
 
 
-        var safe = System.IO.File.Exists(d.Path!);
+        var present = System.IO.File.Exists(d.Path!);
         // A file gone by the time the scan returns is reported as removed. Exit code 0 means
         // clean; any other code, including -1 when the scanner could not start, leaves the file
         // "unchecked" so retry can scan it again without downloading.
-        d.State = !safe ? "removed" : code == 0 ? (d.Program ? "review" : "done") : "unchecked";
+        d.State = !present ? "removed" : code == 0 ? (d.Program ? "review" : "done") : "unchecked";
         // The zone mark goes on after the scan, on whatever file is still there. A private
         // download gets the zone without its origin.
-        if (safe) EnsureMark(d.Path!, IsPrivate(d) ? null : d.Url);
+        if (present) EnsureMark(d.Path!, IsPrivate(d) ? null : d.Url);
 
         // A clean archive still isn't a file: it is a bag of files, and the
         // user should look in it before anything comes out. One that is
@@ -189,7 +189,7 @@ internal sealed class Downloads
                 lock (_s) _s.Items.RemoveAll(x => x.State is not ("downloading" or "scanning" or "review"));   // waiting on the user always stays
                 break;
             case "cancel":
-                if (d is not null && _live.TryGetValue(d.Id, out var folderLive)) folderLive.Op.Cancel();
+                if (d is not null && _live.TryGetValue(d.Id, out var live)) live.Op.Cancel();
                 break;
             case "retry":
                 if (d is not null)
