@@ -429,11 +429,11 @@ internal sealed class Downloads
         catch (Exception ex) { Log.Warn("download: couldn't mark it as from the internet: " + ex.Message); }
     }
 
-    static string File => System.IO.Path.Combine(Bridge.Kit.Storage.Paths.Root, "downloads.json");
+    static string File => Path.Combine(Paths.Root, "downloads.json");
 
     // Where a sealed file stays until it has been scanned and kept: in the
     // temp folder, away from the Downloads folder.
-    static string Holding => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Bridge unchecked downloads");
+    static string Holding => Path.Combine(Path.GetTempPath(), "Bridge unchecked downloads");
 
     sealed class Store { public List<Download> Items { get; set; } = []; }
     sealed class Live

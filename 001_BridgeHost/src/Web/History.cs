@@ -16,7 +16,7 @@ internal sealed class History
 	private readonly Store _s;
 	private Timer? _save;
 
-	private static string File => System.IO.Path.Combine(Paths.Root, "history.json");
+	private static string File => Path.Combine(Paths.Root, "history.json");
 
 	public History()
 	{
