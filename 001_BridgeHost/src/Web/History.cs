@@ -88,16 +88,16 @@ internal sealed class History
 
 	public HistoryList Get(HistoryQuery q)
 	{
-		IEnumerable<HistoryEntry> s = _s.Entries;
+		IEnumerable<HistoryEntry> entries = _s.Entries;
 		if (!string.IsNullOrWhiteSpace(q.Text))
 		{
-			s = s.Where(e =>
+			entries = entries.Where(e =>
 				e.Title.Contains(q.Text, StringComparison.CurrentCultureIgnoreCase) ||
 				e.Url.Contains(q.Text, StringComparison.OrdinalIgnoreCase));
 		}
 
 		var list = new HistoryList();
-		foreach (var e in s.Take(q.Limit ?? 300))
+		foreach (var e in entries.Take(q.Limit ?? 300))
 		{
 			list.Entries.Add(new HistoryEntry
 			{
