@@ -16,7 +16,7 @@ internal sealed class History
 	private readonly Store _s;
 	private Timer? _save;
 
-	private static string File => System.IO.Path.Combine(Paths.Root, "history.json");
+	private static string File => Path.Combine(Paths.Root, "history.json");
 
 	public History()
 	{
@@ -88,16 +88,16 @@ internal sealed class History
 
 	public HistoryList Get(HistoryQuery q)
 	{
-		IEnumerable<HistoryEntry> s = _s.Entries;
+		IEnumerable<HistoryEntry> entries = _s.Entries;
 		if (!string.IsNullOrWhiteSpace(q.Text))
 		{
-			s = s.Where(e =>
+			entries = entries.Where(e =>
 				e.Title.Contains(q.Text, StringComparison.CurrentCultureIgnoreCase) ||
 				e.Url.Contains(q.Text, StringComparison.OrdinalIgnoreCase));
 		}
 
 		var list = new HistoryList();
-		foreach (var e in s.Take(q.Limit ?? 300))
+		foreach (var e in entries.Take(q.Limit ?? 300))
 		{
 			list.Entries.Add(new HistoryEntry
 			{
