@@ -34,7 +34,7 @@ internal sealed class Extensions(Settings settings, Surfaces surfaces, nint hwnd
 	// What the window needs for a toolbar button and what it leads to.
 	private sealed record Manifest(string? Popup, string? Options, string? Icon);
 
-	private readonly Store _s = AtomicFile.Read<Store>(File);
+	private readonly Store _store = AtomicFile.Read<Store>(File);
 
 	// Where a link that a popup opens in a new window goes.
 	public Action<string>? OpenTab { get; set; }
@@ -83,7 +83,7 @@ internal sealed class Extensions(Settings settings, Surfaces surfaces, nint hwnd
 	// What the toolbar button, the popup and the options page need to know from a manifest.
 	private Manifest Read(string id)
 	{
-		if (!_s.Folders.TryGetValue(id, out var folder) || !System.IO.File.Exists(Path.Combine(folder, "manifest.json")))
+		if (!_store.Folders.TryGetValue(id, out var folder) || !System.IO.File.Exists(Path.Combine(folder, "manifest.json")))
 		{
 			return new(null, null, null);
 		}
@@ -186,8 +186,8 @@ internal sealed class Extensions(Settings settings, Surfaces surfaces, nint hwnd
 				var e = await current.AddBrowserExtensionAsync(kept.Folder);
 				// The id is recorded only after the browser accepted the folder. That folder then
 				// belongs to the extension and is deleted when the extension is removed.
-				_s.Folders[e.Id] = kept.Folder;
-				AtomicFile.Write(File, _s);
+				_store.Folders[e.Id] = kept.Folder;
+				AtomicFile.Write(File, _store);
 				Log.Info($"extension added: {e.Name} ({e.Id})");
 				return new() { Ok = true, Name = e.Name };
 			}
@@ -442,7 +442,7 @@ internal sealed class Extensions(Settings settings, Surfaces surfaces, nint hwnd
 				if (s.Remove == true)
 				{
 					await e.RemoveAsync();
-					if (_s.Folders.Remove(s.Id, out var folder))
+					if (_store.Folders.Remove(s.Id, out var folder))
 					{
 						try
 						{
@@ -452,7 +452,7 @@ internal sealed class Extensions(Settings settings, Surfaces surfaces, nint hwnd
 						{
 						}
 
-						AtomicFile.Write(File, _s);
+						AtomicFile.Write(File, _store);
 					}
 
 					settings.ExtensionsPinned.Remove(s.Id);
