@@ -147,7 +147,7 @@ internal sealed class Extensions(Settings settings, Surfaces surfaces, nint hwnd
 		foreach (var e in await current.GetBrowserExtensionsAsync())
 		{
 			// Filtered by the name the browser reports.
-			if (e.Name == "Bridge Shields" || e.Name.StartsWith("Microsoft "))
+			if (e.Name == Shields.ShieldsService.Name || e.Name.StartsWith("Microsoft "))
 			{
 				continue;
 			}

@@ -119,7 +119,7 @@ internal static class ShieldsBuilder
         var manifest = new Dictionary<string, object?>
         {
             ["manifest_version"] = 3,
-            ["name"] = "Bridge Shields",
+            ["name"] = ShieldsService.Name,
             // Each part of the version is a number up to 65535 with no leading zero: 1.2026.1214.930.
             ["version"] = "1." + DateTime.UtcNow.ToString("yyyy.Mdd") + "." + (DateTime.UtcNow.Hour * 100 + DateTime.UtcNow.Minute),
             ["description"] = "Bridge's built-in ad and tracker blocking.",
