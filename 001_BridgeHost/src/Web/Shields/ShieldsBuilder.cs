@@ -16,8 +16,8 @@ internal static class ShieldsBuilder
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
         Directory.CreateDirectory(dir);
 
-        var nr = new List<object>();
-        int regexCount = 0, wild = 0, crash = 0, inv = 0;
+        var rules = new List<object>();
+        int regexCount = 0, skippedWildcard = 0, skippedInvalid = 0, skippedRegex = 0;
         int nextId = 1;
 
         foreach (var f in net.All)
@@ -26,14 +26,14 @@ internal static class ShieldsBuilder
             // filter is skipped.
             if (f.IncDomains?.Any(x => x.EndsWith(".*")) == true
                 || f.ExcDomains?.Any(x => x.EndsWith(".*")) == true)
-            { wild++; continue; }
+            { skippedWildcard++; continue; }
 
             // Rules with non-ASCII text, or with domains that are not plain lowercase host names,
             // would make the whole ruleset fail to load, so they are skipped.
             if (!Ascii(f.Pattern) || (f.Re != null && !Ascii(f.Re.ToString()))
                 || (f.IncDomains != null && !f.IncDomains.All(HostOk))
                 || (f.ExcDomains != null && !f.ExcDomains.All(HostOk)))
-            { crash++; continue; }
+            { skippedInvalid++; continue; }
 
             var cond = new Dictionary<string, object>();
             if (f.Re is { } re)
@@ -42,7 +42,7 @@ internal static class ShieldsBuilder
                 // Chrome's declarativeNetRequest caps regex rules, so only the first 1000 are
                 // kept. Lookarounds and backreferences are dropped because its RE2 engine rejects
                 // them. Both count as skipped regex.
-                if (regexCount >= 1000 || Regex.IsMatch(src, @"\(\?[=!<]|\\[1-9]")) { inv++; continue; }
+                if (regexCount >= 1000 || Regex.IsMatch(src, @"\(\?[=!<]|\\[1-9]")) { skippedRegex++; continue; }
                 cond["regexFilter"] = src; regexCount++;
             }
             else
@@ -79,12 +79,12 @@ internal static class ShieldsBuilder
             }
             else if (f.Important) priority = 3;
 
-            nr.Add(new { id = nextId++, priority, action = new { type = action }, condition = cond });
+            rules.Add(new { id = nextId++, priority, action = new { type = action }, condition = cond });
         }
 
         // Each file holds at most 30000 rules. Ids keep counting across files, so every id stays
         // unique within the extension.
-        var files = nr.Chunk(30000)
+        var files = rules.Chunk(30000)
             .Select((c, i) => ($"rules_{i + 1}.json", c))
             .ToList();
         foreach (var (name, chunk) in files)
@@ -94,15 +94,15 @@ internal static class ShieldsBuilder
         var hideBy = new Dictionary<string, List<string>>();
         var classBy = new Dictionary<string, List<string>>();
         var rest = new List<string>();
-        foreach (var id in exp.Generic)
+        foreach (var selector in exp.Generic)
         {
-            var k = Key(id);
-            if (k == null) { rest.Add(id); continue; }
+            var k = Key(selector);
+            if (k == null) { rest.Add(selector); continue; }
             // Selectors are bucketed by their first id or class. Unkeyed ones go to rest and are
             // counted as the high generic set.
             var dict = k.Value.kind == '.' ? classBy : hideBy;
             if (!dict.TryGetValue(k.Value.key, out var list)) dict[k.Value.key] = list = new List<string>();
-            list.Add(id);
+            list.Add(selector);
         }
         File.WriteAllText(Path.Combine(dir, "cosmetic.json"),
             JsonSerializer.Serialize(new
@@ -135,7 +135,7 @@ internal static class ShieldsBuilder
         File.WriteAllText(Path.Combine(dir, "manifest.json"),
             JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
 
-        return new Stats(nr.Count, regexCount, wild, inv, crash, files.Count,
+        return new Stats(rules.Count, regexCount, skippedWildcard, skippedRegex, skippedInvalid, files.Count,
             hideBy.Values.Sum(l => l.Count) + classBy.Values.Sum(l => l.Count), rest.Count,
             exp.Specific.Count, exp.Exceptions.Count);
     }
