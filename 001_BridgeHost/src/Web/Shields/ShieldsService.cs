@@ -150,12 +150,12 @@ internal sealed class ShieldsService
             {
                 // The lists are read here, off the UI thread: they're a few megabytes and
                 // the shell has to stay awake while they're parsed and written out.
-                var scratch = new List<string>();
-                foreach (var (file, _) in Lists) scratch.AddRange(File.ReadLines(Path.Combine(ListDir, file)));
+                var lines = new List<string>();
+                foreach (var (file, _) in Lists) lines.AddRange(File.ReadLines(Path.Combine(ListDir, file)));
                 var network = new NetworkEngine();
                 var cosmetic = new CosmeticEngine();
-                network.Load(scratch);
-                cosmetic.Load(scratch);
+                network.Load(lines);
+                cosmetic.Load(lines);
                 // Hosts that opt out of generic hiding are known from the network rules, so the
                 // cosmetic engine takes them from there.
                 cosmetic.GenericHideHosts = network.GenericHideHosts.ToHashSet();
@@ -165,7 +165,7 @@ internal sealed class ShieldsService
                 var content = File.ReadAllText(Path.Combine(Templates, "scriptlets.js"))
                     .Replace("__BRIDGE_RULES__", table);
                 var built = ShieldsBuilder.Build(ExtDir, network, cosmetic, content, Templates);
-                return (built, scratch.Count);
+                return (built, lines.Count);
             });
 
             // The old one is removed first, otherwise two extensions run the same code.
