@@ -354,7 +354,7 @@ internal sealed class Downloads
         // before an idle pause can be stale.
         if (!now && t - _lastTell < 250) return;
         _lastTell = t;
-        Announce?.Invoke("downloads.changed", Get());
+        Announce?.Invoke(Methods.DownloadsChanged, Get());
     }
 
     // --- what is sealed, and why ----------------------------------------

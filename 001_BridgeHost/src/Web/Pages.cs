@@ -35,7 +35,7 @@ internal sealed class Pages
         _settings = settings;
         Downloads.Announce = (method, value) => All?.Invoke(method, value!);
         // A download that can neither resume nor be fetched where it came from opens again in a new tab.
-        Downloads.Retry = url => Active?.Invoke().Shell?.Notify("page.new", new PageNew { From = "", Url = url });
+        Downloads.Retry = url => Active?.Invoke().Shell?.Notify(Methods.PageNew, new PageNew { From = "", Url = url });
         // The pages' players are read every two seconds while they have something to show.
         _players = DispatcherQueue.GetForCurrentThread().CreateTimer();
         _players.Interval = TimeSpan.FromSeconds(2);
@@ -117,7 +117,7 @@ internal sealed class Pages
         await web.AddScriptToExecuteOnDocumentCreatedAsync(Volume.Script);
         await web.AddScriptToExecuteOnDocumentCreatedAsync(WebMedia.Script);
         if (!_tabs.Contains(t)) return;                    // closed meanwhile
-        _ = Shields.WatchAsync(web, n => { t.Blocked = n; t.Screen.Shell?.Notify("shields.blocked", ShieldsOf(t, t.Id)); });
+        _ = Shields.WatchAsync(web, n => { t.Blocked = n; t.Screen.Shell?.Notify(Methods.ShieldsBlocked, ShieldsOf(t, t.Id)); });
 
         web.NavigationStarting += (_, e) =>
         {
@@ -154,11 +154,11 @@ internal sealed class Pages
         web.NewWindowRequested += (_, e) =>
         {
             e.Handled = true;                                  // a new window is a tab of the shell's, or a popup held back
-            if (e.IsUserInitiated || t.AllowPopups) t.Screen.Shell?.Notify("page.new", new PageNew { From = t.Id, Url = e.Uri });
+            if (e.IsUserInitiated || t.AllowPopups) t.Screen.Shell?.Notify(Methods.PageNew, new PageNew { From = t.Id, Url = e.Uri });
             else
             {
                 t.Popups.Add(e.Uri);
-                t.Screen.Shell?.Notify("page.popup", new PagePopup { Id = t.Id, Url = e.Uri, Count = t.Popups.Count });
+                t.Screen.Shell?.Notify(Methods.PagePopup, new PagePopup { Id = t.Id, Url = e.Uri, Count = t.Popups.Count });
             }
         };
         web.DownloadStarting += (_, e) => Downloads.Start(web, e, t.Private);
@@ -180,7 +180,7 @@ internal sealed class Pages
         web.ContextMenuRequested += (_, e) => Menu(t, e);
         web.Find.MatchCountChanged += (_, _) => Found(t);
         web.Find.ActiveMatchIndexChanged += (_, _) => Found(t);
-        view.GotFocus += (_, _) => t.Screen.Shell?.Notify("page.focused", new PageId { Id = t.Id });
+        view.GotFocus += (_, _) => t.Screen.Shell?.Notify(Methods.PageFocused, new PageId { Id = t.Id });
         view.AcceleratorKeyPressed += (_, e) => Key(t, e);
 
         t.Screen.Input.Watch(view);
@@ -276,7 +276,7 @@ internal sealed class Pages
     {
         if (Of(id.Id) is not { } t) return Done(false);
         t.AllowPopups = true;
-        foreach (var url in t.Popups) t.Screen.Shell?.Notify("page.new", new PageNew { From = t.Id, Url = url });
+        foreach (var url in t.Popups) t.Screen.Shell?.Notify(Methods.PageNew, new PageNew { From = t.Id, Url = url });
         t.Popups.Clear();
         return Done(true);
     }
@@ -569,7 +569,7 @@ internal sealed class Pages
     void State(Tab t)
     {
         if (t.Web is not { } web) return;
-        t.Screen.Shell?.Notify("page.state", new PageState
+        t.Screen.Shell?.Notify(Methods.PageState, new PageState
         {
             Id = t.Id,
             Url = web.Source,
@@ -611,7 +611,7 @@ internal sealed class Pages
         ask.Id = t.Id;
         ask.Ask = ++_asks;
         t.Asks[ask.Ask] = a => { try { answer(a); } finally { deferral.Complete(); } };
-        if (t.Screen.Shell is { } shell) shell.Notify("page.ask", ask);
+        if (t.Screen.Shell is { } shell) shell.Notify(Methods.PageAsk, ask);
         else if (t.Asks.Remove(ask.Ask, out var deny)) deny(new PageAnswer());
     }
 
@@ -624,7 +624,7 @@ internal sealed class Pages
         var menu = ++_asks;
         t.Menus[menu] = command => { try { if (command is { } c) e.SelectedCommandId = c; } finally { deferral.Complete(); } };
         var scale = t.Screen.Window.Scale;
-        shell.Notify("page.menu", new PageMenu
+        shell.Notify(Methods.PageMenu, new PageMenu
         {
             Id = t.Id,
             Menu = menu,
@@ -642,7 +642,7 @@ internal sealed class Pages
     PageFound Found(Tab t)
     {
         var found = new PageFound { Id = t.Id, Index = t.Web!.Find.ActiveMatchIndex, Count = t.Web.Find.MatchCount };
-        t.Screen.Shell?.Notify("page.found", found);
+        t.Screen.Shell?.Notify(Methods.PageFound, found);
         return found;
     }
 
@@ -659,7 +659,7 @@ internal sealed class Pages
         if (ShellKey(e.VirtualKey, ctrl, alt) is not { } key) return;
         e.Handled = key != "escape";
         if (key is "l" or "f6" or "t") FocusView?.Invoke(t.Screen, null);   // these move the typing into the shell
-        t.Screen.Shell?.Notify("page.key", new PageKey { Id = t.Id, Key = key, Ctrl = ctrl, Shift = shift, Alt = alt });
+        t.Screen.Shell?.Notify(Methods.PageKey, new PageKey { Id = t.Id, Key = key, Ctrl = ctrl, Shift = shift, Alt = alt });
     }
 
     /// <summary>
