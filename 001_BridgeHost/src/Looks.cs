@@ -1,4 +1,10 @@
 using Bridge.Host.Storage;
+using Bridge.Kit.Packages;
+using Bridge.Kit.Storage;
+using Bridge.Kit.Theming;
+using Bridge.Kit.Wallpaper;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace Bridge.Host;
 
@@ -15,8 +21,8 @@ internal static class Looks
     /// </summary>
     public static string Kind(Settings s)
     {
-        string kind = s.Extra.TryGetValue("theme", out System.Text.Json.JsonElement t)
-            && t.ValueKind == System.Text.Json.JsonValueKind.String ? t.GetString()! : "dynamic";
+        string kind = s.Extra.TryGetValue("theme", out JsonElement t)
+            && t.ValueKind == JsonValueKind.String ? t.GetString()! : "dynamic";
         return kind switch
         {
             "static" or "manual" => "static",
@@ -29,7 +35,7 @@ internal static class Looks
     /// Whether the themes package owns the theme folder.
     /// </summary>
     public static bool ThemesInstalled =>
-        Kit.Theming.ThemeStore.Owner(Kit.Theming.ThemeStore.Folder) == "themes";
+        ThemeStore.Owner(ThemeStore.Folder) == "themes";
 
     /// <summary>
     /// Whether the dynamic window material is off — never true except on the Dynamic
@@ -51,7 +57,7 @@ internal static class Looks
     {
         // A value that is missing or not a number gives 50; anything else is clamped, so 140
         // becomes 100 and -5 becomes 0.
-        if (!s.Extra.TryGetValue("glass", out System.Text.Json.JsonElement v) || v.ValueKind != System.Text.Json.JsonValueKind.Number || !v.TryGetDouble(out double g))
+        if (!s.Extra.TryGetValue("glass", out JsonElement v) || v.ValueKind != JsonValueKind.Number || !v.TryGetDouble(out double g))
             return 50;
         return Math.Clamp(g, 0, 100);
     }
@@ -85,8 +91,8 @@ internal static class Looks
     public static void TellWallpaper(Settings s, string? path, string accent, string accent2)
     {
         // In a dev build, nothing is written until a dev theme folder is set.
-        if (AppInfo.Dev && Kit.Theming.ThemeStore.DevFolder is null) return;
-        string json = new System.Text.Json.Nodes.JsonObject
+        if (AppInfo.Dev && ThemeStore.DevFolder is null) return;
+        string json = new JsonObject
         {
             ["path"] = path ?? "",
             ["accent"] = accent,
@@ -99,15 +105,15 @@ internal static class Looks
         if (json == _wallpaper) return;
         try
         {
-            string file = Kit.Theming.ThemeStore.HomeWallpaper(Kit.Theming.ThemeStore.Folder);
+            string file = ThemeStore.HomeWallpaper(ThemeStore.Folder);
             // The wallpaper file's folder may not exist yet on first run.
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            Kit.Theming.ThemeStore.Write(file, json);
+            ThemeStore.Write(file, json);
             _wallpaper = json;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            Kit.Storage.Log.Warn("themes: the wallpaper couldn't be shared: " + ex.Message);
+            Log.Warn("themes: the wallpaper couldn't be shared: " + ex.Message);
         }
     }
 
@@ -124,9 +130,9 @@ internal static class Looks
     public static (string Accent, string Accent2)? CustomAccents(Settings s)
     {
         if (Kind(s) != "custom") return null;
-        var t = Kit.Theming.SharedTheme.Read("bridge").Tokens;
+        var t = SharedTheme.Read("bridge").Tokens;
         return t.TryGetValue("accent.primary", out string? a) && t.TryGetValue("accent.secondary", out string? b)
-            && Kit.Theming.ThemeColours.IsHex(a) && Kit.Theming.ThemeColours.IsHex(b)
+            && ThemeColours.IsHex(a) && ThemeColours.IsHex(b)
             ? (a, b) : null;
     }
 
@@ -137,27 +143,27 @@ internal static class Looks
     public static string? ThemeWallpaper(Settings s)
     {
         if (Kind(s) != "custom"
-            || Kit.Theming.SharedTheme.Read("bridge").Skin is not System.Text.Json.JsonElement skin
-            || skin.ValueKind != System.Text.Json.JsonValueKind.Object) return null;
-        if (!skin.TryGetProperty("wallpaper", out System.Text.Json.JsonElement sp)
-            || sp.ValueKind != System.Text.Json.JsonValueKind.Object
-            || !sp.TryGetProperty("generated", out System.Text.Json.JsonElement g)
-            || g.ValueKind != System.Text.Json.JsonValueKind.String) return null;
+            || SharedTheme.Read("bridge").Skin is not JsonElement skin
+            || skin.ValueKind != JsonValueKind.Object) return null;
+        if (!skin.TryGetProperty("wallpaper", out JsonElement sp)
+            || sp.ValueKind != JsonValueKind.Object
+            || !sp.TryGetProperty("generated", out JsonElement g)
+            || g.ValueKind != JsonValueKind.String) return null;
         // Pattern size defaults to 32 and is clamped to 8..96, so 200 becomes 96 and 3.7 becomes
         // 8.
-        int size = sp.TryGetProperty("size", out System.Text.Json.JsonElement z)
-            && z.ValueKind == System.Text.Json.JsonValueKind.Number && z.TryGetDouble(out double zv)
+        int size = sp.TryGetProperty("size", out JsonElement z)
+            && z.ValueKind == JsonValueKind.Number && z.TryGetDouble(out double zv)
             ? (int)Math.Clamp(zv, 8, 96) : 32;
         // Both colours have to be hex strings at index 0 and 1 of "colours"; if either is missing,
         // no pattern is made.
         string? a = Colour(0), b = Colour(1);
         return a is null || b is null ? null
-            : Kit.Wallpaper.LiveWallpapers.Pattern(g.GetString()!, a, b, size);
+            : LiveWallpapers.Pattern(g.GetString()!, a, b, size);
 
-        string? Colour(int i) => sp.TryGetProperty("colours", out System.Text.Json.JsonElement cs)
-            && cs.ValueKind == System.Text.Json.JsonValueKind.Array && cs.GetArrayLength() > i
-            && cs[i].ValueKind == System.Text.Json.JsonValueKind.String
-            && Kit.Theming.ThemeColours.IsHex(cs[i].GetString()) ? cs[i].GetString()! : null;
+        string? Colour(int i) => sp.TryGetProperty("colours", out JsonElement cs)
+            && cs.ValueKind == JsonValueKind.Array && cs.GetArrayLength() > i
+            && cs[i].ValueKind == JsonValueKind.String
+            && ThemeColours.IsHex(cs[i].GetString()) ? cs[i].GetString()! : null;
     }
 
     /// <summary>
@@ -167,32 +173,32 @@ internal static class Looks
     public static List<(string Key, string Raw)> Sync(Settings s)
     {
         var keys = new List<(string Key, string Raw)>();
-        string folder = Kit.Theming.ThemeStore.Folder;
+        string folder = ThemeStore.Folder;
         // Reads the raw setting instead of calling Kind, because Kind already maps "custom" to
         // "dynamic" when the package is missing, which would hide the case handled below.
-        string kind = s.Extra.TryGetValue("theme", out System.Text.Json.JsonElement t)
-            && t.ValueKind == System.Text.Json.JsonValueKind.String ? t.GetString()! : "dynamic";
+        string kind = s.Extra.TryGetValue("theme", out JsonElement t)
+            && t.ValueKind == JsonValueKind.String ? t.GetString()! : "dynamic";
         if (!ThemesInstalled)
         {
             // Adopt the handover file once, then delete it.
             string migrationFile = Path.Combine(
-                Path.GetDirectoryName(Kit.Theming.ThemeStore.HomeWallpaper(folder))!, "handover.json");
+                Path.GetDirectoryName(ThemeStore.HomeWallpaper(folder))!, "handover.json");
             // Same dev-build rule as TellWallpaper: no handover is adopted without a dev theme
             // folder.
-            if ((!AppInfo.Dev || Kit.Theming.ThemeStore.DevFolder is not null)
-                && Kit.Theming.ThemeStore.Json(migrationFile) is { } payload)
+            if ((!AppInfo.Dev || ThemeStore.DevFolder is not null)
+                && ThemeStore.Json(migrationFile) is { } payload)
             {
                 // A handover without a hex accent is still deleted below, just with nothing
                 // adopted. The accent is stored in lower case and the glass rounded and clamped to
                 // 0..100.
-                if (Kit.Theming.ThemeColours.IsHex(Value(payload, "accent")))
+                if (ThemeColours.IsHex(Value(payload, "accent")))
                 {
                     keys.Add(("theme", "\"static\""));
-                    keys.Add(("accent", System.Text.Json.JsonSerializer.Serialize(
+                    keys.Add(("accent", JsonSerializer.Serialize(
                         Value(payload, "accent")!.ToLowerInvariant())));
-                    if (payload.TryGetProperty("glass", out System.Text.Json.JsonElement g)
-                        && g.ValueKind == System.Text.Json.JsonValueKind.Number)
-                        keys.Add(("glass", System.Text.Json.JsonSerializer.Serialize(
+                    if (payload.TryGetProperty("glass", out JsonElement g)
+                        && g.ValueKind == JsonValueKind.Number)
+                        keys.Add(("glass", JsonSerializer.Serialize(
                             Math.Clamp(Math.Round(g.GetDouble()), 0, 100))));
                 }
                 try { File.Delete(migrationFile); }
@@ -211,13 +217,13 @@ internal static class Looks
         }
         // The package's record wins: a custom look there sets custom here, and a non-custom look
         // there replaces a custom one here with the package's own value.
-        string look = Kit.Theming.ThemeStore.ReadState(folder).Look;
+        string look = ThemeStore.ReadState(folder).Look;
         if (look == "custom" && kind != "custom") keys.Add(("theme", "\"custom\""));
-        else if (look != "custom" && kind == "custom") keys.Add(("theme", System.Text.Json.JsonSerializer.Serialize(look)));
+        else if (look != "custom" && kind == "custom") keys.Add(("theme", JsonSerializer.Serialize(look)));
         return keys;
 
-        static string? Value(System.Text.Json.JsonElement root, string key) =>
-            root.TryGetProperty(key, out System.Text.Json.JsonElement v) && v.ValueKind == System.Text.Json.JsonValueKind.String
+        static string? Value(JsonElement root, string key) =>
+            root.TryGetProperty(key, out JsonElement v) && v.ValueKind == JsonValueKind.String
                 ? v.GetString() : null;
     }
 
@@ -232,34 +238,34 @@ internal static class Looks
         {
             // Writes only when the recorded look differs, which avoids rewriting the shared state
             // on every settings change.
-            if (Kit.Theming.ThemeStore.ReadState(Kit.Theming.ThemeStore.Folder).Look == kind) return;
-            Kit.Theming.ThemeStore.Update(Kit.Theming.ThemeStore.Folder, st => st with { Look = kind });
+            if (ThemeStore.ReadState(ThemeStore.Folder).Look == kind) return;
+            ThemeStore.Update(ThemeStore.Folder, st => st with { Look = kind });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            Kit.Storage.Log.Warn("themes: the look couldn't be shared: " + ex.Message);
+            Log.Warn("themes: the look couldn't be shared: " + ex.Message);
         }
     }
 
     /// <summary>The themes.info answer.</summary>
     public static Contracts.ThemesInfo Info()
     {
-        string folder = Kit.Theming.ThemeStore.Folder;
+        string folder = ThemeStore.Folder;
         bool installed = ThemesInstalled;
-        var state = Kit.Theming.ThemeStore.ReadState(folder);
+        var state = ThemeStore.ReadState(folder);
         var info = new Contracts.ThemesInfo
         {
             Installed = installed,
             Theme = state.Theme,
             KeepLayout = state.KeepLayout,
         };
-        var waiting = installed ? Kit.Theming.ThemeRecovery.Waiting(folder) : null;
+        var waiting = installed ? ThemeRecovery.Waiting(folder) : null;
         // Seconds left before an unanswered theme change goes back, rounded up and never below 0.
         // For example, with a 15 s window and 4.2 s gone, 10.8 rounds to 11.
         info.Waiting = waiting is null ? 0
-            : Math.Max(0, Math.Ceiling((Kit.Theming.ThemeRecovery.Unanswered - (DateTime.UtcNow - waiting.At)).TotalSeconds));
+            : Math.Max(0, Math.Ceiling((ThemeRecovery.Unanswered - (DateTime.UtcNow - waiting.At)).TotalSeconds));
         info.Themes = installed
-            ? Kit.Theming.ThemeStore.Themes(folder)
+            ? ThemeStore.Themes(folder)
                 .Select(t => new Contracts.ThemeChoice
                 {
                     Id = t.Id,
@@ -269,13 +275,13 @@ internal static class Looks
                 }).ToList()
             : [];
         info.Apps = installed
-            ? Kit.Packages.PackageList.All()
+            ? PackageList.All()
                 .Where(p => p.Usable && p.Manifest.Ui is not null && p.Id != "bridge-themes")
                 .Select(p => new Contracts.ThemeApp
                 {
                     Id = p.Id,
                     Name = p.Manifest.Name,
-                    Follow = Kit.Theming.SharedTheme.Read(p.Id).Follow,
+                    Follow = SharedTheme.Read(p.Id).Follow,
                 })
                 .OrderBy(a => a.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList()
@@ -285,27 +291,27 @@ internal static class Looks
 
     public static bool Apply(string id)
     {
-        string folder = Kit.Theming.ThemeStore.Folder;
-        if (!ThemesInstalled || Kit.Theming.ThemeStore.ReadTheme(folder, id) is null) return false;
+        string folder = ThemeStore.Folder;
+        if (!ThemesInstalled || ThemeStore.ReadTheme(folder, id) is null) return false;
         // The current state is remembered before the switch, so a later Answer(false) can revert
         // to it.
-        Kit.Theming.ThemeRecovery.Remember(folder);
-        Kit.Theming.ThemeStore.Update(folder, s => s with { Look = "custom", Theme = id });
+        ThemeRecovery.Remember(folder);
+        ThemeStore.Update(folder, s => s with { Look = "custom", Theme = id });
         return true;
     }
 
     public static bool Answer(bool keep)
     {
         if (!ThemesInstalled) return false;
-        if (keep) Kit.Theming.ThemeRecovery.Keep(Kit.Theming.ThemeStore.Folder);
-        else Kit.Theming.ThemeRecovery.Revert(Kit.Theming.ThemeStore.Folder);
+        if (keep) ThemeRecovery.Keep(ThemeStore.Folder);
+        else ThemeRecovery.Revert(ThemeStore.Folder);
         return true;
     }
 
     public static bool KeepLayout(bool on)
     {
         if (!ThemesInstalled) return false;
-        Kit.Theming.ThemeStore.Update(Kit.Theming.ThemeStore.Folder, s => s with { KeepLayout = on });
+        ThemeStore.Update(ThemeStore.Folder, s => s with { KeepLayout = on });
         return true;
     }
 }
